@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading.Tasks;
+using ZalreBex.Models;
+using Microsoft.AspNetCore.SignalR;
+
+namespace ZalreBex.Controllers
+{
+    public class JobProgressHub : Hub
+    {
+        public async Task AssociateJob(string jobId)
+        {
+            await Groups.AddToGroupAsync(Context.ConnectionId, jobId);
+        }
+
+        // Joins the client to the per-user group used by ProjectListNotifier.
+        public async Task AssociateProjectList(string userId)
+        {
+            if (string.IsNullOrWhiteSpace(userId))
+            {
+                return;
+            }
+            await Groups.AddToGroupAsync(Context.ConnectionId,
+                ZalreBex.Helpers.ProjectListNotifier.UserGroup(Guid.Parse(userId)));
+        }
+    }
+}

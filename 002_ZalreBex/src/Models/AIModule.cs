@@ -1,0 +1,9 @@
+namespace ZalreBex.Models
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    public class AIModule
+    {
+    }
+}

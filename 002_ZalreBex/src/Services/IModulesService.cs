@@ -1,0 +1,10 @@
+namespace ZalreBex.Services
+{
+    using ZalreBex.Models;
+
+    public interface IModulesService
+    {
+        ProjectTypesLoadResult GetProjectTypes();
+        ViewerConfiguration GetViewerConfig(string name);
+    }
+}
