@@ -11,3 +11,47 @@ namespace ZalreBex
         void Update(Action<T> applyChanges);
     }
 }
+
+namespace ZalreBex
+{
+    using System.IO;
+    using Microsoft.Extensions.Options;
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
+    using System;
+
+    /// <summary>
+    /// Reads the options as bound now, and writes a change back into its section of the settings
+    /// file.
+    /// </summary>
+    public class WritableOptions<T> : IWritableOptions<T> where T : class, new()
+    {
+        private readonly IOptionsMonitor<T> _options;
+        private readonly Microsoft.Extensions.Configuration.IConfigurationRoot _configuration;
+        private readonly string _section;
+        private readonly string _file;
+
+        public WritableOptions(IOptionsMonitor<T> options, Microsoft.Extensions.Configuration.IConfigurationRoot configuration, string section, string file)
+        {
+            _options = options;
+            _configuration = configuration;
+            _section = section;
+            _file = file;
+        }
+
+        public T Value => _options.CurrentValue;
+
+        public T Get(string name) => _options.Get(name);
+
+        public void Update(Action<T> applyChanges)
+        {
+            var jObject = JObject.Parse(File.ReadAllText(_file));
+            var sectionObject = jObject.TryGetValue(_section, out var section) ? section.ToObject<T>() : (Value ?? new T());
+            applyChanges(sectionObject);
+            jObject[_section] = JObject.FromObject(sectionObject);
+            File.WriteAllText(_file, JsonConvert.SerializeObject(jObject, Formatting.Indented));
+            // The next read sees the change at once, not after the file watcher fires.
+            _configuration?.Reload();
+        }
+    }
+}

@@ -7,9 +7,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalreBex.ExtensionMethods;
 using ZalreBex.Helpers;
-using ZalreBex.Hubs;
 using ZalreBex.Models;
 using ZalreBex.Services;
 using Microsoft.AspNetCore.Authorization;
@@ -1168,7 +1166,7 @@ namespace ZalreBex.Controllers
             var jobId = Guid.NewGuid().ToString("N");
             string webhookUrl = $"{Request.Scheme}://{Request.Host}{Url.Action("webhook")}";
 
-            AIModel aIResult = new AIModel()
+            ZalreBex.Database.Models.AIModel aIResult = new ZalreBex.Database.Models.AIModel()
             {
                 Id = Guid.Parse(jobId)
             };

@@ -16,7 +16,7 @@ using NLog;
 using BELTADOR.Licensing;
 using Newtonsoft.Json;
 using System.Runtime.InteropServices;
-using IWritableOptions = Microsoft.Extensions.Options.IWritableOptions<ZalreBex.Helpers.AppSettings>;
+using IWritableOptions = ZalreBex.IWritableOptions<ZalreBex.Helpers.AppSettings>;
 using ZalreBex.Helpers;
 using ZalreBex.Services;
 namespace ZalreBex.Controllers
@@ -264,14 +264,14 @@ namespace ZalreBex.Controllers
             {
                 nodeId = LicenseHandler.GenerateUID("ZalreBexServer");
                 operatingSystem = "Windows";
-                license = (ServerLicense)LicenseHandler.ParseLicenseFromString(typeof(ServerLicense), appSettings.LicenseKey, ref serverLicenseStatus, ref message);
+                license = (ServerLicense)LicenseHandler.ParseLicenseFromString(typeof(ServerLicense), appSettings.LicenseKey, out serverLicenseStatus, out message);
             }
             else
             {
                 var BackendIp = Request.Host.Host;
                 nodeId = LicenseHandler.GenerateUID("ZalreBexServer", BackendIp);
                 operatingSystem = "Docker";
-                license = (ServerLicense)LicenseHandler.ParseLicenseFromString(typeof(ServerLicense), appSettings.LicenseKey, BackendIp, ref serverLicenseStatus, ref message);
+                license = (ServerLicense)LicenseHandler.ParseLicenseFromString(typeof(ServerLicense), appSettings.LicenseKey, BackendIp, out serverLicenseStatus, out message);
             }
 
             if (license != null)

@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using ZalreBex.Services;
-using IWritableOptions = Microsoft.Extensions.Options.IWritableOptions<ZalreBex.Helpers.AppSettings>;
+using IWritableOptions = ZalreBex.IWritableOptions<ZalreBex.Helpers.AppSettings>;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Microsoft.AspNetCore.SignalR;
@@ -76,8 +76,11 @@ namespace ZalreBex.Controllers
             return new { Success = true };
         }
         [HttpPost("resetpassword")]
-        public object ResetPassword(Guid id)
+        public object ResetPassword([FromBody] ZalreBex.Models.ResetPasswordModel model)
         {
+            var user = _databaseContext.Users.First(c => c.Id == model.Id);
+            user.Password = new PasswordHasher<string>().HashPassword(user.Email, model.NewPassword);
+            _databaseContext.SaveChanges();
             return new { Success = true };
         }
         [HttpGet("importsettings")]

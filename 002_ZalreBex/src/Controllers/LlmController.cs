@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using HSA.Licensing;
+using BELTADOR.Licensing;
 using ZalreBex.Helpers;
 using ZalreBex.Services;
 using Microsoft.AspNetCore.Authorization;

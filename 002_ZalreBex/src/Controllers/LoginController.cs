@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Net.Http;
 using Coravel.Queuing.Interfaces;
-using ZalreBex.CustomResults;
 using ZalreBex.Database;
 using ZalreBex.Database.Models;
-using ZalreBex.HelperObjects;
 using ZalreBex.Models;
 using ZalreBex.Services;
 using Microsoft.AspNetCore.Authorization;
@@ -18,8 +16,6 @@ using Newtonsoft.Json.Linq;
 using ZalreBex.Helpers;
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
-using HSA.Licensing;
-using ZalreBex.Handlers;
 using Microsoft.AspNetCore.Mvc.Filters;
 
 namespace ZalreBex.Controllers

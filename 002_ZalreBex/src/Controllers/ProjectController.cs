@@ -1454,7 +1454,7 @@ namespace ZalreBex.Controllers
         }
 
         [HttpPost("export_aimodel")]
-        public object ExportAIModel([FromBody] AIModel aiModel)
+        public object ExportAIModel([FromBody] ZalreBex.Models.AIModel aiModel)
         {
             if (aiModel == null || string.IsNullOrWhiteSpace(aiModel.Name))
             {
@@ -1767,7 +1767,7 @@ namespace ZalreBex.Controllers
         public async Task PreviewProjectMerge([FromBody] Guid[] projectIds)
         {
             var cancellationToken = HttpContext.RequestAborted;
-            HttpContext.Features.Get<IHttpBufferingFeature>()?.DisableResponseBuffering();
+            HttpContext.Features.Get<IHttpResponseBodyFeature>()?.DisableBuffering();
             Response.ContentType = "application/x-ndjson; charset=utf-8";
             Response.Headers["Cache-Control"] = "no-store";
             Response.Headers["X-Accel-Buffering"] = "no";

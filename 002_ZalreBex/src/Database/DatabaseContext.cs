@@ -42,6 +42,20 @@ namespace ZalreBex.Database
         {
         }
 
+        /// <summary>
+        /// Guid keys are stored as blobs in Guid.ToByteArray order, the form
+        /// ConvertTextGuidsToBlobs leaves them in. The migration has no model snapshot.
+        /// </summary>
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            configurationBuilder.Properties<Guid>().HaveConversion<Microsoft.EntityFrameworkCore.Storage.ValueConversion.GuidToBytesConverter>();
+        }
+
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            optionsBuilder.ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning));
+        }
+
         public DbSet<User> Users { get; set; }
         public DbSet<Project> Projects { get; set; }
         public DbSet<ImageFile> Files { get; set; }

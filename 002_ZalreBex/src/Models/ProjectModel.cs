@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ALCoordinateService;
 using Newtonsoft.Json.Linq;
 
 namespace ZalreBex.Models

@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using ZalreBex.Bridges;
 using ZalreBex.Database;
 using ZalreBex.Database.Models;
 using ZalreBex.Models;

@@ -28,7 +28,7 @@ namespace ZalreBex.Services
 
         Task<JsonResponse> UpdateAIModelStructureIndices(string model_path, string model_name, string version_label, int[] structure_indices);
 
-        Task<JsonResponse> UpdateAIModelInferenceOption(string model_path, string model_name, string version_label, string option, JToken value);
+        Task<JsonResponse> UpdateAIModelInferenceOption(string model_path, string model_name, string version_label, string option, bool value);
 
         void InitPythonModules();
 

@@ -1,216 +1,302 @@
-using System;
-using System.Collections.Generic;
 using ZalreBex.Helpers;
 using ZalreBex.Models;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
 namespace ZalreBex.Services
 {
-    /// <summary>
-    /// Builds viewer configurations and project type listings from JSON files under the configured
-    /// application path.
-    /// </summary>
     public class ModulesService : IModulesService
     {
         private readonly AppSettings _appSettings;
-        readonly string APP_DIR;
-
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+        private readonly string APP_DIR;
+        
         public ModulesService(IOptions<AppSettings> configuration)
-        {   
+        {
             _appSettings = configuration.Value;
-            // APP_DIR is joined to "projects/" and "modules/" by plain concatenation, so AppPath
-            // has to end with a separator.
             APP_DIR = _appSettings.AppPath;
         }
 
-        /// <summary>
-        /// Retrieves the Config.json from the project and the modules. It composes the relevant information in msta and returns it.
-        /// <param name="name">Name of the main project json. In general the Project types like fluorescence_annotation are directly passed to the client.</param>
-        /// </summary>
         public ViewerConfiguration GetViewerConfig(string name = "fluorescence_annotation")
-        {   
-            // The file name is resolved under the projects folder, and a name that resolves
-            // outside it, such as one holding "../", throws FileNotFoundException instead of being
-            // read.
-            string projectString = File.ReadAllText(ResolveProjectFile(APP_DIR + "projects/", name + ".json"));
-            ProjectType project = JsonConvert.DeserializeObject<ProjectType>(projectString);
+        {
 
-            List<InstantAnalysisModule> tools = new List<InstantAnalysisModule>();
+            var jsonString = File.ReadAllText(GetProjectFilePath(name));
+            var projectType = JsonConvert.DeserializeObject<ProjectType>(jsonString);
+            var instantAnalysisModules = new List<InstantAnalysisModule>();
 
-            // A missing "AICockpit" key counts as false, so the two extra tools are added only
-            // when the project sets it to true.
-            bool toolAICockpitInProject = project.ToolsInProject.ContainsKey("AICockpit") && project.ToolsInProject["AICockpit"];
+            // ContainsKey guards the indexer, so a project type without an "AICockpit" entry
+            // counts as false instead of throwing.
+            var isAiCockpit = projectType.ToolsInProject.ContainsKey("AICockpit") && projectType.ToolsInProject["AICockpit"];
 
-            foreach (ProjectType.Structure structure in project.Structures)
+            // The deserialized object is new on every call, so the tool names added below never
+            // persist between requests.
+            foreach (var aProjectTypeStructureType in projectType.Structures)
             {
-                // The Contains checks stop the injected tool names from being added a second time
-                // when the project already lists them.
-                if (toolAICockpitInProject)
+                if (isAiCockpit && !aProjectTypeStructureType.ToolNames.Contains("iam_ai_inference"))
                 {
-                    // support annotation tools contained in toolnames, like iam_ai_inference
-                    if  (!structure.ToolNames.Contains("iam_ai_inference")) {
-                        structure.ToolNames.Add("iam_ai_inference");
-                    }
-
-                    // support popup structure selection filters
-                    if  (!structure.ToolNames.Contains("iam_structure_filters")) {
-                        structure.ToolNames.Add("iam_structure_filters");
-                    }
+                    aProjectTypeStructureType.ToolNames.Add("iam_ai_inference");
+                }
+                if (isAiCockpit && !aProjectTypeStructureType.ToolNames.Contains("iam_structure_filters"))
+                {
+                    aProjectTypeStructureType.ToolNames.Add("iam_structure_filters");
                 }
 
-                // Each structure gets its own module objects in its Tools list. The shared tools
-                // list keeps only the first module for each Name, so a module used by two
-                // structures is read twice but listed once.
-                foreach (string instantAnalysisName in structure.ToolNames)
+                // Each structure gets its own module instance in Tools. A missing config.json or
+                // icon.svg throws out of this method, and nothing catches it here.
+                foreach (var sToolName in aProjectTypeStructureType.ToolNames)
                 {
-                    string moduleString = File.ReadAllText(APP_DIR + "modules/" + instantAnalysisName + "/config.json");
-                    InstantAnalysisModule module = JsonConvert.DeserializeObject<InstantAnalysisModule>(moduleString);
-                    module.Icon = File.ReadAllText(APP_DIR + "modules/" + instantAnalysisName + "/icon.svg");
-                    structure.Tools.Add(module);
+                    var sModuleConfig = File.ReadAllText(APP_DIR + "modules/" + sToolName + "/config.json");
+                    var instantAnalysisModule = JsonConvert.DeserializeObject<InstantAnalysisModule>(sModuleConfig);
+                    instantAnalysisModule.Icon = File.ReadAllText(APP_DIR + "modules/" + sToolName + "/icon.svg");
+                    aProjectTypeStructureType.Tools.Add(instantAnalysisModule);
 
-                    // Duplicates are matched on the deserialized Name, not on the folder name
-                    // given in ToolNames.
-                    bool foundDouble = false;
-                    foreach (InstantAnalysisModule inTools in tools)
+                    // The combined list is deduplicated by the module's Name from config.json, not
+                    // by folder name. The first occurrence wins. For example, structures listing
+                    // [a,b] and [b,c] give Tools a,b,c.
+                    var bAdd = true;
+                    foreach (var instantAnalysisModuleFor in instantAnalysisModules)
                     {
-                        if(inTools.Name == module.Name)
-                        {
-                            foundDouble = true;
-                            break;
-                        }
+                        if (instantAnalysisModuleFor.Name != instantAnalysisModule.Name) continue;
+                        bAdd = false;
+                        break;
                     }
-                    if (!foundDouble)
+
+                    if (bAdd)
                     {
-                        tools.Add(module);
+                        instantAnalysisModules.Add(instantAnalysisModule);
                     }
                 }
             }
 
-            // DynamicStructure is optional. When it is null, only the regular structures
-            // contribute tools.
-            if (project.DynamicStructure != null)
+            // DynamicStructure is optional and gets the same AI tool additions and module loading
+            // as the regular structures.
+            if (projectType.DynamicStructure != null)
             {
-                if (toolAICockpitInProject)
+                if (isAiCockpit && !projectType.DynamicStructure.ToolNames.Contains("iam_ai_inference"))
                 {
-                    // support annotation tools contained in toolnames, like iam_ai_inference
-                    if  (!project.DynamicStructure.ToolNames.Contains("iam_ai_inference")) {
-                        project.DynamicStructure.ToolNames.Add("iam_ai_inference");
-                    }
-
-                    // support popup structure selection filters
-                    if  (!project.DynamicStructure.ToolNames.Contains("iam_structure_filters")) {
-                        project.DynamicStructure.ToolNames.Add("iam_structure_filters");
-                    }
+                    projectType.DynamicStructure.ToolNames.Add("iam_ai_inference");
+                }
+                if (isAiCockpit && !projectType.DynamicStructure.ToolNames.Contains("iam_structure_filters"))
+                {
+                    projectType.DynamicStructure.ToolNames.Add("iam_structure_filters");
                 }
 
-                // Dynamic structure tools join the same deduplicated list after all regular
-                // structures have been processed.
-                foreach (string instantAnalysisName in project.DynamicStructure.ToolNames)
+                foreach (var toolName in projectType.DynamicStructure.ToolNames)
                 {
-                    string moduleString = File.ReadAllText("modules/" + instantAnalysisName + "/config.json");
-                    InstantAnalysisModule module = JsonConvert.DeserializeObject<InstantAnalysisModule>(moduleString);
-                    module.Icon = File.ReadAllText("modules/" + instantAnalysisName + "/icon.svg");
-                    project.DynamicStructure.Tools.Add(module);
+                    var sModuleConfig = File.ReadAllText(APP_DIR + "modules/" + toolName + "/config.json");
+                    var instantAnalysisModule = JsonConvert.DeserializeObject<InstantAnalysisModule>(sModuleConfig);
+                    instantAnalysisModule.Icon = File.ReadAllText(APP_DIR + "modules/" + toolName + "/icon.svg");
+                    projectType.DynamicStructure.Tools.Add(instantAnalysisModule);
 
-                    bool foundDouble = false;
-                    foreach (InstantAnalysisModule inTools in tools)
+                    var bAdd = true;
+                    foreach (var instantAnalysisModuleFor in instantAnalysisModules)
                     {
-                        if(inTools.Name == module.Name)
-                        {
-                            foundDouble = true;
-                            break;
-                        }
+                        if (instantAnalysisModuleFor.Name != instantAnalysisModule.Name) continue;
+                        bAdd = false;
+                        break;
                     }
-                    if (!foundDouble)
+
+                    if (bAdd)
                     {
-                        tools.Add(module);
+                        instantAnalysisModules.Add(instantAnalysisModule);
                     }
                 }
             }
 
-            ViewerConfiguration viewerConfiguration = new ViewerConfiguration() {
-                ProjectType = project, 
-                Tools = tools 
-            };
+            var result = new ViewerConfiguration { ProjectType = projectType, Tools = instantAnalysisModules };
 
-            return viewerConfiguration;
+            return result;
         }
 
-        /// <summary>
-        /// Every .json file in the projects folder is tried. A file that fails becomes an entry in
-        /// LoadErrors instead of stopping the whole listing.
-        /// </summary>
         public ProjectTypesLoadResult GetProjectTypes()
         {
             var result = new ProjectTypesLoadResult();
-            // The extension check is case sensitive, so a file ending in ".JSON" is not listed.
-            var projectTypes = Directory.GetFiles(APP_DIR + "projects/").Where(s => Path.GetExtension(s) == ".json");
-            foreach (var projectType in projectTypes)
+            // The extension match is case-sensitive, so a ".JSON" file is skipped.
+            var files = Directory.GetFiles(APP_DIR + "projects/").Where(s => Path.GetExtension(s) == ".json");
+            foreach (var file in files)
             {
-                var moduleName = Path.GetFileNameWithoutExtension(projectType);
+                var moduleName = Path.GetFileNameWithoutExtension(file);
+                // Each file is loaded inside its own try block, so one broken project type becomes
+                // an entry in LoadErrors and the rest still load.
                 try
                 {
-                    var projectJson = File.ReadAllText(projectType);
-                    ProjectType project = JsonConvert.DeserializeObject<ProjectType>(projectJson);
-                    if (project == null)
+                    var jsonString = File.ReadAllText(file);
+                    var moduleType = JsonConvert.DeserializeObject<ProjectType>(jsonString);
+                    // An empty or "null" file deserializes to null and is reported as a load error
+                    // rather than added.
+                    if (moduleType == null)
+                    {
                         throw new JsonSerializationException("Project module JSON is empty.");
-                    // The name always comes from the file name and replaces any name set in the
-                    // JSON.
-                    project.Name = moduleName;
-                    string projectImagePath = Path.ChangeExtension(projectType, ".png");
-                    // Each project needs a .png with the same base name next to its .json. A
-                    // missing image throws, and the project is reported as a load error.
-                    project.Image = Convert.ToBase64String(File.ReadAllBytes(projectImagePath));
-                    result.Modules.Add(project);
+                    }
+
+                    // The file name always overrides any name inside the JSON.
+                    moduleType.Name = moduleName;
+
+                    // The image is a PNG with the same base name. If it is missing, the whole
+                    // project type is reported as failed.
+                    var imagePath = Path.ChangeExtension(file, ".png");
+                    moduleType.Image = Convert.ToBase64String(File.ReadAllBytes(imagePath));
+                    result.Modules.Add(moduleType);
                 }
                 catch (Exception ex)
                 {
                     Logger.Warn(ex, "Could not load project module {0}", moduleName);
-                    result.LoadErrors.Add(new ProjectModuleLoadError {
+                    result.LoadErrors.Add(new ProjectModuleLoadError
+                    {
                         Name = moduleName,
                         Error = DescribeModuleLoadError(ex)
                     });
                 }
             }
-            // Load errors are sorted by name, ignoring case. Loaded modules keep the order that
-            // Directory.GetFiles returned.
-            result.LoadErrors = result.LoadErrors
-                .OrderBy(error => error.Name, StringComparer.OrdinalIgnoreCase)
-                .ToList();
+            // Only the errors are sorted, ignoring case. Modules keep the order Directory.GetFiles
+            // returns.
+            result.LoadErrors = result.LoadErrors.OrderBy(error => error.Name, StringComparer.OrdinalIgnoreCase).ToList();
+
             return result;
         }
 
-        private static string ResolveProjectFile(string baseDir, string fileName)
+        private string GetProjectFilePath(string name)
         {
-            // The root ends in exactly one separator, so a sibling folder sharing the prefix, such
-            // as "projects2", fails the StartsWith check.
-            string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string fullPath = Path.GetFullPath(Path.Combine(root, fileName));
-            if (!fullPath.StartsWith(root, StringComparison.Ordinal))
-                throw new FileNotFoundException("Project type not found.", fileName);
-            return fullPath;
+            // APP_DIR is joined by plain concatenation here and below, so AppPath must already end
+            // with a directory separator.
+            var projectsDir = Path.GetFullPath(APP_DIR + "projects/");
+            // The trailing separator keeps the prefix test from accepting a sibling folder whose
+            // name only starts with the same text, such as "projects2".
+            if (!projectsDir.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
+            {
+                projectsDir += Path.DirectorySeparatorChar;
+            }
+
+            // Both paths are fully resolved before the prefix test, so a name such as "../x" that
+            // leaves the projects folder fails it and throws ArgumentException. The comparison is
+            // ordinal and case-sensitive.
+            var filePath = Path.GetFullPath(projectsDir + name + ".json");
+            if (!filePath.StartsWith(projectsDir, StringComparison.Ordinal))
+            {
+                throw new ArgumentException("Invalid project type name.", nameof(name));
+            }
+
+            return filePath;
         }
 
-        /// <summary>
-        /// The JSON reader's line and position are preferred. Otherwise the inner message is
-        /// appended only when the outer message does not already contain it.
-        /// </summary>
         private static string DescribeModuleLoadError(Exception ex)
         {
-            var jsonError = ex as JsonReaderException ?? ex.InnerException as JsonReaderException;
-            if (jsonError != null)
-                return $"{jsonError.Message} (line {jsonError.LineNumber}, position {jsonError.LinePosition})";
-            if (ex.InnerException != null && !string.IsNullOrWhiteSpace(ex.InnerException.Message)
-                && ex.Message.IndexOf(ex.InnerException.Message, StringComparison.Ordinal) < 0)
-                return ex.Message + " " + ex.InnerException.Message;
+            // A JSON syntax error may arrive directly or wrapped one level deep. Only that case
+            // gets a line and position suffix.
+            var readerException = ex as JsonReaderException ?? ex.InnerException as JsonReaderException;
+            if (readerException != null)
+            {
+                return $"{readerException.Message} (line {readerException.LineNumber}, position {readerException.LinePosition})";
+            }
+
+            // The inner message is appended only when it is non-blank and not already part of the
+            // outer message, so the text never repeats itself.
+            if (ex.InnerException != null && !string.IsNullOrWhiteSpace(ex.InnerException.Message) &&
+                ex.Message.IndexOf(ex.InnerException.Message, StringComparison.Ordinal) < 0)
+            {
+                return $"{ex.Message} {ex.InnerException.Message}";
+            }
+
             return ex.Message;
         }
-
-        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
     }
 
+
+
+
+
+
+    public class ProjectConfigImportProjectResult
+    {
+        public Guid ProjectId { get; set; }
+        public int? ProjectReadableId { get; set; }
+        public string ProjectName { get; set; }
+        public bool Success { get; set; }
+        public bool UpdatedAiModelSelections { get; set; }
+        public bool ReplacedStructureTree { get; set; }
+        public bool UpdatedExistingStructures { get; set; }
+        public string Error { get; set; }
+        public List<int> UpdatedStructureIds { get; set; } = new List<int>();
+        public List<int> AddedStructureIds { get; set; } = new List<int>();
+    }
+
+    public class ModuleStructureSummary
+    {
+        public int Id { get; set; }
+        public int? ParentId { get; set; }
+        public string Label { get; set; }
+        public string Color { get; set; }
+        public bool ClassificationSubtype { get; set; }
+        public bool IsNew { get; set; }
+    }
+
+    public class ValidateModuleChangeResult
+    {
+        public bool Success { get; set; }
+        public bool Compatible { get; set; }
+        public string Error { get; set; }
+        public string Reason { get; set; }
+        public string CurrentType { get; set; }
+        public string TargetType { get; set; }
+        public string CurrentLabel { get; set; }
+        public string TargetLabel { get; set; }
+        public List<ModuleStructureSummary> CurrentStructures { get; set; } = new List<ModuleStructureSummary>();
+        public List<ModuleStructureSummary> TargetStructures { get; set; } = new List<ModuleStructureSummary>();
+    }
+
+    public class ChangeProjectModuleRequest
+    {
+        public Guid ProjectId { get; set; }
+        public string TargetType { get; set; }
+        public bool CreateNew { get; set; }
+        public List<StructureIdMapping> StructureMappings { get; set; } = new List<StructureIdMapping>();
+    }
+
+    public class StructureIdMapping
+    {
+        public int SourceStructureId { get; set; }
+        public int? TargetStructureId { get; set; }
+    }
+
+    public class ChangeProjectModuleResult
+    {
+        public bool Success { get; set; }
+        public string Error { get; set; }
+        public Guid ProjectId { get; set; }
+        public string Type { get; set; }
+        public bool CreatedNew { get; set; }
+        public int CreatedStructureCount { get; set; }
+    }
+
+    public class ApplyStructureMappingRequest
+    {
+        public Guid ProjectId { get; set; }
+        public bool UseModuleTemplate { get; set; }
+        public List<ProjectModel.Structure> TargetStructures { get; set; }
+        public List<StructureIdMapping> StructureMappings { get; set; } = new List<StructureIdMapping>();
+    }
+
+    public class ApplyStructureMappingResult
+    {
+        public bool Success { get; set; }
+        public string Error { get; set; }
+        public int StructureCount { get; set; }
+    }
+
+    public class ProjectConfigImportResult
+    {
+        public bool Success { get; set; }
+        public string Error { get; set; }
+        public List<ProjectConfigImportProjectResult> Projects { get; set; } = new List<ProjectConfigImportProjectResult>();
+    }
+
+    public class ProjectResultsExport
+    {
+        public byte[] ZipBytes { get; set; }
+        public string FileName { get; set; }
+    }
 }

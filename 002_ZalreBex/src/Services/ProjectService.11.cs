@@ -1,11 +1,5 @@
 using ClosedXML.Excel;
-using ZalreBex.Data;
-using ZalreBex.Data.Repositories;
-using ZalreBex.Hubs;
 using ZalreBex.Models;
-using ZalreBex.Models.Dashboard;
-using ZalreBex.Models.DashboardModel;
-using ZalreBex.Models.DashboardModels;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.FileProviders;
@@ -23,11 +17,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using ZalreBex.Enums;
-using ZalreBex.Pathomation;
 using NLog;
 using Newtonsoft.Json.Serialization;
-using ZalreBex.Licensing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -778,6 +769,37 @@ namespace ZalreBex.Services
             OverlayLiveDatasetActivity(preferredStatus, projectPath);
 
             return preferredStatus;
+        }
+
+        /// <summary>
+        /// An unfinished run that the analysis server no longer reports as live, and whose
+        /// heartbeat is stale, is marked discontinued on disk.
+        /// </summary>
+        private async Task MaybeMarkDiscontinuedTraining(Guid projectId, JObject status, string statusPath)
+        {
+            if ((bool?)status["trainingFinished"] == true || (bool?)status["discontinued"] == true)
+            {
+                return;
+            }
+
+            var now = DateTime.UtcNow;
+            var startedAt = TryParseStatusDateUtc(status["startedAt"]);
+            var heartbeatAt = TryParseStatusDateUtc(status["heartbeatAt"]) ?? File.GetLastWriteTimeUtc(statusPath);
+            if ((startedAt.HasValue && now - startedAt.Value < TrainingStartGrace) || now - heartbeatAt < TrainingHeartbeatStaleAfter)
+            {
+                return;
+            }
+
+            var (reachable, live) = await GetCachedLiveTrainer(projectId);
+            if (!reachable || ((bool?)live?["active"] == true
+                && string.Equals(live["projectId"]?.ToString(), projectId.ToString(), StringComparison.OrdinalIgnoreCase)))
+            {
+                return;
+            }
+
+            status["discontinued"] = true;
+            status["phase"] = "discontinued";
+            PersistTrainingStatus(statusPath, status);
         }
 
         /// <summary>

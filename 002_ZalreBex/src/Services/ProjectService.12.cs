@@ -1,9 +1,6 @@
 using ZalreBex.Database;
 using ZalreBex.Database.Models;
-using ZalreBex.Database.Models.Relation;
 using ZalreBex.Models;
-using ZalreBex.Models.DataDoaModels;
-using ZalreBex.Repositorys;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

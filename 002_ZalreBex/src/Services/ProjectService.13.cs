@@ -3,21 +3,16 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using ClosedXML.Excel;
-using CoraPipelineCommand;
 using ZalreBex.Database.Models;
 using ZalreBex.Helpers;
 using ZalreBex.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
-using ModuleImagePanopticRendering;
-using ModuleImageStandardPreview;
 using Newtonsoft.Json.Linq;
 using NLog;
 using SkiaSharp;
-using AbortRequest = ZalreBex.Models.ProjectModel.AbortRequest;
 using File = ZalreBex.Models.ProjectModel.File;
-using InvalidClassIndicesException = ModuleDatasetCreation.InvalidClassIndicesException;
 
 namespace ZalreBex.Services {
     public partial class ProjectService: IProjectService {

@@ -12,11 +12,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using SkiaSharp;
-using ZalreBex.Models.ProjectModel;
-using ZalreBex.Models.ProjectModel.Images;
-using ZalreBex.Models.ProjectModel.File;
-using ZalreBex.Models.ProjectModel.AI;
-using ZalreBex.Models.ProjectModel.Log;
+using static ZalreBex.Models.ProjectModel;
+using static ZalreBex.Models.ProjectModel.File;
 
 
 

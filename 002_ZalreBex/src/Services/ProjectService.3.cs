@@ -10,7 +10,6 @@ using ZalreBex.Database;
 using ZalreBex.Database.Models;
 using ZalreBex.Helpers;
 using Microsoft.Extensions.FileProviders;
-using ZalreBex.Services.CostEstimation;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 
 namespace ZalreBex.Services

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using Coravel.Invocable;
-using BELTADOR_Licensing;
 using ZalreBex.Database;
 using ZalreBex.Database.Models;
 using ZalreBex.Models;

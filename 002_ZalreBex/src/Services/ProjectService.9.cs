@@ -6,7 +6,6 @@ using System.IO.Compression;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using ZalreBex.Database.Models;
-using ZalreBex.Extensions;
 using ZalreBex.Helpers;
 using ZalreBex.Models;
 using Microsoft.AspNetCore.Hosting;

@@ -1,4 +1,5 @@
 using ZalreBex.Database;
+using ZalreBex.Database.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -17,10 +18,8 @@ using Microsoft.AspNetCore.Http;
 using System.Net.Http;
 using System.Text;
 using Microsoft.Extensions.Primitives;
-using ZalreBex.Classes;
 using System.Collections.Concurrent;
 using NLog;
-using static ZalreBex.Services.TaskService;
 using SkiaSharp;
 using static ZalreBex.Services.GalleryService;
 using System.Net.Mime;
@@ -57,6 +56,7 @@ namespace ZalreBex.Services
             _pythonService = pythonService;
             _galleryService = galleryService;
             _httpContextAccessor = httpContextAccessor;
+            APP_DIR = _appSettings.AppPath;
             BASE_DIR = _appSettings.StoragePath;
             PROJECTS_PATH = Path.Combine(_appSettings.TempPath, "projects/");
             REPORTS_PATH = Path.Combine(_appSettings.TempPath, "reports/");

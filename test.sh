@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds both parts and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build 001_AllaLix/src/AllaLix.csproj
+dotnet test tests/ZalreBex.Tests
