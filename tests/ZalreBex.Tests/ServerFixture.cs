@@ -62,6 +62,7 @@ namespace ZalreBex.Tests
         public void Dispose()
         {
             Factory.Dispose();
+            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 

@@ -1,0 +1,376 @@
+# STAND-IN for the analysis server modules/beltador/main.py, which is outside this repository
+# and cannot be had. Python 3 standard library only (it runs on python3.7 and later).
+#   main.py server                  HTTP server on 127.0.0.1:8051 with the /api/v1 routes the C#
+#                                   server calls, each answer computed from the request and the
+#                                   files it names.
+#   main.py import --file_id= --filename= --scene=
+#                                   writes TempPath/files/<id>/ as the viewer reads it.
+# What it does not do: microscopy formats (.nd2, .zvi, .czi, ...), pyramids, AI training and 3D
+# reconstruction. Without an image library it reads sizes from PNG, JPEG, GIF and TIFF headers and
+# serves the source image's own bytes as its one tile and its thumbnail; any other format ends in
+# a clear error.
+import cgi
+import glob
+import json
+import os
+import shutil
+import struct
+import sys
+import threading
+import urllib.parse
+import urllib.request
+import zlib
+from http.server import BaseHTTPRequestHandler, HTTPServer
+from socketserver import ThreadingMixIn
+
+HERE = os.path.dirname(os.path.abspath(__file__))
+FORMATS = ["png", "jpg", "jpeg", "gif", "tif", "tiff"]
+
+
+# ---------- settings ----------
+
+def settings_file():
+    return os.environ.get("BELTADOR_APPSETTINGS") or os.path.join(HERE, "..", "..", "appsettings.json")
+
+
+def load_settings():
+    path = settings_file()
+    with open(path, encoding="utf-8-sig") as f:
+        settings = json.load(f).get("AppSettings", {})
+    base = os.path.dirname(os.path.abspath(path))
+    for key in ("TempPath", "StoragePath", "AppPath", "GalleryOutputPath"):
+        if settings.get(key):
+            settings[key] = os.path.join(os.path.abspath(os.path.join(base, settings[key])), "")
+    return settings
+
+
+SETTINGS = {}
+
+
+def temp_path(*parts):
+    return os.path.join(SETTINGS["TempPath"], *parts)
+
+
+# ---------- images ----------
+
+def image_size(fn):
+    """(width, height, bit depth, channels) read from the file header."""
+    with open(fn, "rb") as f:
+        head = f.read(32)
+        if head.startswith(b"\x89PNG\r\n\x1a\n"):
+            w, h, depth, color = struct.unpack(">IIBB", head[16:26])
+            return w, h, depth, {0: 1, 2: 3, 3: 3, 4: 2, 6: 4}.get(color, 3)
+        if head[:6] in (b"GIF87a", b"GIF89a"):
+            w, h = struct.unpack("<HH", head[6:10])
+            return w, h, 8, 3
+        if head[:2] == b"\xff\xd8":
+            f.seek(2)
+            while True:
+                marker = f.read(2)
+                if len(marker) < 2 or marker[0] != 0xFF:
+                    break
+                length = struct.unpack(">H", f.read(2))[0]
+                if 0xC0 <= marker[1] <= 0xCF and marker[1] not in (0xC4, 0xC8, 0xCC):
+                    depth, h, w, comps = struct.unpack(">BHHB", f.read(6))
+                    return w, h, depth, comps
+                f.seek(length - 2, 1)
+        if head[:4] in (b"II*\x00", b"MM\x00*"):
+            end = "<" if head[:2] == b"II" else ">"
+            f.seek(struct.unpack(end + "I", head[4:8])[0])
+            tags = {}
+            for _ in range(struct.unpack(end + "H", f.read(2))[0]):
+                tag, typ, count, value = struct.unpack(end + "HHI4s", f.read(12))
+                tags[tag] = struct.unpack(end + ("H" if typ == 3 else "I"), value[:2 if typ == 3 else 4])[0]
+            return tags[256], tags[257], tags.get(258, 8), tags.get(277, 1)
+    raise ValueError("Unsupported image format: " + os.path.basename(fn))
+
+
+def meta_data(fn, file_id, scene):
+    w, h, depth, channels = image_size(fn)
+    names = ["Red", "Green", "Blue", "Alpha"] if channels >= 3 else ["Gray", "Alpha"]
+    colors = ["#ff0000", "#00ff00", "#0000ff", "#ffffff"] if channels >= 3 else ["#ffffff", "#ffffff"]
+    return {
+        "FileName": os.path.basename(fn), "Scene": int(scene), "ImporterVersion": 1, "MaxLevel": 0,
+        "SizeX": w, "SizeY": h, "SizeZ": 1, "SizeC": channels, "SizeT": 1, "SizeS": 1, "BitDepth": depth,
+        "Channels": [{"Name": names[i], "Color": colors[i], "High": float(2 ** depth - 1), "Low": 0.0,
+                      "Gamma": 1.0, "Type": "brightfield"} for i in range(channels)],
+        "PhysicalSizeX": 1.0, "PhysicalSizeY": 1.0, "PhysicalSizeXUnit": "px", "PhysicalSizeYUnit": "px",
+    }
+
+
+def import_image(file_id, filename, scene):
+    """Lays out TempPath/files/<id>/ for the viewer; the one tile is the image itself."""
+    print('[MESSAGE]{"Progress": 0.0}', flush=True)
+    meta = meta_data(filename, file_id, scene)
+    folder = temp_path("files", file_id)
+    for sub in ("region", "region_raw"):
+        os.makedirs(os.path.join(folder, sub), exist_ok=True)
+        shutil.copyfile(filename, os.path.join(folder, sub, "0_0_0_0.jpg"))
+    print('[MESSAGE]{"Progress": 0.5}', flush=True)
+    for name in ("thumbnail.jpg", "label.jpg"):
+        shutil.copyfile(filename, os.path.join(folder, name))
+    with open(os.path.join(folder, "meta.json"), "w") as f:
+        json.dump(meta, f)
+    with open(os.path.join(folder, "IMPORTED"), "w") as f:
+        f.write(filename)
+    print('[MESSAGE]{"Progress": 1.0}', flush=True)
+
+
+def npy_to_png(path):
+    """A 2D or 3D uint8/bool/float .npy array as an 8-bit PNG."""
+    with open(path, "rb") as f:
+        if f.read(6) != b"\x93NUMPY":
+            raise ValueError("not a .npy file")
+        major = f.read(2)[0]
+        header_len = struct.unpack("<H" if major == 1 else "<I", f.read(2 if major == 1 else 4))[0]
+        header = eval(f.read(header_len).decode("latin1"), {"__builtins__": {}}, {"True": True, "False": False})
+        data = f.read()
+    shape, descr = header["shape"], header["descr"]
+    fmt = {"|u1": "B", "|b1": "?", "<f4": "f", "<f8": "d", "<u2": "H", "<i4": "i", "<i8": "q"}[descr]
+    values = struct.unpack("<%d%s" % (len(data) // struct.calcsize(fmt), fmt), data)
+    top = max(values) or 1
+    if fmt != "B":
+        values = [int(255 * v / top) if top > 255 or fmt in "fd?" else int(v) for v in values]
+    h, w = shape[0], shape[1]
+    channels = shape[2] if len(shape) > 2 else 1
+    color = {1: 0, 3: 2, 4: 6}[channels]
+    rows = b"".join(b"\x00" + bytes(values[y * w * channels:(y + 1) * w * channels]) for y in range(h))
+
+    def chunk(kind, body):
+        return struct.pack(">I", len(body)) + kind + body + struct.pack(">I", zlib.crc32(kind + body) & 0xFFFFFFFF)
+    return (b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", w, h, 8, color, 0, 0, 0))
+            + chunk(b"IDAT", zlib.compress(rows)) + chunk(b"IEND", b""))
+
+
+# ---------- annotations ----------
+
+def annotation_files(job_id):
+    return glob.glob(os.path.join(temp_path("projects", job_id, "Annotations"), "*.json"))
+
+
+def read_annotations(job_id, file_id):
+    path = temp_path("projects", job_id, "Annotations", file_id + ".json")
+    if not os.path.exists(path):
+        return []
+    with open(path, encoding="utf-8-sig") as f:
+        return json.load(f) or []
+
+
+def polygons(annotation):
+    geo = annotation.get("GeoJSON") or {}
+    coords = geo.get("coordinates") or []
+    return [c for c in coords if c] if geo.get("type") == "MultiPolygon" else ([coords] if coords else [])
+
+
+def bounds(points):
+    xs = [p[0] for ring in points for p in ring]
+    ys = [p[1] for ring in points for p in ring]
+    return {"minX": min(xs), "minY": min(ys), "maxX": max(xs), "maxY": max(ys)}
+
+
+# ---------- webhooks ----------
+
+def webhook(url, **values):
+    if url:
+        query = urllib.parse.urlencode({k: v if isinstance(v, str) else json.dumps(v) for k, v in values.items()})
+        try:
+            urllib.request.urlopen(url + ("&" if "?" in url else "?") + query, timeout=30).read()
+        except Exception as error:
+            print("webhook failed:", error, file=sys.stderr)
+
+
+# ---------- server ----------
+
+class Handler(BaseHTTPRequestHandler):
+    def log_message(self, fmt, *args):
+        sys.stderr.write("%s\n" % (fmt % args))
+
+    def answer(self, body, status=200, kind="application/json"):
+        if not isinstance(body, bytes):
+            body = json.dumps(body).encode()
+        self.send_response(status)
+        self.send_header("Content-Type", kind)
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def form(self):
+        kind = self.headers.get("Content-Type", "")
+        length = int(self.headers.get("Content-Length") or 0)
+        if kind.startswith("multipart/"):
+            fields = cgi.FieldStorage(fp=self.rfile, headers=self.headers, environ={"REQUEST_METHOD": "POST"})
+            return {k: fields.getvalue(k) for k in fields.keys()}
+        raw = self.rfile.read(length).decode() if length else ""
+        if kind.startswith("application/json"):
+            return json.loads(raw or "{}")
+        return {k: v[0] for k, v in urllib.parse.parse_qs(raw, keep_blank_values=True).items()}
+
+    def do_GET(self):
+        url = urllib.parse.urlparse(self.path)
+        self.route(url.path, {k: v[0] for k, v in urllib.parse.parse_qs(url.query, keep_blank_values=True).items()})
+
+    def do_POST(self):
+        self.route(urllib.parse.urlparse(self.path).path, self.form())
+
+    def route(self, path, args):
+        handler = ROUTES.get(path[len("/api/v1/"):] if path.startswith("/api/v1/") else None)
+        if handler is None:
+            return self.answer({"Error": "Unknown route " + path}, 404)
+        try:
+            result = handler(args)
+        except Exception as error:
+            return self.answer({"Payload": "", "Error": "%s: %s" % (type(error).__name__, error)}, 500)
+        if isinstance(result, tuple):
+            self.answer(*result)
+        else:
+            self.answer(result)
+
+
+def source_bytes(args):
+    file_id, fn = args.get("id", ""), args.get("fn", "")
+    if fn and os.path.exists(fn):
+        image_size(fn)
+        with open(fn, "rb") as f:
+            return f.read(), 200, "image/jpeg"
+    cached = temp_path("files", file_id, "thumbnail.jpg")
+    if os.path.exists(cached):
+        with open(cached, "rb") as f:
+            return f.read(), 200, "image/jpeg"
+    return {"Error": "File not found: " + fn}, 404
+
+
+def render_region(args):
+    if int(args.get("level", 0)) or int(args.get("x", 0)) or int(args.get("y", 0)) or int(args.get("page", 0)):
+        return {"Error": "The stand-in serves one tile (0_0_0_0) per image"}, 404
+    return source_bytes(args)
+
+
+def reload_settings(args):
+    SETTINGS.clear()
+    SETTINGS.update(load_settings())
+    return {"Success": True, "TempPath": SETTINGS.get("TempPath"), "StoragePath": SETTINGS.get("StoragePath")}
+
+
+def init_python_modules(args):
+    modules = sorted(os.path.basename(os.path.dirname(p)) for p in glob.glob(os.path.join(HERE, "..", "*", "main.py")))
+    return {"Success": True, "Modules": modules}
+
+
+def annotation_counts(args):
+    wanted = set(filter(None, (args.get("fileIds") or "").split(",")))
+    counts = {}
+    for path in annotation_files(args["jobId"]):
+        file_id = os.path.splitext(os.path.basename(path))[0]
+        if not wanted or file_id in wanted:
+            counts[file_id] = sum(len(polygons(a)) for a in read_annotations(args["jobId"], file_id))
+    return {"counts": counts}
+
+
+def get_annotations(args):
+    box = [int(args.get(k, 0)) for k in ("minX", "maxX", "minY", "maxY")]
+    limit = int(args.get("maxResults", 0))
+    found = []
+    for annotation in read_annotations(args["jobId"], args["fileId"]):
+        kept = [p for p in polygons(annotation)
+                if box[1] <= box[0] or (lambda b: b["maxX"] >= box[0] and b["minX"] <= box[1] and b["maxY"] >= box[2] and b["minY"] <= box[3])(bounds(p))]
+        if kept:
+            found.append(dict(annotation, GeoJSON={"type": "MultiPolygon", "coordinates": kept}))
+        if limit and len(found) >= limit:
+            break
+    return found
+
+
+def object_polygon_bounds(args):
+    for annotation in read_annotations(args["jobId"], args["fileId"]):
+        if annotation.get("Id") == int(args["structureId"]):
+            return bounds(polygons(annotation)[int(args["polygonIndex"])])
+    return {"Error": "No such polygon"}, 404
+
+
+def export_gallery(args):
+    project_dir = temp_path("projects", args["id"])
+    with open(os.path.join(project_dir, "project.json"), encoding="utf-8-sig") as f:
+        project = json.load(f)
+    target = os.path.join(project_dir, "gallery", args["file_id"])
+    os.makedirs(target, exist_ok=True)
+    entry = next(f for f in project.get("Files", []) if f.get("Id") == args["file_id"])
+    summary = {}
+    for annotation in read_annotations(args["id"], args["file_id"]):
+        summary.setdefault(str(annotation.get("Id")), []).extend(bounds(p) for p in polygons(annotation))
+    if entry.get("SourcePath") and os.path.exists(entry["SourcePath"]):
+        shutil.copyfile(entry["SourcePath"], os.path.join(target, os.path.basename(entry["SourcePath"])))
+    with open(os.path.join(target, "objects.json"), "w") as f:
+        json.dump(summary, f)
+    return {"Payload": target, "Error": ""}
+
+
+def model_data_file(model_path):
+    return model_path if model_path.endswith(".json") else os.path.join(model_path, "data.json")
+
+
+def get_model_metadata(args):
+    with open(model_data_file(args["model_path"]), encoding="utf-8-sig") as f:
+        return {"Payload": f.read(), "Error": ""}
+
+
+def update_model(args, key, value):
+    path = model_data_file(args["model_path"])
+    with open(path, encoding="utf-8-sig") as f:
+        data = json.load(f)
+    if data.get("name", args["model_name"]) != args["model_name"]:
+        return {"Payload": "", "Error": "Model name does not match " + path}
+    version = data.setdefault("versions", {}).setdefault(args["version_label"], {})
+    version[key] = value
+    with open(path, "w") as f:
+        json.dump(data, f, indent=2)
+    return {"Payload": json.dumps(version), "Error": ""}
+
+
+ROUTES = {
+    "is_running": lambda a: True,
+    "supported_image_formats": lambda a: FORMATS,
+    "count_scenes": lambda a: (image_size(a["fn"]), {"Count": 1})[1],
+    "scene_names": lambda a: (image_size(a["fn"]), {"Data": [os.path.splitext(os.path.basename(a["fn"]))[0]]})[1],
+    "meta_data": lambda a: meta_data(a["fn"], a.get("id"), a.get("scene", 0)),
+    "render_thumbnail": source_bytes,
+    "render_region": render_region,
+    "render_slide_attachment": lambda a: source_bytes(a) if a.get("attachmentType") in ("label", "macro", "thumbnail")
+    else ({"Error": "Unknown attachment " + str(a.get("attachmentType"))}, 404),
+    "reload_settings": reload_settings,
+    "init_python_modules": init_python_modules,
+    "scan": lambda a: {"Scanners": []},
+    "cuda_status": lambda a: {"CudaAvailable": False, "Devices": [], "Message": "No CUDA device on this machine"},
+    "annotation_counts": annotation_counts,
+    "get_annotations": get_annotations,
+    "object_polygon_bounds": object_polygon_bounds,
+    "convert_npy_to_png": lambda a: (npy_to_png(a["npy_path"]), 200, "image/png"),
+    "export_gallery": export_gallery,
+    "get_model_metadata": get_model_metadata,
+    "update_model_structure_indices": lambda a: update_model(a, "structure_indices", json.loads(a["structure_indices"])),
+    "update_model_inference_option": lambda a: update_model(a, a["option"], a["value"] == "true"),
+}
+
+
+class Server(ThreadingMixIn, HTTPServer):
+    daemon_threads = True
+
+
+def main(argv):
+    SETTINGS.update(load_settings())
+    if argv and argv[0] in ("server", "server_debug"):
+        Server(("127.0.0.1", int(os.environ.get("BELTADOR_PORT", "8051"))), Handler).serve_forever()
+    elif argv and argv[0] == "import":
+        args = dict(a[2:].split("=", 1) for a in argv[1:])
+        try:
+            import_image(args["file_id"], args["filename"], int(args.get("scene", 0)))
+        except Exception as error:
+            print("Import failed: %s" % error, file=sys.stderr)
+            return 1
+    else:
+        print("usage: main.py server | import --file_id= --filename= --scene=", file=sys.stderr)
+        return 2
+    return 0
+
+
+if __name__ == "__main__":
+    sys.exit(main(sys.argv[1:]))
