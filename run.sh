@@ -20,7 +20,7 @@ layout() {
     [ -d "$top/stubs/module-types" ] && cp -r "$top"/stubs/module-types/. "$web/"
     # The interpreter the code names: a copy of this machine's Python 3, so that the helpers run
     # under their own executable path (the settings' PythonPath) and stopping finds only them.
-    cp "$(readlink -f /usr/bin/python3)" "$run/python/bin/python3.7"
+    rm -f "$run/python/bin/python3.7" && cp "$(readlink -f /usr/bin/python3)" "$run/python/bin/python3.7"
 }
 
 case "${1:-server}" in

@@ -23,6 +23,9 @@ namespace ZalreBex.Tests
         public const string StandardUser = "user@imaging-lab.example";
         public string Root { get; }
         public WebApplicationFactory<Program> Factory { get; }
+        /// <summary>The repository; ./run.sh layout has laid out run/ and /app/BELTADOR-KIT.</summary>
+        public static string Top { get; } = FindTop();
+        private System.Diagnostics.Process _analysisServer;
 
         public ServerFixture()
         {
@@ -37,6 +40,42 @@ namespace ZalreBex.Tests
             Factory = new WebApplicationFactory<Program>();
             using var scope = Factory.Services.CreateScope();
             DatabaseContext.Initialize(scope.ServiceProvider.GetRequiredService<DatabaseContext>());
+
+            // The helpers the server starts read this settings file and run python3.7 from PATH.
+            Environment.SetEnvironmentVariable("BELTADOR_APPSETTINGS", Path.Combine(Root, "appsettings.json"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Top, "run", "python", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            _analysisServer = StartHelper("beltador", "http://127.0.0.1:8051/api/v1/is_running");
+        }
+
+        private static string FindTop()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "run.sh")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        /// <summary>Starts a stand-in module as the server does and waits until it answers.</summary>
+        public static System.Diagnostics.Process StartHelper(string module, string readyUrl, string portVariable = null, int port = 0)
+        {
+            var info = new System.Diagnostics.ProcessStartInfo("python3.7", "main.py server") { WorkingDirectory = Path.Combine(Top, "stubs", module) };
+            if (portVariable != null)
+                info.Environment[portVariable] = port.ToString();
+            var process = System.Diagnostics.Process.Start(info);
+            using var http = new HttpClient();
+            for (var attempt = 0; attempt < 100; attempt++)
+            {
+                try
+                {
+                    if (http.GetAsync(readyUrl).Result.IsSuccessStatusCode)
+                        return process;
+                }
+                catch (AggregateException)
+                {
+                }
+                System.Threading.Thread.Sleep(100);
+            }
+            throw new InvalidOperationException(module + " stand-in did not start");
         }
 
         /// <summary>A client carrying the token that UserService issues, as a licensed login would hand out.</summary>
@@ -61,6 +100,7 @@ namespace ZalreBex.Tests
 
         public void Dispose()
         {
+            _analysisServer?.Kill();
             Factory.Dispose();
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
