@@ -41,6 +41,14 @@ namespace ZalreBex.Tests
             using var scope = Factory.Services.CreateScope();
             DatabaseContext.Initialize(scope.ServiceProvider.GetRequiredService<DatabaseContext>());
 
+            // The helpers run from the laid-out interpreter, which the settings name as a licensed
+            // install on this layout would.
+            var python = Path.Combine(Top, "run", "python", "bin", "python3.7");
+            var settings = JObject.Parse(File.ReadAllText("appsettings.json"));
+            foreach (var key in new[] { "PythonPath", "LlmPythonPath", "MaskDinoPythonPath", "SamPythonPath" })
+                settings["AppSettings"][key] = python;
+            File.WriteAllText("appsettings.json", settings.ToString());
+
             // The helpers the server starts read this settings file and run python3.7 from PATH.
             Environment.SetEnvironmentVariable("BELTADOR_APPSETTINGS", Path.Combine(Root, "appsettings.json"));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Top, "run", "python", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -101,6 +109,7 @@ namespace ZalreBex.Tests
         public void Dispose()
         {
             _analysisServer?.Kill();
+            ZalreBex.Helpers.PythonTasks.StopAll();
             Factory.Dispose();
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }

@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZalreBex.Helpers;
+using ZalreBex.Services;
+using static ZalreBex.Tests.ServerFixture;
+
+namespace ZalreBex.Tests
+{
+    [Collection("server")]
+    public class AssistantAndHelpersTests
+    {
+        private readonly ServerFixture _server;
+
+        public AssistantAndHelpersTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void TheAssistantAnswersUnlicensedAndRefusesItsOtherRoutes()
+        {
+            var admin = _server.Client();
+            var status = Read(admin.GetAsync("api/Llm/status").Result);
+            Assert.Equal("The AI Assistant is not included in your license.", (string)status["error"]);
+            Assert.False((bool)status["reachable"]);
+            Assert.Equal(HttpStatusCode.Forbidden, admin.GetAsync("api/Llm/catalog").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, admin.PostAsync("api/Llm/chat", Json(new { messages = new object[0] })).Result.StatusCode);
+        }
+
+        [Fact]
+        public void LlmServiceBehindTheCheckDrivesTheSidecar()
+        {
+            var models = Path.Combine(_server.Root, "llm-models");
+            var info = new System.Diagnostics.ProcessStartInfo("python3.7", "main.py server") { WorkingDirectory = Path.Combine(Top, "stubs", "beltador_llm") };
+            Environment.SetEnvironmentVariable("BELTADOR_LLM_MODELS_PATH", models);
+            Environment.SetEnvironmentVariable("BELTADOR_LLM_PORT", "18052");
+            using var sidecar = System.Diagnostics.Process.Start(info);
+            try
+            {
+                var settings = new AppSettings { LlmPort = 18052, LlmPythonPath = Path.Combine(Top, "run", "python", "bin", "python3.7") };
+                var service = new LlmService(Options.Create(settings));
+                JObject status = null;
+                for (var attempt = 0; attempt < 100 && (status == null || !(bool)status["reachable"]); attempt++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    status = service.GetStatus().Result;
+                }
+                Assert.Equal("", (string)status["selectedModelId"]);
+
+                Assert.False((bool)service.SelectModel("tiny").Result["success"]);
+                Assert.True((bool)service.StartDownload("tiny").Result["success"]);
+                Assert.Equal("", (string)service.CancelDownload().Result["cancelled"]);
+                Assert.Contains(service.GetCatalog().Result["models"], m => (string)m["id"] == "tiny" && (bool)m["downloaded"]);
+                Assert.True((bool)service.SelectModel("tiny").Result["success"]);
+                Assert.Equal("tiny", (string)service.GetStatus().Result["loadedModelId"]);
+
+                var messages = JArray.FromObject(new[] { new { role = "user", content = "What changed?" } });
+                var reply = (string)service.Chat("help", messages, JObject.FromObject(new { projectId = "p1" })).Result["reply"];
+                Assert.Contains("You asked: What changed?", reply);
+                Assert.Contains("Latest release: 1.0.0", reply);
+                Assert.Contains("Context keys: projectId", reply);
+            }
+            finally
+            {
+                sidecar.Kill();
+            }
+        }
+
+        [Fact]
+        public void LocalCallersStopAndStartThePythonHelpers()
+        {
+            HttpStatusCode Toggle(IPAddress remote, out bool running)
+            {
+                var response = _server.Factory.Server.SendAsync(context =>
+                {
+                    context.Request.Method = "POST";
+                    context.Request.Path = "/api/About/toggle_python_tasks";
+                    context.Request.Host = new Microsoft.AspNetCore.Http.HostString("beltador.example");
+                    context.Connection.RemoteIpAddress = remote;
+                }).Result.Response;
+                var body = new StreamReader(response.Body).ReadToEnd();
+                running = body.Length > 0 && (bool)JObject.Parse(body)["pythonTasksLocked"];
+                return (HttpStatusCode)response.StatusCode;
+            }
+
+            bool Answers()
+            {
+                using var http = new HttpClient();
+                try { return http.GetAsync("http://127.0.0.1:8051/api/v1/is_running").Result.IsSuccessStatusCode; }
+                catch (AggregateException) { return false; }
+            }
+
+            Assert.Equal(HttpStatusCode.Forbidden, Toggle(IPAddress.Parse("192.0.2.7"), out _));
+            Assert.True(Answers());
+            Assert.Equal(HttpStatusCode.OK, Toggle(IPAddress.Loopback, out var running));
+            Assert.False(running);
+            Assert.False(Answers());
+            Toggle(IPAddress.Loopback, out running);
+            Assert.True(running);
+            var up = false;
+            for (var attempt = 0; attempt < 100 && !up; attempt++)
+            {
+                System.Threading.Thread.Sleep(100);
+                up = Answers();
+            }
+            Assert.True(up);
+        }
+    }
+}
