@@ -21,6 +21,11 @@ layout() {
     # The interpreter the code names: a copy of this machine's Python 3, so that the helpers run
     # under their own executable path (the settings' PythonPath) and stopping finds only them.
     rm -f "$run/python/bin/python3.7" && cp "$(readlink -f /usr/bin/python3)" "$run/python/bin/python3.7"
+    # The tray launcher beside web/, and the browser stand-in under the names the tray runs.
+    dotnet build "$top/001_AllaLix/src/AllaLix.csproj" -c Release -o "$run/tray-build" --nologo -v q
+    cp "$run"/tray-build/*.exe "$run"/tray-build/*.dll "$run"/tray-build/*.config "$run/"
+    mkdir -p "$run/browser"
+    for name in xdg-open chrome; do cp "$top/stubs/browser/xdg-open" "$run/browser/$name"; done
 }
 
 case "${1:-server}" in
@@ -29,5 +34,12 @@ case "${1:-server}" in
         layout
         cd "$web"
         PATH="$run/python/bin:$PATH" ASPNETCORE_URLS="${ASPNETCORE_URLS:-http://127.0.0.1:8184}" exec ./BELTADOR-KIT ;;
+    tray)
+        layout
+        export DISPLAY="${DISPLAY:-:99}"
+        if ! xdpyinfo >/dev/null 2>&1; then Xvfb "$DISPLAY" -screen 0 1280x800x24 & sleep 2; fi
+        pgrep -x trayer >/dev/null || { trayer --edge top --align right --widthtype pixel --width 120 --height 24 & sleep 1; }
+        cd "$run"
+        PATH="$run/browser:$run/python/bin:$PATH" MONO_IOMAP=all exec mono AllaLix.exe ;;
     *) echo "usage: $0 server|tray|layout" >&2; exit 2 ;;
 esac

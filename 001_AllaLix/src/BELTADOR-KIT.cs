@@ -194,7 +194,19 @@ namespace AllaLix
             System.Threading.Thread.Sleep(5000);
 
             // launch the web app
-            Process.Start(string.Format("http://localhost:{0}", iisPort));
+            OpenWithShell(string.Format("http://localhost:{0}", iisPort));
+        }
+
+        /// <summary>
+        /// Opens a URL or file with the desktop's handler. Mono's shell execute cannot do that on
+        /// Linux, so there the handler xdg-open is run directly.
+        /// </summary>
+        internal static void OpenWithShell(string target)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", target);
+            else
+                Process.Start(target);
         }
 
         public void Display()
@@ -520,7 +532,7 @@ namespace AllaLix
                     }
                     catch
                     {
-                        Process.Start(url);
+                        OpenWithShell(url);
                     }
                 }
             }

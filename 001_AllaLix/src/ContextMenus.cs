@@ -63,13 +63,13 @@ namespace AllaLix
         {
             // Relative to the current directory; opened with the shell's default handler for .json
             // files.
-            Process.Start(Path.Combine("web", "appsettings.json"));
+            ProcessIcon.OpenWithShell(Path.Combine("web", "appsettings.json"));
         }
 
         void About_Click(object sender, EventArgs e)
         {
             // open the product web site
-            Process.Start("http://vendor.example/");
+            ProcessIcon.OpenWithShell("http://vendor.example/");
         }
 
         void Menu_Opening(object sender, CancelEventArgs e)
@@ -180,7 +180,7 @@ namespace AllaLix
 
     internal class PythonToggleResponse
     {
-        [JsonProperty("started")]
+        [JsonProperty("pythonTasksLocked")]
         public bool Started { get; set; }
     }
 }
