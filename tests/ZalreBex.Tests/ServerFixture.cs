@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -35,6 +37,7 @@ namespace ZalreBex.Tests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(Root, name));
             Directory.CreateDirectory(Path.Combine(Root, "Documents", "Workflows"));
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Documents", "Workflows", "Placeholder.pdf"), Path.Combine(Root, "Documents", "Workflows", "Placeholder.pdf"));
+            CopyTree(Path.Combine(Top, "stubs", "module-types"), Root);
             Directory.SetCurrentDirectory(Root);
             Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_BELTADOR-KIT", Root);
             Factory = new WebApplicationFactory<Program>();
@@ -53,6 +56,16 @@ namespace ZalreBex.Tests
             Environment.SetEnvironmentVariable("BELTADOR_APPSETTINGS", Path.Combine(Root, "appsettings.json"));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Top, "run", "python", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             _analysisServer = StartHelper("beltador", "http://127.0.0.1:8051/api/v1/is_running");
+        }
+
+        private static void CopyTree(string from, string to)
+        {
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(to, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
         }
 
         private static string FindTop()
@@ -100,6 +113,49 @@ namespace ZalreBex.Tests
         {
             using var scope = Factory.Services.CreateScope();
             return use(scope.ServiceProvider);
+        }
+
+        /// <summary>
+        /// A project of the stand-in module type CellCount as a licensed install holds it: its
+        /// rows, its image, project.json and Annotations/&lt;fileId&gt;.json (three Nuclei and one
+        /// Vessel square).
+        /// </summary>
+        public (Guid ProjectId, Guid FileId) SeedProject(string name = "Seeded", string state = "ready", string owner = Admin)
+        {
+            var settings = ZalreBex.Helpers.AppSettings.Load();
+            var projectId = Guid.NewGuid();
+            var image = new ZalreBex.Database.Models.ImageFile { Id = Guid.NewGuid(), FileName = "slide.tif", Scene = 0 };
+            image.SourcePath = Path.Combine(settings.StoragePath, "seed", image.Id + ".tif");
+            Directory.CreateDirectory(Path.GetDirectoryName(image.SourcePath));
+            File.WriteAllBytes(image.SourcePath, ImageTests.Tiff(6, 4));
+            using (var scope = Factory.Services.CreateScope())
+            {
+                var db = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
+                var user = db.Users.Single(u => u.Email == owner);
+                db.Projects.Add(new ZalreBex.Database.Models.Project
+                {
+                    Id = projectId, Name = name, Type = "CellCount", State = state, Owner = user,
+                    ReadableId = db.Projects.Count(p => p.Owner.Id == user.Id) + 1,
+                    CreationDateTime = DateTime.Now, ChangeDateTime = DateTime.Now,
+                    ProjectFiles = new List<ZalreBex.Database.Models.ProjectFile> { new ZalreBex.Database.Models.ProjectFile { Id = Guid.NewGuid(), File = image } }
+                });
+                db.SaveChanges();
+            }
+
+            var folder = Path.Combine(settings.TempPath, "projects", projectId.ToString());
+            Directory.CreateDirectory(Path.Combine(folder, "Annotations"));
+            var structures = JArray.Parse(@"[{""Id"":0,""Label"":""Base ROI""},{""Id"":1,""Label"":""Nuclei"",""ParentId"":0},{""Id"":2,""Label"":""Vessels"",""ParentId"":0}]");
+            File.WriteAllText(Path.Combine(folder, "project.json"), new JObject
+            {
+                ["Id"] = projectId, ["Name"] = name, ["Type"] = "CellCount", ["Job"] = "CellCount", ["Structures"] = structures,
+                ["Files"] = new JArray(new JObject { ["Id"] = image.Id, ["FileName"] = image.FileName, ["SourcePath"] = image.SourcePath, ["Annotations"] = new JArray() })
+            }.ToString());
+            JToken Squares(params int[][] squares) => JToken.FromObject(squares.Select(q => new[] { new[] {
+                new[] { q[0], q[1] }, new[] { q[0] + q[2], q[1] }, new[] { q[0] + q[2], q[1] + q[2] }, new[] { q[0], q[1] + q[2] }, new[] { q[0], q[1] } } }));
+            File.WriteAllText(Path.Combine(folder, "Annotations", image.Id + ".json"), new JArray(
+                new JObject { ["Id"] = 1, ["GeoJSON"] = new JObject { ["type"] = "MultiPolygon", ["coordinates"] = Squares(new[] { 0, 0, 2 }, new[] { 3, 1, 1 }, new[] { 10, 10, 1 }) } },
+                new JObject { ["Id"] = 2, ["GeoJSON"] = new JObject { ["type"] = "MultiPolygon", ["coordinates"] = Squares(new[] { 1, 1, 2 }) } }).ToString());
+            return (projectId, image.Id);
         }
 
         public static StringContent Json(object body) => new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");

@@ -1,0 +1,253 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using Microsoft.AspNetCore.SignalR.Client;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZalreBex.Helpers;
+using static ZalreBex.Tests.ServerFixture;
+
+namespace ZalreBex.Tests
+{
+    [Collection("server")]
+    public class ProjectTests
+    {
+        private readonly ServerFixture _server;
+
+        public ProjectTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        private static string ProjectFolder(Guid id) => Path.Combine(AppSettings.Load().TempPath, "projects", id.ToString());
+
+        [Fact]
+        public void ModuleTypesListTheirErrorsAndTheViewerLoadsTheirTools()
+        {
+            File.WriteAllText(Path.Combine(_server.Root, "projects", "Broken.json"), "{ \"Label\": ");
+            var client = _server.Client();
+            var types = Read(client.GetAsync("api/Project/get_project_types").Result);
+            var cellCount = types["modules"].Single(m => (string)m["name"] == "CellCount");
+            Assert.Equal("Cell count", (string)cellCount["label"]);
+            Assert.False(string.IsNullOrEmpty((string)cellCount["image"]));
+            Assert.Contains("line 1", (string)types["loadErrors"].Single(e => (string)e["name"] == "Broken")["error"]);
+            File.Delete(Path.Combine(_server.Root, "projects", "Broken.json"));
+
+            var viewer = Read(client.GetAsync("api/Project/load_viewer_config?name=CellCount").Result);
+            var tool = viewer["tools"].Single();
+            Assert.Equal("count_cells", (string)tool["name"]);
+            Assert.StartsWith("<svg", (string)tool["icon"]);
+
+            var create = client.PostAsync("api/Project/create", Json(new { Name = "New", ProjectType = "CellCount", Files = new string[0] })).Result;
+            Assert.Equal(HttpStatusCode.BadRequest, create.StatusCode);
+            Assert.Equal("The module 'CellCount' is expired or not licensed.", (string)Read(create)["error"]);
+        }
+
+        [Fact]
+        public void TheListShowsMyProjectsAndItsGroupHearsStateChanges()
+        {
+            var (id, _) = _server.SeedProject("Listed");
+            var client = _server.Client();
+            var me = (string)Read(client.GetAsync("api/Project/currentUser").Result)["id"];
+            Assert.Contains(Read(client.GetAsync("api/Project/list").Result)["projects"], p => (Guid)p["id"] == id && (string)p["state"] == "ready");
+            Assert.DoesNotContain(Read(_server.Client(StandardUser).GetAsync("api/Project/list").Result)["projects"], p => (Guid)p["id"] == id);
+
+            var updates = new System.Collections.Concurrent.BlockingCollection<JObject>();
+            var hub = new HubConnectionBuilder().WithUrl(_server.Factory.Server.BaseAddress + "jobProgressHub", o =>
+            {
+                o.HttpMessageHandlerFactory = _ => _server.Factory.Server.CreateHandler();
+                o.Transports = Microsoft.AspNetCore.Http.Connections.HttpTransportType.LongPolling;
+            }).Build();
+            hub.On<System.Text.Json.JsonElement>("ProjectListUpdated", e => updates.Add(JObject.Parse(e.GetRawText())));
+            hub.StartAsync().Wait();
+            hub.InvokeAsync("AssociateProjectList", me).Wait();
+
+            Assert.Equal(HttpStatusCode.OK, client.PostAsync("api/Project/cancel", Json(id)).Result.StatusCode);
+            Assert.True(updates.TryTake(out var update, TimeSpan.FromSeconds(30)));
+            Assert.Equal("cancel", (string)update["state"]);
+            JobScheduler.Cancel();
+            Assert.True(updates.TryTake(out update, TimeSpan.FromSeconds(30)));
+            Assert.Equal("ready", (string)update["state"]);
+            hub.DisposeAsync().AsTask().Wait();
+        }
+
+        [Fact]
+        public void OpeningAProjectFindsItsFilesAndMapsMovedOnes()
+        {
+            var (id, fileId) = _server.SeedProject("Opened");
+            var client = _server.Client();
+            var project = Read(client.GetAsync($"api/Project/get?id={id}").Result);
+            Assert.Equal("Opened", (string)project["name"]);
+            Assert.Equal(fileId, (Guid)project["images"][0]["id"]);
+            Assert.Equal("seed/" + fileId + ".tif", (string)project["images"][0]["relativePath"]);
+            Assert.True((bool)project["hasStoredAnnotations"]);
+            Assert.True((bool)Read(client.GetAsync($"api/Project/request?id={id}").Result)["allUniquelyMapped"]);
+
+            var source = (string)project["images"][0]["sourcePath"];
+            var moved = Path.Combine(Path.GetDirectoryName(source), "moved", Path.GetFileName(source));
+            Directory.CreateDirectory(Path.GetDirectoryName(moved));
+            File.Move(source, moved);
+            // The moved file is found again under the storage folder.
+            var request = Read(client.GetAsync($"api/Project/request?id={id}").Result);
+            Assert.Equal(moved, (string)request["fileMappings"][0]["newPath"]);
+            Assert.True((bool)request["newMappingsFound"]);
+            var update = client.PostAsync("api/Project/checkFileMappings?mode=Update", new StringContent(request.ToString(), System.Text.Encoding.UTF8, "application/json")).Result;
+            Assert.Equal("The module 'CellCount' is expired or not licensed.", (string)Read(update)["error"]);
+        }
+
+        [Fact]
+        public void GuardedWritesAnswerTheModuleRefusal()
+        {
+            var (id, fileId) = _server.SeedProject("Guarded");
+            var (other, _) = _server.SeedProject("Guarded too");
+            var client = _server.Client();
+            const string refusal = "The module 'CellCount' is expired or not licensed.";
+            foreach (var (route, body) in new (string, object)[]
+            {
+                ("saveProject", new { Id = id, Name = "x" }), ("rename", new[] { id.ToString(), "x" }), ("update_comment", new[] { id.ToString(), "x" }),
+                ("pending", new[] { id }), ("pending_base_roi", new[] { id }), ("timed", new[] { id }), ("duplicate", new[] { id }),
+                ("merge", new[] { id, other }), ($"update_files?id={id}", new { Files = new string[0] }), ($"delete_all_annotations?projectId={id}", null),
+                ("replace_annotation_layers", new { ProjectId = id, FileId = fileId, LayerIds = new[] { 1 } }), ($"export_gallery?id={id}&fileId={fileId}", null),
+            })
+            {
+                var response = client.PostAsync("api/Project/" + route, Json(body)).Result;
+                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+                Assert.Equal(refusal, (string)Read(response)["error"]);
+            }
+            // Answers that carry the refusal inside a 200, a stream route's 500, and the plain list.
+            foreach (var route in new[] { "validate_module_change", "change_module", "apply_structure_mapping" })
+                Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/" + route, Json(new { ProjectId = id, TargetType = "CellCount" })).Result)["error"]);
+            Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/merge_project_results", Json(new[] { id })).Result)["error"]);
+            Assert.Equal(refusal, (string)Read(client.GetAsync($"api/Project/export_all_annotations_raw?id={id}").Result)["error"]);
+            Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/export", Json(new[] { id })).Result)["error"]);
+            Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/merge/preview", Json(new[] { id, other })).Result)["error"]);
+            Assert.Equal("Select at least two projects to merge.", (string)Read(client.PostAsync("api/Project/merge", Json(new[] { id })).Result)["error"]);
+            Assert.Equal("Guarded", (string)Read(client.GetAsync($"api/Project/get?id={id}").Result)["name"]);
+        }
+
+        [Fact]
+        public void AnnotationsAreQueriedCountedAndDeletedByStructure()
+        {
+            var (id, fileId) = _server.SeedProject("Annotated");
+            var client = _server.Client();
+            var inBox = (JArray)Read(client.PostAsync($"api/Project/get_annotations?id={id}&fileId={fileId}", Json(new { MinX = 0, MaxX = 5, MinY = 0, MaxY = 5, MaxResults = 0 })).Result);
+            Assert.Equal(2, inBox.Single(a => (int)a["Id"] == 1)["GeoJSON"]["coordinates"].Count());
+            Assert.Equal(2, Read(client.GetAsync($"api/Project/get_annotations_object?id={id}&fileId={fileId}").Result)["content"].Count());
+
+            var counts = Read(client.GetAsync($"api/Project/annotation_counts?id={id}").Result);
+            Assert.Equal(4, (int)counts["annotations"][fileId.ToString()]);
+            Assert.True(File.Exists(Path.Combine(ProjectFolder(id), "scene_counts.json")));
+            Assert.Equal(4, (int)Read(client.GetAsync($"api/Project/annotation_counts?id={id}").Result)["annotations"][fileId.ToString()]);
+
+            var bounds = Read(client.GetAsync($"api/Project/object_polygon_bounds?id={id}&fileId={fileId}&structureId=1&polygonIndex=1").Result);
+            Assert.Equal(new[] { 3, 1, 4, 2 }, new[] { "minX", "minY", "maxX", "maxY" }.Select(k => (int)bounds[k]));
+
+            Assert.True((bool)Read(client.PostAsync($"api/Project/delete_annotations_by_structure?id={id}&structureId=2", null).Result)["success"]);
+            Assert.Equal(new[] { 1 }, JArray.Parse(File.ReadAllText(Path.Combine(ProjectFolder(id), "Annotations", fileId + ".json"))).Select(a => (int)a["Id"]));
+        }
+
+        [Fact]
+        public void ResultsOfAnAnalysedProjectAreServed()
+        {
+            var (id, _) = _server.SeedProject("Analysed");
+            var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3.7", $"main.py {id} 1.0 False") { WorkingDirectory = Path.Combine(Top, "stubs", "CellCount") });
+            run.WaitForExit();
+            Assert.Equal(0, run.ExitCode);
+            File.Copy(Path.Combine(_server.Root, "projects", "CellCount.png"), Path.Combine(ProjectFolder(id), "charts", "bars.jpg"));
+            var client = _server.Client();
+
+            var report = client.GetAsync($"api/Project/report?id={id}").Result;
+            Assert.StartsWith("0001_Analysed_CellCount_", report.Content.Headers.ContentDisposition.FileName.Trim('"'));
+            using (var workbook = new ClosedXML.Excel.XLWorkbook(report.Content.ReadAsStreamAsync().Result))
+            {
+                Assert.Equal("Nuclei", workbook.Worksheet(1).Cell(1, 3).GetString());
+                Assert.Equal(3, workbook.Worksheet(1).Cell(2, 3).GetValue<int>());
+            }
+            Assert.StartsWith("0001_Analysed_CellCount_", client.GetStringAsync($"api/Project/report_name?id={id}").Result);
+            Assert.StartsWith("PK", (string)Read(client.GetAsync($"api/Project/report_data?id={id}").Result)["content"]);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_server.Root, "projects", "CellCount.png")), client.GetByteArrayAsync($"api/Project/report_chart?path={id}/charts/bars.jpg").Result);
+            var files = (JArray)Read(client.GetAsync($"api/Project/walk_project_dir_files?path={id}").Result);
+            Assert.Contains(files, f => (string)f["path"] == $"{id}/report.xlsx");
+            var charts = (JArray)Read(client.GetAsync($"api/Project/walk_project_dir_files?path={id}/charts").Result);
+            Assert.Equal("scatter", (string)JObject.Parse((string)charts.Single(f => (string)f["path"] == $"{id}/charts/scatter.json")["content"])["series"][0]["type"]);
+        }
+
+        [Fact]
+        public void ProjectsAreDeletedWithTheirFolder()
+        {
+            var (id, _) = _server.SeedProject("Doomed");
+            var client = _server.Client();
+            Assert.True((bool)Read(client.PostAsync("api/Project/delete", Json(new[] { id })).Result)["success"]);
+            Assert.DoesNotContain(Read(client.GetAsync("api/Project/list").Result)["projects"], p => (Guid)p["id"] == id);
+            Assert.False(Directory.Exists(ProjectFolder(id)));
+        }
+
+        [Fact]
+        public void AnExportedProjectIsImportedUpToTheGuard()
+        {
+            var (id, fileId) = _server.SeedProject("Travelling");
+            var client = _server.Client();
+            var project = Read(client.GetAsync($"api/Project/request?id={id}").Result)["projects"][0];
+            var archive = new MemoryStream();
+            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, true))
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry("index.json").Open()))
+                    writer.Write(new JArray(project).ToString());
+                var inner = new MemoryStream();
+                using (var projectZip = new ZipArchive(inner, ZipArchiveMode.Create, true))
+                    foreach (var file in Directory.GetFiles(ProjectFolder(id), "*", SearchOption.AllDirectories))
+                        projectZip.CreateEntryFromFile(file, Path.GetRelativePath(ProjectFolder(id), file));
+                using (var entry = zip.CreateEntry(id + ".zip").Open())
+                    entry.Write(inner.ToArray());
+            }
+            var form = new MultipartFormDataContent { { new ByteArrayContent(archive.ToArray()), "file", "travelling.beltador" } };
+            var mapping = Read(client.PostAsync("api/Project/import", form).Result);
+            var newId = (Guid)mapping["projects"][0]["id"];
+            Assert.NotEqual(id, newId);
+            Assert.True((bool)mapping["allUniquelyMapped"]);
+            Assert.Equal(newId, (Guid)JObject.Parse(File.ReadAllText(Path.Combine(ProjectFolder(newId), "project.json")))["Id"]);
+            Assert.True(File.Exists(Path.Combine(ProjectFolder(newId), "Annotations", fileId + ".json")));
+            var finish = client.PostAsync("api/Project/checkFileMappings?mode=Import", new StringContent(mapping.ToString(), System.Text.Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.BadRequest, finish.StatusCode);
+        }
+
+        [Fact]
+        public void ModuleTypesAreCreatedExportedImportedAndDeleted()
+        {
+            var client = _server.Client();
+            var json = File.ReadAllText(Path.Combine(_server.Root, "projects", "CellCount.json"));
+            var png = File.ReadAllBytes(Path.Combine(_server.Root, "projects", "CellCount.png"));
+            client.PostAsync("api/Project/create_project_module_type_json?name=Mine", new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Wait();
+            client.PostAsync("api/Project/create_project_module_type_image?name=Mine", new MultipartFormDataContent { { new ByteArrayContent(png), "file", "Mine.png" } }).Wait();
+            Assert.Contains(Read(client.GetAsync("api/Project/get_project_types").Result)["modules"], m => (string)m["name"] == "Mine");
+
+            var exported = client.PostAsync("api/Project/export_project_module_types", Json(new[] { "Mine" })).Result.Content.ReadAsByteArrayAsync().Result;
+            using (var zip = new ZipArchive(new MemoryStream(exported)))
+                Assert.Equal(new[] { "Mine.json", "Mine.png" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
+            client.PostAsync("api/Project/delete_project_module_type?name=Mine", null).Wait();
+            Assert.False(File.Exists(Path.Combine(_server.Root, "projects", "Mine.json")));
+
+            client.PostAsync("api/Project/import_project_types", new MultipartFormDataContent { { new ByteArrayContent(exported), "file", "types.zip" } }).Wait();
+            Assert.True(File.Exists(Path.Combine(_server.Root, "projects", "Mine.json")));
+            client.PostAsync("api/Project/delete_project_module_type?name=Mine", null).Wait();
+            Assert.ThrowsAny<Exception>(() => client.PostAsync("api/Project/delete_project_module_type?name=../appsettings", null).Result);
+            Assert.True(File.Exists(Path.Combine(_server.Root, "appsettings.json")));
+        }
+
+        [Fact]
+        public void ScreenshotsAreNumberedInTheirFolder()
+        {
+            var (id, _) = _server.SeedProject("Pictured");
+            var client = _server.Client();
+            var png = File.ReadAllBytes(Path.Combine(_server.Root, "projects", "CellCount.png"));
+            var folder = ProjectFolder(id);
+            string Save() => (string)Read(client.PostAsync($"api/Project/save_screenshot?fileName=view&folderPath={folder}", new MultipartFormDataContent { { new ByteArrayContent(png), "file", "view.png" } }).Result)["path"];
+            Assert.Equal(Path.Combine(folder, "ANS", "view-01.jpg"), Save());
+            Assert.Equal(Path.Combine(folder, "ANS", "view-02.jpg"), Save());
+            Assert.Equal(png, File.ReadAllBytes(Path.Combine(folder, "ANS", "view-02.jpg")));
+        }
+    }
+}
