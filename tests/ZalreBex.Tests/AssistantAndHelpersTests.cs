@@ -44,13 +44,8 @@ namespace ZalreBex.Tests
             {
                 var settings = new AppSettings { LlmPort = 18052, LlmPythonPath = Path.Combine(Top, "run", "python", "bin", "python3.7") };
                 var service = new LlmService(Options.Create(settings));
-                JObject status = null;
-                for (var attempt = 0; attempt < 100 && (status == null || !(bool)status["reachable"]); attempt++)
-                {
-                    System.Threading.Thread.Sleep(100);
-                    status = service.GetStatus().Result;
-                }
-                Assert.Equal("", (string)status["selectedModelId"]);
+                Assert.True(Eventually(() => (bool)service.GetStatus().Result["reachable"]));
+                Assert.Equal("", (string)service.GetStatus().Result["selectedModelId"]);
 
                 Assert.False((bool)service.SelectModel("tiny").Result["success"]);
                 Assert.True((bool)service.StartDownload("tiny").Result["success"]);
@@ -88,27 +83,14 @@ namespace ZalreBex.Tests
                 return (HttpStatusCode)response.StatusCode;
             }
 
-            bool Answers()
-            {
-                using var http = new HttpClient();
-                try { return http.GetAsync("http://127.0.0.1:8051/api/v1/is_running").Result.IsSuccessStatusCode; }
-                catch (AggregateException) { return false; }
-            }
-
             Assert.Equal(HttpStatusCode.Forbidden, Toggle(IPAddress.Parse("192.0.2.7"), out _));
-            Assert.True(Answers());
+            Assert.True(AnalysisServerAnswers());
             Assert.Equal(HttpStatusCode.OK, Toggle(IPAddress.Loopback, out var running));
             Assert.False(running);
-            Assert.False(Answers());
+            Assert.False(AnalysisServerAnswers());
             Toggle(IPAddress.Loopback, out running);
             Assert.True(running);
-            var up = false;
-            for (var attempt = 0; attempt < 100 && !up; attempt++)
-            {
-                System.Threading.Thread.Sleep(100);
-                up = Answers();
-            }
-            Assert.True(up);
+            Assert.True(Eventually(AnalysisServerAnswers));
         }
     }
 }

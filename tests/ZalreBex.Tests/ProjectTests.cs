@@ -124,6 +124,10 @@ namespace ZalreBex.Tests
             Assert.Equal(refusal, (string)Read(client.GetAsync($"api/Project/export_all_annotations_raw?id={id}").Result)["error"]);
             Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/export", Json(new[] { id })).Result)["error"]);
             Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/merge/preview", Json(new[] { id, other })).Result)["error"]);
+            var raw = new MultipartFormDataContent { { new StringContent("[]"), "file", "annotations.json" } };
+            Assert.Equal(refusal, (string)Read(client.PostAsync($"api/Project/import_all_annotations_raw?id={id}", raw).Result)["error"]);
+            var geoJson = new MultipartFormDataContent { { new StringContent("{\"type\":\"FeatureCollection\",\"features\":[]}"), "files", "slide.geojson" } };
+            Assert.EndsWith(refusal, (string)Read(client.PostAsync($"api/Project/import_all_project_annotations_geojson?id={id}", geoJson).Result)["error"]);
             Assert.Equal("Select at least two projects to merge.", (string)Read(client.PostAsync("api/Project/merge", Json(new[] { id })).Result)["error"]);
             Assert.Equal("Guarded", (string)Read(client.GetAsync($"api/Project/get?id={id}").Result)["name"]);
         }
@@ -248,6 +252,62 @@ namespace ZalreBex.Tests
             Assert.Equal(Path.Combine(folder, "ANS", "view-01.jpg"), Save());
             Assert.Equal(Path.Combine(folder, "ANS", "view-02.jpg"), Save());
             Assert.Equal(png, File.ReadAllBytes(Path.Combine(folder, "ANS", "view-02.jpg")));
+        }
+    
+        [Fact]
+        public void ATrainingDatasetIsListedServedAndDeleted()
+        {
+            var (id, _) = _server.SeedProject("Dataset");
+            var dataset = Path.Combine(ProjectFolder(id), "dataset");
+            var png = File.ReadAllBytes(Path.Combine(_server.Root, "projects", "CellCount.png"));
+            foreach (var split in new[] { "train", "valid" })
+            {
+                Directory.CreateDirectory(Path.Combine(dataset, split, "images"));
+                Directory.CreateDirectory(Path.Combine(dataset, split, "labels"));
+            }
+            File.WriteAllBytes(Path.Combine(dataset, "train", "images", "a.png"), png);
+            File.WriteAllText(Path.Combine(dataset, "train", "labels", "a.txt"), "0 0.5 0.5 0.2 0.2");
+            File.WriteAllText(Path.Combine(dataset, "train", "labels", "b.txt"), "1 0.5 0.5 0.2 0.2");
+            File.WriteAllBytes(Path.Combine(dataset, "train", "images", "unlabelled.png"), png);
+            // A 2x3 uint8 .npy image.
+            var header = "{'descr': '|u1', 'fortran_order': False, 'shape': (2, 3), }".PadRight(117) + "\n";
+            File.WriteAllBytes(Path.Combine(dataset, "train", "images", "b.npy"),
+                new byte[] { 0x93, (byte)'N', (byte)'U', (byte)'M', (byte)'P', (byte)'Y', 1, 0, 118, 0 }.Concat(System.Text.Encoding.ASCII.GetBytes(header)).Concat(new byte[] { 0, 50, 100, 150, 200, 250 }).ToArray());
+            Directory.CreateDirectory(Path.Combine(dataset, "annotations"));
+            File.WriteAllText(Path.Combine(dataset, "annotations", "instances_train2017.json"),
+                "{\"images\":[{\"id\":1,\"file_name\":\"a.png\",\"width\":32,\"height\":32}],\"annotations\":[{\"id\":7,\"image_id\":1,\"category_id\":1,\"segmentation\":[[0,0,4,0,4,4]],\"bbox\":[0,0,4,4]}]}");
+            var client = _server.Client();
+
+            Assert.True((bool)Read(client.GetAsync($"api/Project/dataset_exists?projectId={id}").Result)["exists"]);
+            Assert.Equal("paired", (string)Read(client.GetAsync($"api/Project/dataset_mode?projectId={id}").Result)["mode"]);
+            Assert.Equal(new[] { "a.png", "b.npy" }, Read(client.GetAsync($"api/Project/list_dataset?projectId={id}").Result)["names"].ToObject<string[]>());
+            Assert.Equal(1, (int)Read(client.GetAsync($"api/Project/list_dataset?projectId={id}&page=2&pageSize=1").Result)["names"].Count());
+            Assert.Equal(2, (int)Read(client.GetAsync($"api/Project/list_dataset_classes?projectId={id}").Result)["classes"][0]["count"]);
+            Assert.Equal(HttpStatusCode.BadRequest, client.GetAsync($"api/Project/list_dataset?projectId={id}&split=test").Result.StatusCode);
+            Assert.Equal(png, client.GetByteArrayAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=image&name=a.png").Result);
+            Assert.Equal("1 0.5 0.5 0.2 0.2", client.GetStringAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=label&name=b.txt").Result);
+
+            // The .npy image is drawn by the analysis server, and by the server itself when that is down.
+            var drawn = client.GetByteArrayAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=image&name=b.npy").Result;
+            PythonTasks.StopAll();
+            var fallback = client.GetByteArrayAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=image&name=b.npy").Result;
+            PythonServer.StartForRestart();
+            Assert.True(Eventually(AnalysisServerAnswers));
+            foreach (var image in new[] { drawn, fallback })
+            {
+                using var bitmap = SkiaSharp.SKBitmap.Decode(image);
+                Assert.Equal((3, 2), (bitmap.Width, bitmap.Height));
+                Assert.True(bitmap.GetPixel(2, 1).Red >= 250 && bitmap.GetPixel(0, 0).Red < bitmap.GetPixel(1, 0).Red);
+            }
+
+            var polygons = Read(client.GetAsync($"api/Project/dataset_annotations?projectId={id}&split=train&name=a.png").Result);
+            Assert.Contains("4", polygons.ToString());
+            var batch = Read(client.PostAsync($"api/Project/dataset_annotations_batch?projectId={id}&split=train", Json(new[] { "a.png", "b.npy" })).Result);
+            Assert.Equal(polygons.ToString(), batch["items"]["a.png"].ToString());
+            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync($"api/Project/dataset_annotations?projectId={id}&split=valid&name=a.png").Result.StatusCode);
+
+            Assert.True((bool)Read(client.PostAsync($"api/Project/delete_dataset?projectId={id}", null).Result)["success"]);
+            Assert.False(Directory.Exists(dataset));
         }
     }
 }
