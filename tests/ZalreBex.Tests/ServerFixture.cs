@@ -103,60 +103,6 @@ namespace ZalreBex.Tests
             return Eventually(AnalysisServerAnswers) ? process : throw new InvalidOperationException("The analysis server stand-in did not start");
         }
 
-        /// <summary>Whether the analysis server answers on 127.0.0.1:8051.</summary>
-        public static bool AnalysisServerAnswers()
-        {
-            using var http = new HttpClient();
-            try { return http.GetAsync("http://127.0.0.1:8051/api/v1/is_running").Result.IsSuccessStatusCode; }
-            catch (AggregateException) { return false; }
-        }
-
-        /// <summary>Polls a condition a bounded number of times.</summary>
-        public static bool Eventually(Func<bool> condition)
-        {
-            for (var attempt = 0; attempt < 100; attempt++)
-            {
-                if (condition())
-                    return true;
-                System.Threading.Thread.Sleep(100);
-            }
-            return condition();
-        }
-
-        private static void CopyTree(string from, string to)
-        {
-            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(to, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target, true);
-            }
-        }
-
-        private static string FindTop()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "run.sh")))
-                dir = dir.Parent;
-            return dir.FullName;
-        }
-
-        /// <summary>Starts a stand-in module as the server does and waits until it answers.</summary>
-        public static System.Diagnostics.Process StartHelper(string module, string readyUrl, string portVariable = null, int port = 0)
-        {
-            var info = new System.Diagnostics.ProcessStartInfo("python3.7", "main.py server") { WorkingDirectory = Path.Combine(Top, "stubs", module) };
-            if (portVariable != null)
-                info.Environment[portVariable] = port.ToString();
-            var process = System.Diagnostics.Process.Start(info);
-            using var http = new HttpClient();
-            bool Ready()
-            {
-                try { return http.GetAsync(readyUrl).Result.IsSuccessStatusCode; }
-                catch (AggregateException) { return false; }
-            }
-            return Eventually(Ready) ? process : throw new InvalidOperationException(module + " stand-in did not start");
-        }
-
         /// <summary>A client carrying the token that UserService issues, as a licensed login would hand out.</summary>
         public HttpClient Client(string email = Admin, string password = null)
         {
