@@ -50,9 +50,18 @@ namespace ZalreBex.Tests
         public void TheListShowsMyProjectsAndItsGroupHearsStateChanges()
         {
             var (id, _) = _server.SeedProject("Listed");
+            _server.Service(s =>
+            {
+                var db = (ZalreBex.Database.DatabaseContext)s.GetService(typeof(ZalreBex.Database.DatabaseContext));
+                db.Projects.Single(p => p.Id == id).ChangeDateTime = default;
+                return db.SaveChanges();
+            });
             var client = _server.Client();
             var me = (string)Read(client.GetAsync("api/Project/currentUser").Result)["id"];
-            Assert.Contains(Read(client.GetAsync("api/Project/list").Result)["projects"], p => (Guid)p["id"] == id && (string)p["state"] == "ready");
+            // A full list repairs an implausible change date.
+            var listed = Read(client.GetAsync("api/Project/list").Result)["projects"].Single(p => (Guid)p["id"] == id);
+            Assert.Equal("ready", (string)listed["state"]);
+            Assert.Equal(DateTime.Now.Year, ((DateTime)listed["changeDateTime"]).Year);
             Assert.DoesNotContain(Read(_server.Client(StandardUser).GetAsync("api/Project/list").Result)["projects"], p => (Guid)p["id"] == id);
 
             var updates = new System.Collections.Concurrent.BlockingCollection<JObject>();
