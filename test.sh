@@ -4,7 +4,9 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ./run.sh layout
-passed=$(dotnet test tests/ZalreBex.Tests | tee /dev/stderr | sed -n 's/.*Passed: *\([0-9]*\),.*/\1/p')
+log=$(mktemp)
+dotnet test tests/ZalreBex.Tests | tee "$log"
+passed=$(sed -n 's/.*Passed: *\([0-9]*\),.*/\1/p' "$log")
 dotnet build tests/AllaLix.Tests
 PATH="$PWD/run/browser:$PWD/run/python/bin:$PATH" MONO_IOMAP=all xvfb-run -a mono tests/AllaLix.Tests/bin/Debug/net48/AllaLix.Tests.exe
 echo "all: $((passed + 1)) passed, 0 failed"

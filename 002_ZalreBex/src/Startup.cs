@@ -82,7 +82,8 @@ namespace ZalreBex
             });
             services.AddControllers(options => options.InputFormatters.Insert(0, new BinaryInputFormatter())).AddNewtonsoftJson();
             services.AddRazorPages();
-            services.AddSignalR();
+            // Hub messages carry Newtonsoft JSON objects (annotations, training status).
+            services.AddSignalR().AddNewtonsoftJsonProtocol();
             services.AddQueue();
             services.AddScheduler();
         }

@@ -3,7 +3,8 @@
 #   main.py <projectId> <version> <True|False>
 # from modules/CellCount/. It reads TempPath/projects/<id>/project.json and Annotations/*.json,
 # counts the annotated objects per structure and writes report.xlsx (a real workbook) and
-# charts/scatter.json (an ECharts option with a scatter series). No image analysis runs here.
+# charts/scatter.json (an ECharts option with a scatter series); it exits non-zero with the reason
+# when the project is missing. No image analysis runs here.
 import glob
 import json
 import os
@@ -23,8 +24,8 @@ def temp_path():
 
 def load_project(project_id):
     folder = os.path.join(temp_path(), "projects", project_id)
-    if not os.path.isdir(folder):
-        raise SystemExit("Project folder not found: " + folder)
+    if not os.path.exists(os.path.join(folder, "project.json")):
+        raise SystemExit("Project not found: " + os.path.join(folder, "project.json"))
     with open(os.path.join(folder, "project.json"), encoding="utf-8-sig") as f:
         return folder, json.load(f)
 

@@ -326,6 +326,95 @@ def update_model(args, key, value):
     return {"Payload": json.dumps(version), "Error": ""}
 
 
+# ---------- analyses ----------
+
+def rect_polygon(rect):
+    x, y, w, h = (int(rect.get(k) or rect.get(k.lower()) or 0) for k in ("X", "Y", "W", "H"))
+    return [[[x, y], [x + w, y], [x + w, y + h], [x, y + h], [x, y]]]
+
+
+def iam(args):
+    """Instant analysis: marks the analysed rectangle as an object of the selected structure."""
+    config = json.loads(args["config"])
+    project = config.get("Project") or {}
+    structure = project.get("SelStructureId") or 0
+    polygon = rect_polygon(config.get("Rect") or {})
+    files = [f for f in project.get("Files") or [] if f.get("Id") in (config.get("FileIds") or [])]
+    for index, entry in enumerate(files):
+        webhook(args.get("webhookUrl"), jobId=args["jobId"], progress=str((index + 1) / len(files)))
+        entry["Annotations"] = (entry.get("Annotations") or []) + [
+            {"Id": structure, "GeoJSON": {"type": "MultiPolygon", "coordinates": [polygon]}, "Intensity": 0}]
+    stdout = "%s: %d object(s) added to structure %s" % (config.get("Name"), len(files), structure)
+    return {"Stdout": stdout, "Error": None if files else "No file of the project was selected", "Project": project if files else None}
+
+
+def spectral_analysis(args):
+    """Mean and range of each spectrum the settings carry."""
+    settings = json.loads(args.get("spectralSettings") or "{}")
+    spectra = settings.get("Spectra") or settings.get("spectra") or []
+    result = [{"Mean": sum(s) / len(s), "Min": min(s), "Max": max(s)} for s in spectra if s]
+    webhook(args.get("webhookUrl"), jobId=str(settings.get("JobId") or settings.get("jobId") or ""), progress="1")
+    return {"Success": True, "Spectra": result}
+
+
+def tile_export(args):
+    """One tile per annotated object of the requested files: its bounds and the image it lies on."""
+    export = json.loads(args["exportObject"])
+    project_id = export.get("ProjectId") or export.get("projectId")
+    file_ids = export.get("FileIds") or export.get("fileIds") or [export.get("FileId") or export.get("fileId")]
+    structures = export.get("StructureIds") or export.get("structureIds")
+    target = os.path.join(SETTINGS.get("GalleryOutputPath") or temp_path("gallery"), "tiles", project_id)
+    os.makedirs(target, exist_ok=True)
+    tiles = []
+    for index, file_id in enumerate(file_ids):
+        for annotation in read_annotations(project_id, file_id):
+            if structures is None or annotation.get("Id") in structures:
+                tiles += [dict(bounds(p), fileId=file_id, structureId=annotation.get("Id")) for p in polygons(annotation)]
+        webhook(args.get("webhookUrl"), jobId=args["jobId"], progress=str((index + 1) / len(file_ids)))
+    with open(os.path.join(target, "tiles.json"), "w") as f:
+        json.dump(tiles, f)
+    webhook(args.get("webhookUrl"), jobId=args["jobId"], output="Exported %d tiles to %s" % (len(tiles), target))
+    return {"Success": True, "Count": len(tiles), "Path": target}
+
+
+def glb(triangles):
+    """A binary glTF holding one mesh of the given triangles (lists of three xyz points)."""
+    points = [c for t in triangles for p in t for c in p]
+    data = struct.pack("<%df" % len(points), *points)
+    lows = [min(points[i::3]) for i in range(3)] if points else [0, 0, 0]
+    highs = [max(points[i::3]) for i in range(3)] if points else [0, 0, 0]
+    gltf = json.dumps({
+        "asset": {"version": "2.0"}, "scene": 0, "scenes": [{"nodes": [0]}], "nodes": [{"mesh": 0}],
+        "meshes": [{"primitives": [{"attributes": {"POSITION": 0}}]}],
+        "buffers": [{"byteLength": len(data)}], "bufferViews": [{"buffer": 0, "byteLength": len(data)}],
+        "accessors": [{"bufferView": 0, "componentType": 5126, "count": len(points) // 3, "type": "VEC3", "min": lows, "max": highs}],
+    }).encode()
+    gltf += b" " * (-len(gltf) % 4)
+    data += b"\0" * (-len(data) % 4)
+    chunks = struct.pack("<I4s", len(gltf), b"JSON") + gltf + struct.pack("<I4s", len(data), b"BIN\0") + data
+    return struct.pack("<4sII", b"glTF", 2, 12 + len(chunks)) + chunks
+
+
+def object_path(args):
+    return temp_path("projects", args["project_id"], "Object3DModels", args["file_id"] + ".glb")
+
+
+def generate_3dobject(args):
+    """Each annotated polygon extruded over zRange ("min,max") as triangles of its walls."""
+    low, high = (float(v) for v in (args.get("zRange") or "0,1").split(","))
+    triangles = []
+    for annotation in read_annotations(args["project_id"], args["file_id"]):
+        for polygon in polygons(annotation):
+            ring = polygon[0]
+            for (x1, y1), (x2, y2) in zip(ring, ring[1:]):
+                triangles += [[(x1, y1, low), (x2, y2, low), (x2, y2, high)], [(x1, y1, low), (x2, y2, high), (x1, y1, high)]]
+    body = glb(triangles)
+    os.makedirs(os.path.dirname(object_path(args)), exist_ok=True)
+    with open(object_path(args), "wb") as f:
+        f.write(body)
+    return body, 200, "model/gltf-binary"
+
+
 ROUTES = {
     "is_running": lambda a: True,
     "supported_image_formats": lambda a: FORMATS,
@@ -348,6 +437,11 @@ ROUTES = {
     "get_model_metadata": get_model_metadata,
     "update_model_structure_indices": lambda a: update_model(a, "structure_indices", json.loads(a["structure_indices"])),
     "update_model_inference_option": lambda a: update_model(a, a["option"], a["value"] == "true"),
+    "iam": iam,
+    "spectral_analysis": spectral_analysis,
+    "tileExport": tile_export,
+    "generate_3dobject": generate_3dobject,
+    "check_3dobject": lambda a: os.path.exists(object_path(a)),
 }
 
 

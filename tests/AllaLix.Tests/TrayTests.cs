@@ -84,6 +84,7 @@ namespace AllaLix.Tests
                 for (var attempt = 0; attempt < 100 && !Answers(alive); attempt++)
                     Thread.Sleep(100);
                 Check(Answers(alive), "server answers");
+                Pump(() => File.Exists(BrowserLog) && File.ReadAllText(BrowserLog).Contains("xdg-open http://localhost:" + port));
                 Check(File.ReadAllText(BrowserLog).Contains("xdg-open http://localhost:" + port), "browser opened");
                 icon.Display();
 

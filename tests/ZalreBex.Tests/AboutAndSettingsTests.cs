@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using ZalreBex.Helpers;
 using static ZalreBex.Tests.ServerFixture;
 
 namespace ZalreBex.Tests
@@ -57,7 +58,8 @@ namespace ZalreBex.Tests
         {
             var client = _server.Factory.CreateClient();
             var storage = Path.GetFullPath("storage2") + "/";
-            var saved = Read(client.PostAsync("api/About/appsettingslicensing", Json(new { StoragePath = storage, TempPath = Path.GetFullPath("temp") + "/", IISPort = 8190, LicenseKey = "not a key", Localhost = true })).Result);
+            var gallery = AppSettings.Load().GalleryOutputPath;
+            var saved = Read(client.PostAsync("api/About/appsettingslicensing", Json(new { StoragePath = storage, TempPath = Path.GetFullPath("temp") + "/", GalleryOutputPath = gallery, IISPort = 8190, LicenseKey = "not a key", Localhost = true })).Result);
             Assert.False((bool)saved["storagePath"]);
             var file = JObject.Parse(File.ReadAllText("appsettings.json"));
             Assert.Equal(8190, (int)file["AppSettings"]["IISPort"]);
@@ -67,7 +69,7 @@ namespace ZalreBex.Tests
             var admin = _server.Client();
             admin.PostAsync("api/Admin/importsettings", Json(new { ImporterStart = "01:00", ImporterEnd = "02:00", ImporterFolders = "incoming" })).Wait();
             Assert.Equal("incoming", (string)JObject.Parse(File.ReadAllText("appsettings.json"))["AppSettings"]["ImporterFolders"]);
-            admin.PostAsync("api/Admin/appsettings", Json(new { StoragePath = storage, TempPath = Path.GetFullPath("temp") + "/", SchedulerStart = "03:00", SchedulerEnd = "04:00" })).Wait();
+            admin.PostAsync("api/Admin/appsettings", Json(new { StoragePath = storage, TempPath = Path.GetFullPath("temp") + "/", GalleryOutputPath = gallery, SchedulerStart = "03:00", SchedulerEnd = "04:00" })).Wait();
             var settings = Read(_server.Client().GetAsync("api/Admin/appsettings").Result);
             Assert.Equal("03:00", (string)settings["schedulerStart"]);
             Assert.Equal("01:00", (string)Read(_server.Client().GetAsync("api/Admin/importsettings").Result)["importerStart"]);

@@ -37,7 +37,10 @@ namespace ZalreBex.Tests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(Root, name));
             Directory.CreateDirectory(Path.Combine(Root, "Documents", "Workflows"));
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Documents", "Workflows", "Placeholder.pdf"), Path.Combine(Root, "Documents", "Workflows", "Placeholder.pdf"));
+            // The module types and the modules the server runs from AppPath, as ./run.sh lays them out.
             CopyTree(Path.Combine(Top, "stubs", "module-types"), Root);
+            foreach (var module in Directory.GetFiles(Path.Combine(Top, "stubs"), "main.py", SearchOption.AllDirectories))
+                CopyTree(Path.GetDirectoryName(module), Path.Combine(Root, "modules", Path.GetFileName(Path.GetDirectoryName(module))));
             Directory.SetCurrentDirectory(Root);
             Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_BELTADOR-KIT", Root);
             Factory = new WebApplicationFactory<Program>();

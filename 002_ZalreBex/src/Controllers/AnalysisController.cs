@@ -39,7 +39,6 @@ namespace ZalreBex.Controllers
         private readonly string PYTHON_PATH;
         private readonly IHubContext<JobProgressHub> _hubContext;
 
-        private static volatile int JobProcessId = -1;
         private static volatile bool JobAborted = false;
 
         public AnalysisController(IPythonService pythonService, DatabaseContext databaseContext, IQueue queue, IHubContext<JobProgressHub> hubContext, IOptions<AppSettings> configuration)
@@ -119,10 +118,10 @@ namespace ZalreBex.Controllers
             return result;
         }
         [HttpPost("pcaupdate")]
-        public object requestSpectraData(object spectralSettings)
+        public async Task<object> requestSpectraData(object spectralSettings)
         {
             var webhookUrl = $"{Request.Scheme}://{Request.Host}{Url.Action("webhook")}";
-            var retSpectraData = Task.Run<object>(() => PerformBackgroundSpectralAnalysis(spectralSettings, webhookUrl));
+            var retSpectraData = await Task.Run<object>(() => PerformBackgroundSpectralAnalysis(spectralSettings, webhookUrl));
             return retSpectraData;
         }
 
@@ -236,7 +235,8 @@ namespace ZalreBex.Controllers
             {
                 try
                 {
-                    var p = Process.GetProcessById(JobProcessId);
+                    // The module process JobScheduler runs for this project.
+                    var p = JobScheduler.runningProcessJobId == id ? JobScheduler.runningProcess : throw new InvalidOperationException("Another job is running");
                     // https://stackoverflow.com/questions/2206406/cancelling-an-executing-process-started-with-processstart?lq=1
                     JobAborted = true;
                     p.Kill();
