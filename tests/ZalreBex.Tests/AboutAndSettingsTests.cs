@@ -21,7 +21,7 @@ namespace ZalreBex.Tests
         [Fact]
         public void AboutAnswersVersionNotesDocumentsAndLogs()
         {
-            var client = _server.Factory.CreateClient();
+            var client = _server.Anonymous();
             Assert.Equal("I'm alive!", client.GetStringAsync("api/About/is_alive").Result);
             Assert.False(string.IsNullOrEmpty((string)Read(client.GetAsync("api/About/version").Result)["version"]));
             Assert.Equal("Docker", client.GetStringAsync("api/About/os").Result);
@@ -45,7 +45,7 @@ namespace ZalreBex.Tests
         [Fact]
         public void LicensingInfoAndActivationShowTheRefusalAndTheNodeId()
         {
-            var client = _server.Factory.CreateClient();
+            var client = _server.Anonymous();
             var info = Read(client.GetAsync("api/About/licensingInfo").Result);
             Assert.Contains((string)info["message"], new[] { "No license key is set.", "The license key could not be verified." });
             Assert.Empty((JArray)info["activeModules"]);
@@ -56,7 +56,7 @@ namespace ZalreBex.Tests
         [Fact]
         public void SettingsWrittenThroughTheApiReachTheFile()
         {
-            var client = _server.Factory.CreateClient();
+            var client = _server.Anonymous();
             var storage = Path.GetFullPath("storage2") + "/";
             var gallery = AppSettings.Load().GalleryOutputPath;
             var saved = Read(client.PostAsync("api/About/appsettingslicensing", Json(new { StoragePath = storage, TempPath = Path.GetFullPath("temp") + "/", GalleryOutputPath = gallery, IISPort = 8190, LicenseKey = "not a key", Localhost = true })).Result);

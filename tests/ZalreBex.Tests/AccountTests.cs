@@ -21,7 +21,7 @@ namespace ZalreBex.Tests
         [Fact]
         public void LoginIsRefusedByTheLicenceCheckAndAWrongPasswordSaysSo()
         {
-            var client = _server.Factory.CreateClient();
+            var client = _server.Anonymous();
             var ok = client.PostAsync("api/Users/authenticate", Json(new { Email = Admin, Password = "admin" })).Result;
             Assert.Equal(HttpStatusCode.Conflict, ok.StatusCode);
             Assert.False(string.IsNullOrEmpty((string)Read(ok)["value"]["token"]));
@@ -43,7 +43,7 @@ namespace ZalreBex.Tests
             var adminId = _server.Service(s => ((IUserService)s.GetService(typeof(IUserService))).GetAll().First(u => u.Email == Admin).Id);
             Assert.Equal(HttpStatusCode.Forbidden, user.GetAsync($"api/Users/{adminId}").Result.StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, user.GetAsync("api/Users").Result.StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, _server.Factory.CreateClient().GetAsync("api/Users").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, _server.Anonymous().GetAsync("api/Users").Result.StatusCode);
 
             var admin = _server.Client();
             Assert.Equal(HttpStatusCode.OK, admin.GetAsync($"api/Users/{me["id"]}").Result.StatusCode);

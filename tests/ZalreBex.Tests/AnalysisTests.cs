@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,30 +34,6 @@ namespace ZalreBex.Tests
         });
 
         private static string Folder(Guid id) => Path.Combine(AppSettings.Load().TempPath, "projects", id.ToString());
-
-        /// <summary>Messages a job's SignalR group receives.</summary>
-        private (HubConnection Hub, BlockingCollection<(string Kind, string Body)> Messages) Listen(string group)
-        {
-            var messages = new BlockingCollection<(string, string)>();
-            var hub = new HubConnectionBuilder().WithUrl(_server.Factory.Server.BaseAddress + "jobProgressHub", o =>
-            {
-                o.HttpMessageHandlerFactory = _ => _server.Factory.Server.CreateHandler();
-                o.Transports = Microsoft.AspNetCore.Http.Connections.HttpTransportType.LongPolling;
-            }).Build();
-            foreach (var kind in new[] { "Progress", "StandardOutput", "Result" })
-                hub.On<System.Text.Json.JsonElement>(kind, e => messages.Add((kind, e.GetRawText())));
-            hub.StartAsync().Wait();
-            hub.InvokeAsync("AssociateJob", group).Wait();
-            return (hub, messages);
-        }
-
-        private static (string Kind, string Body) Next(BlockingCollection<(string Kind, string Body)> messages, string kind)
-        {
-            while (messages.TryTake(out var message, TimeSpan.FromSeconds(20)))
-                if (message.Kind == kind)
-                    return message;
-            throw new TimeoutException("No " + kind + " message");
-        }
 
         [Fact]
         public void TheSchedulerRunsThePendingProjectsModuleAndLogsIt()
@@ -139,15 +113,16 @@ namespace ZalreBex.Tests
             var config = new InstantAnalysisConfig { Name = "count_cells", ProjectId = id.ToString(), FileIds = new[] { fileId.ToString() }, Project = project, Rect = new InstantAnalysisConfig.Rectangle { X = 1, Y = 2, W = 3, H = 4 } };
             Assert.False(string.IsNullOrEmpty((string)Read(_server.Client().PostAsync("api/Analysis/iam", Json(config)).Result)["jobId"]));
 
-            var (hub, messages) = Listen("instant-job");
+            var (hub, messages) = _server.Listen("AssociateJob", "instant-job", "Progress", "StandardOutput", "Result");
             using (var scope = _server.Factory.Services.CreateScope())
             {
                 var controller = ActivatorUtilities.CreateInstance<AnalysisController>(scope.ServiceProvider);
                 var run = (System.Threading.Tasks.Task)typeof(AnalysisController).GetMethod("PerformBackgroundIAMFlask", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(controller, new object[] { "instant-job", config, _server.Factory.Server.BaseAddress + "api/Analysis/webhook" });
+                    .Invoke(controller, new object[] { "instant-job", config, _server.BaseAddress + "api/Analysis/webhook" });
                 run.Wait();
             }
-            var result = JObject.Parse(Next(messages, "Result").Body);
+            Assert.Equal("\"1.0\"", Next(messages, "Progress").ToString(Newtonsoft.Json.Formatting.None));
+            var result = (JObject)Next(messages, "Result");
             var added = result["project"]["files"][0]["annotations"].Last;
             Assert.Equal(2, (int)added["id"]);
             Assert.Equal("[[[1,2],[4,2],[4,6],[1,6],[1,2]]]", added["geoJSON"]["coordinates"][0].ToString(Newtonsoft.Json.Formatting.None));
@@ -155,10 +130,10 @@ namespace ZalreBex.Tests
             // The analysis server's webhook calls are relayed to the job's group.
             var client = _server.Client();
             client.GetAsync("api/Analysis/webhook?jobId=instant-job&progress=0.5&output=half").Wait();
-            Assert.Equal("\"0.5\"", Next(messages, "Progress").Body);
-            Assert.Equal("\"half\"", Next(messages, "StandardOutput").Body);
+            Assert.Equal("\"0.5\"", Next(messages, "Progress").ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("\"half\"", Next(messages, "StandardOutput").ToString(Newtonsoft.Json.Formatting.None));
             client.GetAsync("api/Analysis/webhook?jobId=instant-job&error=failed").Wait();
-            Assert.Equal("failed", (string)JObject.Parse(Next(messages, "Result").Body)["error"]);
+            Assert.Equal("failed", (string)Next(messages, "Result")["error"]);
             hub.DisposeAsync().AsTask().Wait();
         }
 
@@ -178,7 +153,7 @@ namespace ZalreBex.Tests
             var config = new InstantAnalysisConfig { Name = "active_learning", ProjectId = id.ToString(), Project = project.ToObject<ProjectModel>(), Rect = new InstantAnalysisConfig.Rectangle { X = 0, Y = 0, W = 5, H = 5 } };
             Assert.False(string.IsNullOrEmpty((string)Read(_server.Client().PostAsync("api/Analysis/alm", Json(config)).Result)["jobId"]));
 
-            var (hub, messages) = Listen("learning-job");
+            var (hub, messages) = _server.Listen("AssociateJob", "learning-job", "Result");
             using (var scope = _server.Factory.Services.CreateScope())
             {
                 var controller = ActivatorUtilities.CreateInstance<AnalysisController>(scope.ServiceProvider);
@@ -188,10 +163,10 @@ namespace ZalreBex.Tests
                 ((System.Threading.Tasks.Task)typeof(AnalysisController).GetMethod("PerformBackgroundALM", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(controller, new object[] { "learning-job", config })).Wait();
             }
-            var coordinates = JObject.Parse(Next(messages, "Result").Body)["output"]["coordinates"];
+            var coordinates = Next(messages, "Result")["output"]["coordinates"];
             Assert.Equal(new[] { "Nuclei", "Nuclei", "Vessels" }, coordinates.Select(c => (string)c["label"]).OrderBy(l => l));
             Assert.Equal("Base ROI", (string)coordinates[0]["parentLabel"]);
-            Assert.Equal("Unknown module", (string)JObject.Parse(Next(messages, "Result").Body)["error"]);
+            Assert.Equal("Unknown module", (string)Next(messages, "Result")["error"]);
             hub.DisposeAsync().AsTask().Wait();
         }
 
@@ -205,11 +180,11 @@ namespace ZalreBex.Tests
             Assert.True(Eventually(() => File.Exists(tiles)));
             Assert.Equal(3, JArray.Parse(File.ReadAllText(tiles)).Count);
 
-            var (hub, messages) = Listen("tile-job");
+            var (hub, messages) = _server.Listen("AssociateJob", "tile-job", "Progress", "Result");
             client.GetAsync("api/Project/webhook?jobId=tile-job&progress=0.5").Wait();
-            Assert.Equal("\"0.5\"", Next(messages, "Progress").Body);
+            Assert.Equal("\"0.5\"", Next(messages, "Progress").ToString(Newtonsoft.Json.Formatting.None));
             client.GetAsync("api/Project/webhook?jobId=tile-job&error=disk%20full").Wait();
-            Assert.Equal("disk full", (string)JObject.Parse(Next(messages, "Result").Body)["payload"]);
+            Assert.Equal("disk full", (string)Next(messages, "Result")["payload"]);
             hub.DisposeAsync().AsTask().Wait();
         }
 

@@ -69,27 +69,13 @@ namespace ZalreBex.Tests
         [Fact]
         public void LocalCallersStopAndStartThePythonHelpers()
         {
-            HttpStatusCode Toggle(IPAddress remote, out bool running)
-            {
-                var response = _server.Factory.Server.SendAsync(context =>
-                {
-                    context.Request.Method = "POST";
-                    context.Request.Path = "/api/About/toggle_python_tasks";
-                    context.Request.Host = new Microsoft.AspNetCore.Http.HostString("beltador.example");
-                    context.Connection.RemoteIpAddress = remote;
-                }).Result.Response;
-                var body = new StreamReader(response.Body).ReadToEnd();
-                running = body.Length > 0 && (bool)JObject.Parse(body)["pythonTasksLocked"];
-                return (HttpStatusCode)response.StatusCode;
-            }
+            bool Toggle() => (bool)Read(_server.Anonymous().PostAsync("api/About/toggle_python_tasks", null).Result)["pythonTasksLocked"];
 
-            Assert.Equal(HttpStatusCode.Forbidden, Toggle(IPAddress.Parse("192.0.2.7"), out _));
+            Assert.IsType<Microsoft.AspNetCore.Mvc.ForbidResult>(_server.CallFromAnotherMachine<ZalreBex.Controllers.AboutController>(c => c.TogglePythonTasks()));
             Assert.True(AnalysisServerAnswers());
-            Assert.Equal(HttpStatusCode.OK, Toggle(IPAddress.Loopback, out var running));
-            Assert.False(running);
+            Assert.False(Toggle());
             Assert.False(AnalysisServerAnswers());
-            Toggle(IPAddress.Loopback, out running);
-            Assert.True(running);
+            Assert.True(Toggle());
             Assert.True(Eventually(AnalysisServerAnswers));
         }
     }

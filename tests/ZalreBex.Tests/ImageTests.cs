@@ -129,21 +129,9 @@ namespace ZalreBex.Tests
         [Fact]
         public void ReloadingPythonSettingsIsForLocalCallersAndReachesTheAnalysisServer()
         {
-            var local = _server.Factory.Server.SendAsync(context =>
-            {
-                context.Request.Method = "POST";
-                context.Request.Path = "/api/About/reload_python_settings";
-                context.Connection.RemoteIpAddress = IPAddress.Loopback;
-            }).Result;
-            Assert.Equal(AppSettings.Load().TempPath, (string)JObject.Parse(new StreamReader(local.Response.Body).ReadToEnd())["TempPath"]);
-            var remote = _server.Factory.Server.SendAsync(context =>
-            {
-                context.Request.Method = "POST";
-                context.Request.Path = "/api/About/reload_python_settings";
-                context.Connection.RemoteIpAddress = IPAddress.Parse("192.0.2.7");
-                context.Request.Host = new Microsoft.AspNetCore.Http.HostString("beltador.example");
-            }).Result;
-            Assert.Equal(403, remote.Response.StatusCode);
+            var local = Read(_server.Anonymous().PostAsync("api/About/reload_python_settings", null).Result);
+            Assert.Equal(AppSettings.Load().TempPath, (string)local["TempPath"]);
+            Assert.IsType<Microsoft.AspNetCore.Mvc.ForbidResult>(_server.CallFromAnotherMachine<ZalreBex.Controllers.AboutController>(c => c.ReloadPythonSettings().Result));
             Assert.Equal(HttpStatusCode.OK, _server.Client().PostAsync("api/Project/init_python_modules", null).Result.StatusCode);
         }
     }

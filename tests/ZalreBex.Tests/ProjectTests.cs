@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalreBex.Helpers;
@@ -64,22 +63,12 @@ namespace ZalreBex.Tests
             Assert.Equal(DateTime.Now.Year, ((DateTime)listed["changeDateTime"]).Year);
             Assert.DoesNotContain(Read(_server.Client(StandardUser).GetAsync("api/Project/list").Result)["projects"], p => (Guid)p["id"] == id);
 
-            var updates = new System.Collections.Concurrent.BlockingCollection<JObject>();
-            var hub = new HubConnectionBuilder().WithUrl(_server.Factory.Server.BaseAddress + "jobProgressHub", o =>
-            {
-                o.HttpMessageHandlerFactory = _ => _server.Factory.Server.CreateHandler();
-                o.Transports = Microsoft.AspNetCore.Http.Connections.HttpTransportType.LongPolling;
-            }).Build();
-            hub.On<System.Text.Json.JsonElement>("ProjectListUpdated", e => updates.Add(JObject.Parse(e.GetRawText())));
-            hub.StartAsync().Wait();
-            hub.InvokeAsync("AssociateProjectList", me).Wait();
+            var (hub, updates) = _server.Listen("AssociateProjectList", me, "ProjectListUpdated");
 
             Assert.Equal(HttpStatusCode.OK, client.PostAsync("api/Project/cancel", Json(id)).Result.StatusCode);
-            Assert.True(updates.TryTake(out var update, TimeSpan.FromSeconds(30)));
-            Assert.Equal("cancel", (string)update["state"]);
+            Assert.Equal("cancel", (string)Next(updates, "ProjectListUpdated")["state"]);
             JobScheduler.Cancel();
-            Assert.True(updates.TryTake(out update, TimeSpan.FromSeconds(30)));
-            Assert.Equal("ready", (string)update["state"]);
+            Assert.Equal("ready", (string)Next(updates, "ProjectListUpdated")["state"]);
             hub.DisposeAsync().AsTask().Wait();
         }
 
@@ -246,7 +235,7 @@ namespace ZalreBex.Tests
             client.PostAsync("api/Project/import_project_types", new MultipartFormDataContent { { new ByteArrayContent(exported), "file", "types.zip" } }).Wait();
             Assert.True(File.Exists(Path.Combine(_server.Root, "projects", "Mine.json")));
             client.PostAsync("api/Project/delete_project_module_type?name=Mine", null).Wait();
-            Assert.ThrowsAny<Exception>(() => client.PostAsync("api/Project/delete_project_module_type?name=../appsettings", null).Result);
+            Assert.Equal(HttpStatusCode.InternalServerError, client.PostAsync("api/Project/delete_project_module_type?name=../appsettings", null).Result.StatusCode);
             Assert.True(File.Exists(Path.Combine(_server.Root, "appsettings.json")));
         }
 

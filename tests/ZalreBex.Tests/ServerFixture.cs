@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -25,6 +26,7 @@ namespace ZalreBex.Tests
         public const string StandardUser = "user@imaging-lab.example";
         public string Root { get; }
         public WebApplicationFactory<Program> Factory { get; }
+        public Uri BaseAddress { get; }
         /// <summary>The repository; ./run.sh layout has laid out run/ and /app/BELTADOR-KIT.</summary>
         public static string Top { get; } = FindTop();
         private System.Diagnostics.Process _analysisServer;
@@ -44,6 +46,10 @@ namespace ZalreBex.Tests
             Directory.SetCurrentDirectory(Root);
             Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_BELTADOR-KIT", Root);
             Factory = new WebApplicationFactory<Program>();
+            // A real server on 127.0.0.1, so the helpers' webhooks reach it.
+            Factory.UseKestrel(options => options.Listen(System.Net.IPAddress.Loopback, 0));
+            Factory.StartServer();
+            BaseAddress = Factory.CreateClient().BaseAddress;
             using var scope = Factory.Services.CreateScope();
             DatabaseContext.Initialize(scope.ServiceProvider.GetRequiredService<DatabaseContext>());
 
@@ -104,6 +110,46 @@ namespace ZalreBex.Tests
         {
             var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3.7", "main.py server") { WorkingDirectory = Path.Combine(Top, "stubs", "beltador") });
             return Eventually(AnalysisServerAnswers) ? process : throw new InvalidOperationException("The analysis server stand-in did not start");
+        }
+
+        /// <summary>A client without a token.</summary>
+        public HttpClient Anonymous() => Factory.CreateClient();
+
+        /// <summary>
+        /// Calls an action of a controller as a request from another machine (remote address and
+        /// host), which a test on 127.0.0.1 cannot send.
+        /// </summary>
+        public object CallFromAnotherMachine<TController>(Func<TController, object> action) where TController : Microsoft.AspNetCore.Mvc.ControllerBase
+        {
+            using var scope = Factory.Services.CreateScope();
+            var controller = ActivatorUtilities.CreateInstance<TController>(scope.ServiceProvider);
+            var context = new Microsoft.AspNetCore.Http.DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            context.Connection.RemoteIpAddress = System.Net.IPAddress.Parse("192.0.2.7");
+            context.Connection.LocalIpAddress = System.Net.IPAddress.Parse("192.0.2.1");
+            context.Request.Host = new Microsoft.AspNetCore.Http.HostString("beltador.example");
+            controller.ControllerContext = new Microsoft.AspNetCore.Mvc.ControllerContext { HttpContext = context };
+            return action(controller);
+        }
+
+        /// <summary>Messages a SignalR group receives.</summary>
+        public (HubConnection Hub, System.Collections.Concurrent.BlockingCollection<(string Kind, string Body)> Messages) Listen(string method, string group, params string[] kinds)
+        {
+            var messages = new System.Collections.Concurrent.BlockingCollection<(string, string)>();
+            var hub = new HubConnectionBuilder().WithUrl(BaseAddress + "jobProgressHub").Build();
+            foreach (var kind in kinds)
+                hub.On<System.Text.Json.JsonElement>(kind, e => messages.Add((kind, e.GetRawText())));
+            hub.StartAsync().Wait();
+            hub.InvokeAsync(method, group).Wait();
+            return (hub, messages);
+        }
+
+        /// <summary>The next message of a kind, skipping others.</summary>
+        public static JToken Next(System.Collections.Concurrent.BlockingCollection<(string Kind, string Body)> messages, string kind)
+        {
+            while (messages.TryTake(out var message, TimeSpan.FromSeconds(30)))
+                if (message.Kind == kind)
+                    return JToken.Parse(message.Body);
+            throw new TimeoutException("No " + kind + " message");
         }
 
         /// <summary>A client carrying the token that UserService issues, as a licensed login would hand out.</summary>
