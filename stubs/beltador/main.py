@@ -5,8 +5,10 @@
 #                                   files it names.
 #   main.py import --file_id= --filename= --scene=
 #                                   writes TempPath/files/<id>/ as the viewer reads it.
+# It learns TempPath from appsettings.json two folders up (or BELTADOR_APPSETTINGS), as the real one.
 # What it does not do: microscopy formats (.nd2, .zvi, .czi, ...), pyramids, AI training and 3D
-# reconstruction. Without an image library it reads sizes from PNG, JPEG, GIF and TIFF headers and
+# reconstruction (a training walks its epochs and writes the files the server reads; a 3D object
+# is the annotations extruded). Without an image library it reads sizes from PNG, JPEG, GIF and TIFF headers and
 # serves the source image's own bytes as its one tile and its thumbnail; any other format ends in
 # a clear error.
 import cgi
@@ -17,6 +19,7 @@ import shutil
 import struct
 import sys
 import threading
+import time
 import urllib.parse
 import urllib.request
 import zlib
@@ -299,30 +302,38 @@ def export_gallery(args):
         summary.setdefault(str(annotation.get("Id")), []).extend(bounds(p) for p in polygons(annotation))
     if entry.get("SourcePath") and os.path.exists(entry["SourcePath"]):
         shutil.copyfile(entry["SourcePath"], os.path.join(target, os.path.basename(entry["SourcePath"])))
-    with open(os.path.join(target, "objects.json"), "w") as f:
-        json.dump(summary, f)
+    write_json(os.path.join(target, "objects.json"), summary)
     return {"Payload": target, "Error": ""}
 
 
-def model_data_file(model_path):
-    return model_path if model_path.endswith(".json") else os.path.join(model_path, "data.json")
+def catalog_path():
+    return temp_path("custom_models", "unverified_models", "data.json")
+
+
+def read_catalog():
+    if not os.path.exists(catalog_path()):
+        return []
+    with open(catalog_path(), encoding="utf-8-sig") as f:
+        return json.load(f)
 
 
 def get_model_metadata(args):
-    with open(model_data_file(args["model_path"]), encoding="utf-8-sig") as f:
-        return {"Payload": f.read(), "Error": ""}
+    """The catalog entry of the model whose folder model_path names."""
+    name = os.path.basename(os.path.normpath(args["model_path"]))
+    entry = next((m for m in read_catalog() if m.get("name") == name), None)
+    return {"Payload": json.dumps(entry), "Error": ""} if entry else {"Payload": "", "Error": "Model not in the catalog: " + name}
 
 
 def update_model(args, key, value):
-    path = model_data_file(args["model_path"])
-    with open(path, encoding="utf-8-sig") as f:
-        data = json.load(f)
-    if data.get("name", args["model_name"]) != args["model_name"]:
-        return {"Payload": "", "Error": "Model name does not match " + path}
-    version = data.setdefault("versions", {}).setdefault(args["version_label"], {})
+    catalog = read_catalog()
+    entry = next((m for m in catalog if m.get("name") == args["model_name"]), None)
+    if entry is None:
+        return {"Payload": "", "Error": "Model not in the catalog: " + args["model_name"]}
+    version = next((v for v in entry.setdefault("versions", []) if v.get("version") == args["version_label"]), None)
+    if version is None:
+        return {"Payload": "", "Error": "No version %s of %s" % (args["version_label"], args["model_name"])}
     version[key] = value
-    with open(path, "w") as f:
-        json.dump(data, f, indent=2)
+    write_json(catalog_path(), catalog)
     return {"Payload": json.dumps(version), "Error": ""}
 
 
@@ -415,6 +426,179 @@ def generate_3dobject(args):
     return body, 200, "model/gltf-binary"
 
 
+# ---------- AI training ----------
+# Nothing is learnt here: a "training" walks the requested epochs (EPOCH_SECONDS each), with a loss
+# computed from the dataset it built from the project's annotations, and writes the files the
+# server reads: training_status.json, the dataset, the model folder and its catalog entry.
+
+EPOCH_SECONDS = 0.2
+TRAINING = {"jobId": None, "projectId": None, "stop": False, "abortDataset": False}
+TRAINING_LOCK = threading.Lock()
+
+
+def now():
+    return time.strftime("%Y-%m-%dT%H:%M:%S%z")
+
+
+def write_json(path, value):
+    os.makedirs(os.path.dirname(path), exist_ok=True)
+    with open(path + ".tmp", "w") as f:
+        json.dump(value, f, indent=2)
+    os.replace(path + ".tmp", path)
+
+
+def scheduler_update(job_id, active, **fields):
+    """Keeps the job's entry in the training queue file the server shows (custom_models/training_scheduler.json)."""
+    path = temp_path("custom_models", "training_scheduler.json")
+    if not os.path.exists(path):
+        return
+    with open(path, encoding="utf-8-sig") as f:
+        state = json.load(f)
+    for item in state.get("items") or []:
+        if item.get("jobId") == job_id:
+            item.update(fields, lastUpdatedAt=now())
+    state["activeTrainingJobId"] = job_id if active else None
+    write_json(path, state)
+
+
+def project_files(project_id):
+    with open(temp_path("projects", project_id, "project.json"), encoding="utf-8-sig") as f:
+        project = json.load(f)
+    return project, project.get("Files") or []
+
+
+def selected_structures(params, project):
+    chosen = [s.get("id", s.get("Id")) for s in params.get("selStructures") or [] if isinstance(s, dict)]
+    return [s for s in project.get("Structures") or [] if s.get("Id") in chosen or (not chosen and s.get("Id") != 0)]
+
+
+def build_dataset(project_id, project, files, structures, status):
+    """Each file's image and a label file of its objects' normalised outlines, per split."""
+    root = temp_path("projects", project_id, "dataset")
+    classes = {s["Id"]: index for index, s in enumerate(structures)}
+    counts = {"train": 0, "valid": 0}
+    for index, entry in enumerate(files):
+        if TRAINING["abortDataset"]:
+            return None
+        width, height = image_size(entry["SourcePath"])[:2]
+        lines = ["%d %s" % (classes[a["Id"]], " ".join("%.5f %.5f" % (x / width, y / height) for x, y in p[0]))
+                 for a in read_annotations(project_id, entry["Id"]) if a.get("Id") in classes for p in polygons(a)]
+        for split in (["train", "valid"] if len(files) == 1 else ["valid" if index % 5 == 4 else "train"]):
+            os.makedirs(os.path.join(root, split, "images"), exist_ok=True)
+            os.makedirs(os.path.join(root, split, "labels"), exist_ok=True)
+            shutil.copyfile(entry["SourcePath"], os.path.join(root, split, "images", entry["Id"] + os.path.splitext(entry["SourcePath"])[1]))
+            with open(os.path.join(root, split, "labels", entry["Id"] + ".txt"), "w") as f:
+                f.write("\n".join(lines))
+            counts[split] += len(lines)
+        status["dataset"] = {"creating": True, "overallProgress": 100.0 * (index + 1) / len(files)}
+        write_json(temp_path("projects", project_id, "training_status.json"), status)
+    write_json(os.path.join(root, "annotation_classes.json"), {str(index): s.get("Label") for s, index in zip(structures, range(len(structures)))})
+    return counts
+
+
+def ai_train(args):
+    params = json.loads(args["parameterCfg"])
+    project_id, job_id = args["projectId"], args["jobId"]
+    with TRAINING_LOCK:
+        if TRAINING["jobId"]:
+            return {"Success": False, "Error": "A training is running: " + TRAINING["jobId"]}
+        TRAINING.update(jobId=job_id, projectId=project_id, stop=False, abortDataset=False)
+    status_path = temp_path("projects", project_id, "training_status.json")
+    model_name = "Custom - " + params.get("metaData", {}).get("modelName", "model")
+    scheduler_update(job_id, True, status="preparing_dataset")
+    status = {"jobId": job_id, "projectId": project_id, "modelName": params.get("metaData", {}).get("modelName"),
+              "modelType": params.get("modelType"), "datasetOnly": bool(params.get("datasetOnly")), "phase": "creating_dataset",
+              "startedAt": now(), "heartbeatAt": now(), "trainingFinished": False, "trainingSuccessful": False}
+    try:
+        project, files = project_files(project_id)
+        structures = selected_structures(params, project)
+        counts = build_dataset(project_id, project, files, structures, status)
+        status["dataset"] = {"creating": False, "overallProgress": 100.0}
+        if counts is None or params.get("datasetOnly"):
+            status.update(phase="aborted" if counts is None else "finished", aborted=counts is None,
+                          trainingFinished=True, trainingSuccessful=counts is not None, heartbeatAt=now())
+            write_json(status_path, status)
+            scheduler_update(job_id, False, status="completed" if counts is not None else "failed", finishedAt=now())
+            return {"Success": counts is not None}
+        epochs = int(params.get("advancedSettings", {}).get("epochs") or 3)
+        losses = []
+        for epoch in range(1, epochs + 1):
+            if TRAINING["stop"]:
+                break
+            losses.append(round((1.0 + 1.0 / (1 + counts["train"])) / (1 + epoch), 4))
+            status.update(phase="training", heartbeatAt=now(), training={"epochs": "%d/%d" % (epoch, epochs), "loss": losses[-1]})
+            write_json(status_path, status)
+            scheduler_update(job_id, True, status="training", currentEpoch=epoch, epochsProgress="%d/%d" % (epoch, epochs))
+            webhook(args.get("webhookUrl"), jobId=job_id, progress=str(epoch / epochs))
+            time.sleep(EPOCH_SECONDS)
+        if TRAINING["stop"]:
+            status.update(phase="stopped", trainingFinished=True, trainingSuccessful=False, heartbeatAt=now())
+            write_json(status_path, status)
+            scheduler_update(job_id, False, status="failed", finishedAt=now())
+            return {"Success": False, "Stopped": True}
+        folder = temp_path("custom_models", "unverified_models", model_name)
+        weights = os.path.join(folder, "best_model.pt")
+        write_json(weights, {"model": model_name, "losses": losses, "classes": [s.get("Label") for s in structures]})
+        write_json(os.path.join(folder, "metrics", "training_results.json"), {"epochs": len(losses), "loss": losses})
+        catalog = [m for m in read_catalog() if m.get("name") != model_name] + [{"name": model_name, "verified": False, "versions": [
+            {"modeltype": params.get("modelType"), "version": "001", "structures": [s.get("Label") for s in structures], "epochs": len(losses)}]}]
+        write_json(catalog_path(), catalog)
+        webhook(args.get("webhookUrl"), jobId=job_id, data={
+            "Model": model_name, "WeightsName": "001", "SourcePath": weights, "TrainingObjectsCount": counts["train"],
+            "ValidationObjectsCount": counts["valid"], "ValidationLoss": losses[-1], "ValidationMeanIoU": round(1 - losses[-1], 4),
+            "Epochs": len(losses), "CustomerName": "", "Structure": ",".join(s.get("Label") or "" for s in structures),
+            "BaseWeights": params.get("baseWeights") or "", "Files": {f["Id"]: f.get("FileName") for f in files}, "Datetime": now()})
+        status.update(phase="finished", trainingFinished=True, trainingSuccessful=True, heartbeatAt=now())
+        write_json(status_path, status)
+        scheduler_update(job_id, False, status="completed", finishedAt=now())
+        return {"Success": True}
+    finally:
+        if not status["trainingFinished"]:
+            scheduler_update(job_id, False, status="failed", finishedAt=now())
+        with TRAINING_LOCK:
+            TRAINING.update(jobId=None, projectId=None)
+
+
+def stop_ai_train(args):
+    with TRAINING_LOCK:
+        active = bool(TRAINING["jobId"])
+        TRAINING["stop"] = active
+        TRAINING["abortDataset"] = active and args.get("abort_dataset") == "true"
+    return {"Success": True, "Active": active}
+
+
+def finalize_discontinued_train(args):
+    """A run that ended without finishing: its staged weights are promoted when they exist."""
+    status_path = temp_path("projects", args["projectId"], "training_status.json")
+    if not os.path.exists(status_path) or TRAINING["projectId"] == args["projectId"]:
+        return {"mode": "offline", "result": False, "alreadyFinished": False}
+    with open(status_path) as f:
+        status = json.load(f)
+    folder = temp_path("custom_models", "unverified_models", "Custom - %s" % status.get("modelName"))
+    staged = os.path.exists(os.path.join(folder, "best_model.pt")) or bool(glob.glob(os.path.join(folder, "[0-9][0-9][0-9].pt")))
+    already = bool(status.get("trainingFinished"))
+    if staged:
+        status.update(trainingFinished=True, trainingSuccessful=True, discontinued=False, phase="finished", finalizedAt=now())
+        write_json(status_path, status)
+    return {"mode": "offline", "result": staged, "alreadyFinished": already}
+
+
+def ai_train_preflight(args):
+    """Counts the objects a training of the selected structures would learn from."""
+    params = json.loads(args.get("parameterCfg") or "{}")
+    project, files = project_files(args["projectId"])
+    structures = selected_structures(params, project)
+    counts = {str(s["Id"]): 0 for s in structures}
+    for entry in files:
+        for annotation in read_annotations(args["projectId"], entry["Id"]):
+            if str(annotation.get("Id")) in counts:
+                counts[str(annotation.get("Id"))] += len(polygons(annotation))
+    write_json(temp_path("projects", args["projectId"], "preflight_cache.json"), {"files": len(files), "objects": counts})
+    write_json(temp_path("projects", args["projectId"], "preflight_status.json"), {
+        "state": "done", "done": True, "ratio": 1, "message": "%d objects in %d files" % (sum(counts.values()), len(files))})
+    return {"Success": True}
+
+
 ROUTES = {
     "is_running": lambda a: True,
     "supported_image_formats": lambda a: FORMATS,
@@ -442,6 +626,11 @@ ROUTES = {
     "tileExport": tile_export,
     "generate_3dobject": generate_3dobject,
     "check_3dobject": lambda a: os.path.exists(object_path(a)),
+    "ai_train": ai_train,
+    "stop_ai_train": stop_ai_train,
+    "ai_training_alive": lambda a: {"active": bool(TRAINING["jobId"]), "jobId": TRAINING["jobId"], "projectId": TRAINING["projectId"]},
+    "finalize_discontinued_train": finalize_discontinued_train,
+    "ai_train_preflight": ai_train_preflight,
 }
 
 

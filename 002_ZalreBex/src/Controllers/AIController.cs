@@ -1172,7 +1172,7 @@ namespace ZalreBex.Controllers
             };
 
             _databaseContext.AIModels.Add(aIResult);
-            _databaseContext.SaveChangesAsync();
+            _databaseContext.SaveChanges();
 
             try
             {
