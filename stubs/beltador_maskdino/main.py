@@ -1,6 +1,6 @@
 # STAND-IN for the Mask DINO sidecar modules/beltador_maskdino/main.py (outside this repository).
 # It answers the only call the server makes to it: GET /api/v1/is_running on BELTADOR_MASKDINO_PORT.
-# No model runs here. Python 3 standard library only.
+# No model runs here. Python 3 standard library only. The SAM stand-in serves through it too.
 import os
 import sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
@@ -17,5 +17,10 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
 
-if __name__ == "__main__" and sys.argv[1:2] in (["server"], ["server_debug"]):
-    HTTPServer(("127.0.0.1", int(os.environ.get("BELTADOR_MASKDINO_PORT", "8053"))), Handler).serve_forever()
+def serve(port_variable, default_port):
+    if sys.argv[1:2] in (["server"], ["server_debug"]):
+        HTTPServer(("127.0.0.1", int(os.environ.get(port_variable, default_port))), Handler).serve_forever()
+
+
+if __name__ == "__main__":
+    serve("BELTADOR_MASKDINO_PORT", "8053")

@@ -1,21 +1,12 @@
-# STAND-IN for the SAM sidecar modules/beltador_sam/main.py (outside this repository).
-# It answers the only call the server makes to it: GET /api/v1/is_running on BELTADOR_SAM_PORT.
-# No model runs here. Python 3 standard library only.
+# STAND-IN for the SAM sidecar modules/beltador_sam/main.py (outside this repository). It answers
+# the only call the server makes to it, GET /api/v1/is_running on BELTADOR_SAM_PORT, through the
+# Mask DINO stand-in beside it. No model runs here. Python 3 standard library only.
+import importlib.util
 import os
-import sys
-from http.server import BaseHTTPRequestHandler, HTTPServer
 
+spec = importlib.util.spec_from_file_location("maskdino", os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "beltador_maskdino", "main.py"))
+maskdino = importlib.util.module_from_spec(spec)
+spec.loader.exec_module(maskdino)
 
-class Handler(BaseHTTPRequestHandler):
-    def do_GET(self):
-        known = self.path.split("?")[0] == "/api/v1/is_running"
-        body = b"true" if known else b'{"Error": "Unknown route"}'
-        self.send_response(200 if known else 404)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
-
-if __name__ == "__main__" and sys.argv[1:2] in (["server"], ["server_debug"]):
-    HTTPServer(("127.0.0.1", int(os.environ.get("BELTADOR_SAM_PORT", "8054"))), Handler).serve_forever()
+if __name__ == "__main__":
+    maskdino.serve("BELTADOR_SAM_PORT", "8054")

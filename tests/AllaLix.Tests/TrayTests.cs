@@ -115,13 +115,25 @@ namespace AllaLix.Tests
                 Check(log.Contains("xdg-open http://vendor.example/"), "About");
                 Check(log.Contains("xdg-open web/appsettings.json file"), "Open AppSettings");
                 Check(log.Contains("chrome http://localhost:" + port), "left click");
+
+                // A server that is asked to stop stops its helpers itself.
+                var server = (Process)typeof(ProcessIcon).GetField("ServerProcess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(icon);
+                Process.Start("kill", "-TERM " + server.Id).WaitForExit();
+                Check(server.WaitForExit(30000), "server stopped");
+                Check(!HelpersRunning(), "helpers stopped with the server");
             }
             finally
             {
-                // Exit: Dispose stops the helpers and the server.
                 icon.Dispose();
             }
-            Check(!HelpersRunning() && !Answers("http://127.0.0.1:" + ProcessIcon.GetIisPort() + "/api/About/is_alive"), "Exit stops everything");
+
+            // Exit: Dispose stops the helpers and the server of a running tray.
+            var again = new ProcessIcon();
+            var aliveAgain = "http://127.0.0.1:" + ProcessIcon.GetIisPort() + "/api/About/is_alive";
+            Pump(() => Answers(aliveAgain) && HelpersRunning());
+            again.Dispose();
+            Pump(() => !HelpersRunning() && !Answers(aliveAgain));
+            Check(!HelpersRunning() && !Answers(aliveAgain), "Exit stops everything");
         }
     }
 }
