@@ -121,6 +121,10 @@ namespace ZalreBex.Tests
             Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/merge_project_results", Json(new[] { id })).Result)["error"]);
             Assert.Equal(refusal, (string)Read(client.GetAsync($"api/Project/export_all_annotations_raw?id={id}").Result)["error"]);
             Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/export", Json(new[] { id })).Result)["error"]);
+            Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/export_results", Json(new[] { id })).Result)["error"]);
+            Assert.Equal(HttpStatusCode.InternalServerError, client.GetAsync($"api/Project/export_config?id={id}").Result.StatusCode);
+            var config = new MultipartFormDataContent { { new StringContent("{\"Structures\":[]}"), "file", "project.hsacfg" }, { new StringContent(id.ToString()), "projectIds" } };
+            Assert.Equal(HttpStatusCode.InternalServerError, client.PostAsync("api/Project/import_config", config).Result.StatusCode);
             Assert.Equal(refusal, (string)Read(client.PostAsync("api/Project/merge/preview", Json(new[] { id, other })).Result)["error"]);
             var raw = new MultipartFormDataContent { { new StringContent("[]"), "file", "annotations.json" } };
             Assert.Equal(refusal, (string)Read(client.PostAsync($"api/Project/import_all_annotations_raw?id={id}", raw).Result)["error"]);
@@ -237,6 +241,18 @@ namespace ZalreBex.Tests
             client.PostAsync("api/Project/delete_project_module_type?name=Mine", null).Wait();
             Assert.Equal(HttpStatusCode.InternalServerError, client.PostAsync("api/Project/delete_project_module_type?name=../appsettings", null).Result.StatusCode);
             Assert.True(File.Exists(Path.Combine(_server.Root, "appsettings.json")));
+        }
+
+        [Fact]
+        public void GalleryExportsAreDeletedInsideTheGalleryFolderOnly()
+        {
+            var gallery = AppSettings.Load().GalleryOutputPath;
+            Directory.CreateDirectory(Path.Combine(gallery, "Old export"));
+            var outside = Path.Combine(gallery, "..", "kept");
+            Directory.CreateDirectory(outside);
+            Assert.True((bool)Read(_server.Client().PostAsync("api/Project/deleteGallery", Json(new[] { "Old export", "../kept" })).Result)["success"]);
+            Assert.False(Directory.Exists(Path.Combine(gallery, "Old export")));
+            Assert.True(Directory.Exists(outside));
         }
 
         [Fact]
