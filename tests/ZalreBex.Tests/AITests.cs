@@ -79,6 +79,18 @@ namespace ZalreBex.Tests
             Assert.Empty(Read(_server.Client().GetAsync("api/AI/training_scheduler").Result)["items"]);
             Assert.Equal(new[] { fileId + ".tif" }, Read(_server.Client().GetAsync($"api/Project/list_dataset?projectId={id}").Result)["names"].ToObject<string[]>());
             Assert.Contains(Read(_server.Client().GetAsync("api/AI/custom_models").Result), m => (string)m["model"] == "Custom - Nuclei finder");
+
+            var renamed = Read(_server.Client().PostAsync($"api/AI/training_model_name?projectId={id}", Json(new { oldName = "Nuclei finder", newName = "Nuclei seeker" })).Result);
+            Assert.True((bool?)renamed["success"] == true, renamed.ToString());
+            Assert.True(File.Exists(Path.Combine(Models, "unverified_models", "Custom - Nuclei seeker", "001.pt")));
+            Assert.Equal(HttpStatusCode.Conflict, _server.Client().PostAsync($"api/AI/training_model_name?projectId={id}", Json(new { oldName = "Nuclei finder", newName = "Other" })).Result.StatusCode);
+        }
+
+        [Fact]
+        public void WithoutAGpuCudaAndGpuUsageSaySo()
+        {
+            Assert.False((bool)Read(_server.Client().GetAsync("api/AI/cuda_status").Result)["CudaAvailable"]);
+            Assert.Empty(Read(_server.Client().GetAsync("api/AI/gpu_usage").Result)["gpus"]);
         }
 
         private void AIModelRow(string jobId, out ZalreBex.Database.Models.AIModel row)

@@ -95,7 +95,10 @@ namespace ZalreBex.Tests
             var client = _server.Client();
             client.GetAsync("api/Project/image_thumbnail?path=view/broken.nd2").Wait();
             var id = _server.Service(s => ((DatabaseContext)s.GetService(typeof(DatabaseContext))).Files.Single(f => f.SourcePath == path).Id);
-            var response = client.GetAsync($"api/rendering/load_image?id={id}&jobId=job").Result;
+            var (hub, messages) = _server.Listen("AssociateJob", "broken-job", "Error");
+            var response = client.GetAsync($"api/rendering/load_image?id={id}&jobId=broken-job").Result;
+            Assert.Contains("Unsupported image format: broken.nd2", (string)Next(messages, "Error"));
+            hub.DisposeAsync().AsTask().Wait();
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains("Unsupported image format: broken.nd2", (string)Read(response)["error"]);
             Assert.False(File.Exists(Path.Combine(AppSettings.Load().TempPath, "files", id.ToString(), "IMPORTED")));
