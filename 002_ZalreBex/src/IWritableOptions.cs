@@ -46,9 +46,18 @@ namespace ZalreBex
         public void Update(Action<T> applyChanges)
         {
             var jObject = JObject.Parse(File.ReadAllText(_file));
-            var sectionObject = jObject.TryGetValue(_section, out var section) ? section.ToObject<T>() : (Value ?? new T());
+            var section = jObject[_section] as JObject ?? new JObject();
+            var sectionObject = section.ToObject<T>();
+            var before = JObject.FromObject(sectionObject);
             applyChanges(sectionObject);
-            jObject[_section] = JObject.FromObject(sectionObject);
+            // Only the values the change touched are written, so the others keep their form in
+            // the file (relative paths stay relative).
+            foreach (var property in JObject.FromObject(sectionObject).Properties())
+            {
+                if (!JToken.DeepEquals(before[property.Name], property.Value))
+                    section[property.Name] = property.Value;
+            }
+            jObject[_section] = section;
             File.WriteAllText(_file, JsonConvert.SerializeObject(jObject, Formatting.Indented));
             // The next read sees the change at once, not after the file watcher fires.
             _configuration?.Reload();

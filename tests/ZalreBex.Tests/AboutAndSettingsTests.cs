@@ -68,7 +68,10 @@ namespace ZalreBex.Tests
 
             var admin = _server.Client();
             admin.PostAsync("api/Admin/importsettings", Json(new { ImporterStart = "01:00", ImporterEnd = "02:00", ImporterFolders = "incoming" })).Wait();
-            Assert.Equal("incoming", (string)JObject.Parse(File.ReadAllText("appsettings.json"))["AppSettings"]["ImporterFolders"]);
+            var written = JObject.Parse(File.ReadAllText("appsettings.json"))["AppSettings"];
+            Assert.Equal("incoming", (string)written["ImporterFolders"]);
+            // Settings the change did not touch keep their form.
+            Assert.Equal("./", (string)written["AppPath"]);
             admin.PostAsync("api/Admin/appsettings", Json(new { StoragePath = storage, TempPath = Path.GetFullPath("temp") + "/", GalleryOutputPath = gallery, SchedulerStart = "03:00", SchedulerEnd = "04:00" })).Wait();
             var settings = Read(_server.Client().GetAsync("api/Admin/appsettings").Result);
             Assert.Equal("03:00", (string)settings["schedulerStart"]);
