@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalreBex.Database;
@@ -84,6 +85,30 @@ namespace ZalreBex.Tests
             Assert.True((bool?)renamed["success"] == true, renamed.ToString());
             Assert.True(File.Exists(Path.Combine(Models, "unverified_models", "Custom - Nuclei seeker", "001.pt")));
             Assert.Equal(HttpStatusCode.Conflict, _server.Client().PostAsync($"api/AI/training_model_name?projectId={id}", Json(new { oldName = "Nuclei finder", newName = "Other" })).Result.StatusCode);
+        }
+
+        [Fact]
+        public void TheJobGroupHearsTheTrainingsProgressAndResult()
+        {
+            var (id, _) = _server.SeedProject("Heard");
+            var jobId = Guid.NewGuid().ToString("N");
+            _server.Service(s =>
+            {
+                var db = (DatabaseContext)s.GetService(typeof(DatabaseContext));
+                db.AIModels.Add(new ZalreBex.Database.Models.AIModel { Id = Guid.Parse(jobId) });
+                return db.SaveChanges();
+            });
+            var (hub, messages) = _server.Listen("AssociateJob", jobId, "Progress", "Result");
+            using (var scope = _server.Factory.Services.CreateScope())
+            {
+                var controller = ActivatorUtilities.CreateInstance<ZalreBex.Controllers.AIController>(scope.ServiceProvider);
+                var payload = new ZalreBex.Models.AITrainPayload { ProjectId = id.ToString(), Parameters = JObject.FromObject(Parameters("Heard", 2)) };
+                ((System.Threading.Tasks.Task)typeof(ZalreBex.Controllers.AIController).GetMethod("BackgroundAITraining", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(controller, new object[] { jobId, payload, _server.BaseAddress + "api/AI/webhook" })).Wait();
+            }
+            Assert.Equal("0.5", (string)Next(messages, "Progress"));
+            Assert.False((bool)Next(messages, "Result")["error"]);
+            hub.DisposeAsync().AsTask().Wait();
         }
 
         [Fact]
