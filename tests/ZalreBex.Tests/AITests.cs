@@ -24,7 +24,6 @@ namespace ZalreBex.Tests
             _server = server;
         }
 
-        private static string Folder(Guid id) => Path.Combine(AppSettings.Load().TempPath, "projects", id.ToString());
         private static string Models => Path.Combine(AppSettings.Load().TempPath, "custom_models");
 
         private static object Parameters(string modelName, int epochs) => new
@@ -144,7 +143,7 @@ namespace ZalreBex.Tests
         {
             var (id, _) = _server.SeedProject("Interrupted");
             var old = DateTime.Now.AddMinutes(-10).ToString("o");
-            var statusPath = Path.Combine(Folder(id), "training_status.json");
+            var statusPath = Path.Combine(ProjectFolder(id), "training_status.json");
             File.WriteAllText(statusPath, new JObject { ["jobId"] = Guid.NewGuid().ToString("N"), ["projectId"] = id.ToString(), ["modelName"] = "Orphan", ["phase"] = "creating_dataset", ["trainingFinished"] = false, ["startedAt"] = old, ["heartbeatAt"] = old }.ToString());
             Assert.True((bool)Status(id)["discontinued"]);
             Assert.True((bool)JObject.Parse(File.ReadAllText(statusPath))["discontinued"]);
@@ -161,7 +160,7 @@ namespace ZalreBex.Tests
 
             // A run whose heartbeat is fresh stays as it is.
             var (fresh, _) = _server.SeedProject("Alive");
-            File.WriteAllText(Path.Combine(Folder(fresh), "training_status.json"), new JObject { ["projectId"] = fresh.ToString(), ["phase"] = "creating_dataset", ["trainingFinished"] = false, ["startedAt"] = old, ["heartbeatAt"] = DateTime.Now.ToString("o") }.ToString());
+            File.WriteAllText(Path.Combine(ProjectFolder(fresh), "training_status.json"), new JObject { ["projectId"] = fresh.ToString(), ["phase"] = "creating_dataset", ["trainingFinished"] = false, ["startedAt"] = old, ["heartbeatAt"] = DateTime.Now.ToString("o") }.ToString());
             Assert.Null((bool?)Status(fresh)["discontinued"]);
         }
 

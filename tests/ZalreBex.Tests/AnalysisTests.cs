@@ -33,8 +33,6 @@ namespace ZalreBex.Tests
             return db.SaveChanges();
         });
 
-        private static string Folder(Guid id) => Path.Combine(AppSettings.Load().TempPath, "projects", id.ToString());
-
         [Fact]
         public void TheSchedulerRunsThePendingProjectsModuleAndLogsIt()
         {
@@ -46,7 +44,7 @@ namespace ZalreBex.Tests
             var log = (string)Read(client.GetAsync($"api/Project/get_message?id={id}").Result)["message"];
             Assert.Contains("slide.tif: {0: 0, 1: 3, 2: 1}", log);
             Assert.Contains("Report written for 1 files", log);
-            Assert.True(File.Exists(Path.Combine(Folder(id), "report.xlsx")));
+            Assert.True(File.Exists(Path.Combine(ProjectFolder(id), "report.xlsx")));
             Assert.Equal(100f, _server.Service(s => ((DatabaseContext)s.GetService(typeof(DatabaseContext))).Projects.Single(p => p.Id == id).Progress));
         }
 
@@ -54,7 +52,7 @@ namespace ZalreBex.Tests
         public void AFailingModuleLeavesTheProjectInErrorWithItsReason()
         {
             var (id, _) = _server.SeedProject("Broken", "pending");
-            Directory.Delete(Folder(id), true);
+            Directory.Delete(ProjectFolder(id), true);
             JobScheduler.Job();
             Assert.Equal("error", State(id));
             Assert.Contains("Project not found", (string)Read(_server.Client().GetAsync($"api/Project/get_message?id={id}").Result)["message"]);
@@ -66,7 +64,7 @@ namespace ZalreBex.Tests
             var (id, fileId) = _server.SeedProject("Base ROI", "pending_baseroi");
             JobScheduler.Job();
             Assert.Equal("ready", State(id));
-            var roi = JArray.Parse(File.ReadAllText(Path.Combine(Folder(id), "Annotations", fileId + ".json"))).First;
+            var roi = JArray.Parse(File.ReadAllText(Path.Combine(ProjectFolder(id), "Annotations", fileId + ".json"))).First;
             Assert.Equal(0, (int)roi["Id"]);
             Assert.Equal("[[[0,0],[11,0],[11,11],[0,11],[0,0]]]", roi["GeoJSON"]["coordinates"][0].ToString(Newtonsoft.Json.Formatting.None));
         }
@@ -108,7 +106,7 @@ namespace ZalreBex.Tests
         public void InstantAnalysisRelaysProgressAndReturnsTheProject()
         {
             var (id, fileId) = _server.SeedProject("Instant");
-            var project = JObject.Parse(File.ReadAllText(Path.Combine(Folder(id), "project.json"))).ToObject<ProjectModel>();
+            var project = JObject.Parse(File.ReadAllText(Path.Combine(ProjectFolder(id), "project.json"))).ToObject<ProjectModel>();
             project.SelStructureId = 2;
             var config = new InstantAnalysisConfig { Name = "count_cells", ProjectId = id.ToString(), FileIds = new[] { fileId.ToString() }, Project = project, Rect = new InstantAnalysisConfig.Rectangle { X = 1, Y = 2, W = 3, H = 4 } };
             Assert.False(string.IsNullOrEmpty((string)Read(_server.Client().PostAsync("api/Analysis/iam", Json(config)).Result)["jobId"]));
@@ -148,8 +146,8 @@ namespace ZalreBex.Tests
         public void ActiveLearningProposesTheObjectsInItsRectangle()
         {
             var (id, fileId) = _server.SeedProject("Learning");
-            var project = JObject.Parse(File.ReadAllText(Path.Combine(Folder(id), "project.json")));
-            project["Files"][0]["Annotations"] = JArray.Parse(File.ReadAllText(Path.Combine(Folder(id), "Annotations", fileId + ".json")));
+            var project = JObject.Parse(File.ReadAllText(Path.Combine(ProjectFolder(id), "project.json")));
+            project["Files"][0]["Annotations"] = JArray.Parse(File.ReadAllText(Path.Combine(ProjectFolder(id), "Annotations", fileId + ".json")));
             var config = new InstantAnalysisConfig { Name = "active_learning", ProjectId = id.ToString(), Project = project.ToObject<ProjectModel>(), Rect = new InstantAnalysisConfig.Rectangle { X = 0, Y = 0, W = 5, H = 5 } };
             Assert.False(string.IsNullOrEmpty((string)Read(_server.Client().PostAsync("api/Analysis/alm", Json(config)).Result)["jobId"]));
 

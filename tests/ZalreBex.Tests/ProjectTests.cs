@@ -21,8 +21,6 @@ namespace ZalreBex.Tests
             _server = server;
         }
 
-        private static string ProjectFolder(Guid id) => Path.Combine(AppSettings.Load().TempPath, "projects", id.ToString());
-
         [Fact]
         public void ModuleTypesListTheirErrorsAndTheViewerLoadsTheirTools()
         {

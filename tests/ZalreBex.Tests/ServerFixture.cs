@@ -67,6 +67,9 @@ namespace ZalreBex.Tests
             _analysisServer = StartAnalysisServer();
         }
 
+        /// <summary>TempPath/projects/&lt;id&gt;, the folder a project's files live in.</summary>
+        public static string ProjectFolder(Guid id) => Path.Combine(ZalreBex.Helpers.AppSettings.Load().TempPath, "projects", id.ToString());
+
         /// <summary>Whether the analysis server answers on 127.0.0.1:8051.</summary>
         public static bool AnalysisServerAnswers()
         {
