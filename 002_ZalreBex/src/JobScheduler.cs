@@ -590,9 +590,10 @@ namespace ZalreBex
 
                         if (p.ExitCode != 0)
                         {
-                            // Only exit code -1 counts as cancellation, and this path writes no
-                            // final state. Every other non-zero code marks the project as error.
-                            if (p.ExitCode == -1)
+                            // A killed process counts as cancellation: exit code -1 on Windows, 137
+                            // (SIGKILL) on Linux. This path writes no final state. Every other
+                            // non-zero code marks the project as error.
+                            if (p.ExitCode == -1 || p.ExitCode == 137)
                             {
                                 LogDiagnosticState("cancelled");
                                 Logger.Info("Cancelled Job: " + start.WorkingDirectory + "> " + start.FileName + " " + start.Arguments);

@@ -5,7 +5,8 @@
 #                                   files it names.
 #   main.py import --file_id= --filename= --scene=
 #                                   writes TempPath/files/<id>/ as the viewer reads it.
-# It learns TempPath from appsettings.json two folders up (or BELTADOR_APPSETTINGS), as the real one.
+# It learns TempPath from appsettings.json two folders up (or BELTADOR_APPSETTINGS), as the real one,
+# and logs each request to logs_python/<yyyy-MM-dd>.log beside that file.
 # What it does not do: microscopy formats (.nd2, .zvi, .czi, ...), pyramids, AI training and 3D
 # reconstruction (a training walks its epochs and writes the files the server reads; a 3D object
 # is the annotations extruded). Without an image library it reads sizes from PNG, JPEG, GIF and TIFF headers and
@@ -186,7 +187,13 @@ def webhook(url, **values):
 
 class Handler(BaseHTTPRequestHandler):
     def log_message(self, fmt, *args):
-        sys.stderr.write("%s\n" % (fmt % args))
+        """A line a request, as the server's own logs: logs_python/<yyyy-MM-dd>.log beside its settings."""
+        line = "%s|INFO|beltador|%s\n" % (time.strftime("%Y-%m-%d %H:%M:%S"), fmt % args)
+        sys.stderr.write(line)
+        folder = os.path.join(os.path.dirname(os.path.abspath(settings_file())), "logs_python")
+        os.makedirs(folder, exist_ok=True)
+        with open(os.path.join(folder, time.strftime("%Y-%m-%d") + ".log"), "a") as f:
+            f.write(line)
 
     def answer(self, body, status=200, kind="application/json"):
         if not isinstance(body, bytes):
@@ -434,6 +441,8 @@ def generate_3dobject(args):
 EPOCH_SECONDS = 0.2
 TRAINING = {"jobId": None, "projectId": None, "stop": False, "abortDataset": False}
 TRAINING_LOCK = threading.Lock()
+TRAINING_DONE = threading.Condition(TRAINING_LOCK)
+WAITING = []  # job ids that arrived while a training ran, in order
 
 
 def now():
@@ -500,8 +509,10 @@ def ai_train(args):
     params = json.loads(args["parameterCfg"])
     project_id, job_id = args["projectId"], args["jobId"]
     with TRAINING_LOCK:
-        if TRAINING["jobId"]:
-            return {"Success": False, "Error": "A training is running: " + TRAINING["jobId"]}
+        # One training at a time: a later one waits for those before it, then runs.
+        WAITING.append(job_id)
+        TRAINING_DONE.wait_for(lambda: not TRAINING["jobId"] and WAITING[0] == job_id)
+        WAITING.pop(0)
         TRAINING.update(jobId=job_id, projectId=project_id, stop=False, abortDataset=False)
     status_path = temp_path("projects", project_id, "training_status.json")
     model_name = "Custom - " + params.get("metaData", {}).get("modelName", "model")
@@ -557,6 +568,7 @@ def ai_train(args):
             scheduler_update(job_id, False, status="failed", finishedAt=now())
         with TRAINING_LOCK:
             TRAINING.update(jobId=None, projectId=None)
+            TRAINING_DONE.notify_all()
 
 
 def stop_ai_train(args):

@@ -125,6 +125,18 @@ namespace ZalreBex.Tests
         }
 
         [Fact]
+        public void ATrainingAskedForWhileAnotherRunsIsTrainedAfterIt()
+        {
+            var (first, _) = _server.SeedProject("First in line");
+            var (second, _) = _server.SeedProject("Second in line");
+            Train(first, "First in line", 5);
+            Train(second, "Second in line", 1);
+            Assert.True(Eventually(() => (bool?)Status(second)["trainingSuccessful"] == true));
+            Assert.True((bool)Status(first)["trainingSuccessful"]);
+            Assert.True(DateTime.Parse((string)Status(second)["startedAt"]) >= DateTime.Parse((string)Status(first)["heartbeatAt"]));
+        }
+
+        [Fact]
         public void StoppingATrainingEndsItUnsuccessfully()
         {
             var (id, _) = _server.SeedProject("Stopped");
@@ -191,8 +203,14 @@ namespace ZalreBex.Tests
             var exported = client.PostAsync("api/Project/export_aimodel", Json(new { Name = "Custom - Renamed" })).Result.Content.ReadAsByteArrayAsync().Result;
             using (var zip = new ZipArchive(new MemoryStream(exported)))
                 Assert.Contains(zip.Entries, e => e.Name == "001.pt");
+            // Deleting one version keeps the others beside it; the model's folder goes with the last.
+            var versions = Path.Combine(Models, "verified_models", "Custom - Renamed");
+            File.Copy(Path.Combine(versions, "001.pt"), Path.Combine(versions, "002.pt"));
+            Assert.True((bool)Read(client.PostAsync("api/AI/delete_models", Json(new JObject { ["Name"] = "Custom - Renamed", ["WeightsName"] = "002" }.ToString())).Result)["successful"]);
+            Assert.Equal(new[] { "001.pt" }, Directory.GetFiles(versions, "*.pt").Select(Path.GetFileName));
             var deleted = Read(client.PostAsync("api/AI/delete_models", Json(new JObject { ["Name"] = "Custom - Renamed", ["WeightsName"] = "001" }.ToString())).Result);
             Assert.True((bool)deleted["successful"], (string)deleted["information"]);
+            Assert.False(Directory.Exists(versions));
             Assert.True((bool)Read(client.PostAsync("api/Project/import_ai_model", new MultipartFormDataContent { { new ByteArrayContent(exported), "file", "model.modelhsa" } }).Result)["success"]);
             Assert.True(Directory.GetFiles(Path.Combine(Models, "verified_models", "Custom - Renamed"), "001.pt", SearchOption.AllDirectories).Any());
 

@@ -39,7 +39,28 @@ namespace ZalreBex.Tests
             Assert.Contains("second line", (string)Read(client.GetAsync("api/About/logfile_text?source=core&name=today.log").Result)["text"]);
             Assert.Equal(HttpStatusCode.BadRequest, client.GetAsync("api/About/logfile_text?source=other&name=today.log").Result.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("api/About/logfile_text?source=python&name=none.log").Result.StatusCode);
+            // The analysis server logs the requests it answers where the server lists and serves the Python logs.
+            var pythonLog = (string)about["pythonLogFiles"].First;
+            Assert.Contains("GET /api/v1/is_running", (string)Read(client.GetAsync("api/About/logfile_text?source=python&name=" + pythonLog).Result)["text"]);
             Assert.Equal("first line\nsecond line\n", client.GetStringAsync("api/About/logfile?name=today.log").Result);
+        }
+
+        [Fact]
+        public void AboutShowsWhenTheServerWasBuilt()
+        {
+            // Run published, the server's own assembly is the entry assembly whose header GetLinkerTime reads.
+            var host = System.Reflection.Assembly.GetEntryAssembly();
+            var server = typeof(ZalreBex.Startup).Assembly;
+            System.Reflection.Assembly.SetEntryAssembly(server);
+            try
+            {
+                var built = DateTime.Parse((string)Read(_server.Anonymous().GetAsync("api/About/about").Result)["buildDateTime"]);
+                Assert.InRange(built, File.GetLastWriteTime(server.Location).AddDays(-1), File.GetLastWriteTime(server.Location).AddMinutes(1));
+            }
+            finally
+            {
+                System.Reflection.Assembly.SetEntryAssembly(host);
+            }
         }
 
         [Fact]

@@ -103,6 +103,27 @@ namespace ZalreBex.Tests
         }
 
         [Fact]
+        public void ARunTheSchedulerStartedEndsReadyWhenCancelled()
+        {
+            var (id, _) = _server.SeedProject("Cancelled run", "pending");
+            // A module that runs until it is killed: the python3.7 the scheduler starts sleeps.
+            var bin = Directory.CreateDirectory(Path.Combine(_server.Root, "sleeping")).FullName;
+            File.WriteAllText(Path.Combine(bin, "python3.7"), "#!/bin/sh\nexec sleep 600\n");
+            File.SetUnixFileMode(Path.Combine(bin, "python3.7"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            var run = System.Threading.Tasks.Task.Run(JobScheduler.Job);
+            bool Started() { try { return JobScheduler.runningProcessJobId == id && JobScheduler.runningProcess.Id > 0; } catch (InvalidOperationException) { return false; } }
+            var started = Eventually(Started);
+            Environment.SetEnvironmentVariable("PATH", path);
+            Assert.True(started);
+
+            Assert.True((bool)Read(_server.Client().PostAsync("api/Analysis/canceljob", Json(id)).Result)["success"]);
+            Assert.True(Eventually(() => run.IsCompleted));
+            Assert.Equal("ready", State(id));
+        }
+
+        [Fact]
         public void InstantAnalysisRelaysProgressAndReturnsTheProject()
         {
             var (id, fileId) = _server.SeedProject("Instant");

@@ -136,6 +136,7 @@ namespace ZalreBex.Tests
             Assert.Equal(AppSettings.Load().TempPath, (string)local["TempPath"]);
             Assert.IsType<Microsoft.AspNetCore.Mvc.ForbidResult>(_server.CallFromAnotherMachine<ZalreBex.Controllers.AboutController>(c => c.ReloadPythonSettings().Result));
             Assert.Equal(HttpStatusCode.OK, _server.Client().PostAsync("api/Project/init_python_modules", null).Result.StatusCode);
+            Assert.Contains("POST /api/v1/init_python_modules", File.ReadAllText(Directory.GetFiles(Path.Combine(_server.Root, "logs_python")).Max()));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalreBex.Helpers;
@@ -133,6 +134,25 @@ namespace ZalreBex.Tests
         }
 
         [Fact]
+        public void AJsonBodyReachesTheAnnotationImports()
+        {
+            var (id, _) = _server.SeedProject("Imported as JSON");
+            const string refusal = "The module 'CellCount' is expired or not licensed.";
+            Assert.Equal(refusal, (string)Read(_server.Client().PostAsync($"api/Project/import_all_annotations_raw?id={id}", Json(new object[0])).Result)["error"]);
+
+            // import_annotations_by_structure lets the refusal through as a 500; called directly, it shows which.
+            using var scope = _server.Factory.Services.CreateScope();
+            var controller = ActivatorUtilities.CreateInstance<ZalreBex.Controllers.ProjectController>(scope.ServiceProvider);
+            var admin = _server.Service(s => ((ZalreBex.Database.DatabaseContext)s.GetService(typeof(ZalreBex.Database.DatabaseContext))).Users.Single(u => u.Email == Admin).Id);
+            var context = new Microsoft.AspNetCore.Http.DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            context.User = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity(new[] { new System.Security.Claims.Claim(System.Security.Claims.ClaimTypes.Name, admin.ToString()) }));
+            context.Request.ContentType = "application/json";
+            context.Request.Body = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("[]"));
+            controller.ControllerContext = new Microsoft.AspNetCore.Mvc.ControllerContext { HttpContext = context };
+            Assert.Equal(refusal, Assert.Throws<InvalidOperationException>(() => controller.ImportAnnotationsByStructure(id, 1).GetAwaiter().GetResult()).Message);
+        }
+
+        [Fact]
         public void AnnotationsAreQueriedCountedAndDeletedByStructure()
         {
             var (id, fileId) = _server.SeedProject("Annotated");
@@ -150,6 +170,7 @@ namespace ZalreBex.Tests
             Assert.Equal(new[] { 3, 1, 4, 2 }, new[] { "minX", "minY", "maxX", "maxY" }.Select(k => (int)bounds[k]));
 
             Assert.True((bool)Read(client.PostAsync($"api/Project/delete_annotations_by_structure?id={id}&structureId=2", null).Result)["success"]);
+            Assert.Equal(3, (int)Read(client.GetAsync($"api/Project/annotation_counts?id={id}").Result)["annotations"][fileId.ToString()]);
             Assert.Equal(new[] { 1 }, JArray.Parse(File.ReadAllText(Path.Combine(ProjectFolder(id), "Annotations", fileId + ".json"))).Select(a => (int)a["Id"]));
         }
 

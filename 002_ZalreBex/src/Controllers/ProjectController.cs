@@ -639,7 +639,7 @@ namespace ZalreBex.Controllers
         public async Task<object> ImportAnnotationsByStructure([FromQuery] Guid id, [FromQuery] int structureId)
         {
             string body;
-            if (Request.Form?.Files?.Count > 0)
+            if (Request.HasFormContentType && Request.Form?.Files?.Count > 0)
             {
                 using (var stream = Request.Form.Files[0].OpenReadStream())
                 using (var reader = new StreamReader(stream))
@@ -703,7 +703,7 @@ namespace ZalreBex.Controllers
             try
             {
                 string body;
-                if (Request.Form?.Files?.Count > 0)
+                if (Request.HasFormContentType && Request.Form?.Files?.Count > 0)
                 {
                     using (var stream = Request.Form.Files[0].OpenReadStream())
                     using (var reader = new StreamReader(stream))

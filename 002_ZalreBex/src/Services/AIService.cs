@@ -480,9 +480,12 @@ namespace ZalreBex.Services
                     if (System.IO.File.Exists(filePath))
                     {
                         System.IO.File.Delete(filePath);
+                        System.IO.File.Delete(System.IO.Path.ChangeExtension(filePath, ".hsa.json"));
 
-                        string modelVersionFolder = System.IO.Path.GetDirectoryName(filePath);
-                        System.IO.Directory.Delete(modelVersionFolder, true);
+                        // Versions stand side by side in the model's folder, which goes with the last one.
+                        string modelFolder = System.IO.Path.Combine(modelPath, aiModel.Name);
+                        if (!System.IO.Directory.EnumerateFiles(modelFolder, "*.pt", System.IO.SearchOption.AllDirectories).Any())
+                            System.IO.Directory.Delete(modelFolder, true);
 
                         response.Information = $"Successfully deleted Custom AI Model: {aiModel.Name} V {aiModel.WeightsName}";
                         response.Successful = true;

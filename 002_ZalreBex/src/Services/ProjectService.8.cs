@@ -60,6 +60,7 @@ namespace ZalreBex.Services
 
                         // Each file is rewritten even when nothing was removed.
                         System.IO.File.WriteAllText(annotationPath, JsonConvert.SerializeObject(filtered));
+                        UpdateSceneCountAnnotationEntry(projectId, file.Id, CountAnnotationPolygons(filtered));
                     }
                 }
 

@@ -175,7 +175,7 @@ namespace ZalreBex.Services
                               SecurityProtocolType.Tls12;
                 using (var request = new HttpRequestMessage(new HttpMethod("POST"), BASE_URL + restRequest))
                 {
-                    var _ = httpClient.SendAsync(request);
+                    httpClient.SendAsync(request).Wait();
                 }
             }
         }
