@@ -57,9 +57,11 @@ namespace ZalreBex
                 process.StartInfo = info;
 
                 process.Start();
-                // Only stdout is read asynchronously. Stderr is read once, after exit, and only on
-                // a non-zero exit code.
+                // Stdout is read line by line and stderr as a whole, both while the script runs, so
+                // neither pipe can fill up and block it. Stderr is logged only on a non-zero exit
+                // code.
                 process.BeginOutputReadLine();
+                var errorOutput = process.StandardError.ReadToEndAsync();
                 process.WaitForExit();
                 
 
@@ -74,7 +76,7 @@ namespace ZalreBex
 
                     using (var information = process.StandardError)
                     {
-                        string error = information.ReadToEnd();
+                        string error = errorOutput.Result;
                         Logger.Error(error);
                         return;
                     }

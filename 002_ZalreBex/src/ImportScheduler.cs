@@ -63,7 +63,7 @@ namespace ZalreBex
         }
 
         // job that runs at selected hour to import files
-        public static async void Run()
+        public static async System.Threading.Tasks.Task Run()
         {
             var appSettings = GetAppSettings();
             var pythonService = new PythonService(appSettings);
@@ -112,9 +112,8 @@ namespace ZalreBex
                         bool useMulticoreProcessing = false;
                         bool useMultiFileImport = false;
 
-                        // Worked values: 8 cores give 3 slots and 2 cores give 0. With 1 core the
-                        // result is -1, and the array allocations below throw.
-                        int numberMultiprocesses = Environment.ProcessorCount / 2 - 1; // Every Process assumes two cores. Use half the cores available, while leaving one core for the python/db service
+                        // Worked values: 8 cores give 3 slots, and 5 cores or fewer give 1.
+                        int numberMultiprocesses = Math.Max(1, Environment.ProcessorCount / 2 - 1); // Every Process assumes two cores. Use half the cores available, while leaving one core for the python/db service
                         string[] filePathCollection = new string[numberMultiprocesses];
                         Guid[] fileIdCollection = new Guid[numberMultiprocesses];
                         int[] sceneCollection = new int[numberMultiprocesses];

@@ -200,15 +200,34 @@ namespace ZalreBex
                     ProjectListNotifier.NotifyUpdated(project.Owner.Id, project);
                 }
 
+                var projectLogPath = ProjectJobLogHelper.GetLogFilePath(appSettings.TempPath, project.Id);
+                ProjectJobLogHelper.InitializeLogFile(projectLogPath);
                 // Read project type of running project
-                string content = System.IO.File.ReadAllText(appPath + "projects/" + project.Type + ".json");
-                // The path is built by plain concatenation, so AppPath must end with a separator.
-                ProjectType projectType = JsonConvert.DeserializeObject<ProjectType>(content);
+                ProjectType projectType;
+                try
+                {
+                    string content = System.IO.File.ReadAllText(appPath + "projects/" + project.Type + ".json");
+                    // The path is built by plain concatenation, so AppPath must end with a separator.
+                    projectType = JsonConvert.DeserializeObject<ProjectType>(content) ?? throw new InvalidDataException("The project type file is empty.");
+                }
+                catch (Exception ex)
+                {
+                    // Without its project type the job cannot start, so the project ends as error
+                    // instead of staying "running".
+                    Logger.Error(ex, "Could not read project type " + project.Type);
+                    ProjectJobLogHelper.AppendLine(projectLogPath, "Job failed to start: " + ex.Message);
+                    project.State = "error";
+                    project.Progress = 100f;
+                    project.ChangeDateTime = ProjectChangeDateHelper.ForNonProgressUpdate(dbContext, project.Id, project.Owner?.Id);
+                    if (SaveChangesWithRetry(dbContext) && project.Owner != null)
+                    {
+                        ProjectListNotifier.NotifyUpdated(project.Owner.Id, project);
+                    }
+                    return;
+                }
                 // A base ROI run always uses the job_set_base_roi module, but the project type
                 // file is still read and must exist.
                 var jobType = pendingBaseRoiRun ? "job_set_base_roi" : projectType.Job;
-                var projectLogPath = ProjectJobLogHelper.GetLogFilePath(appSettings.TempPath, project.Id);
-                ProjectJobLogHelper.InitializeLogFile(projectLogPath);
                 // This lock guards the project entity, the counters and flags, and dbContext. The
                 // stdout and stderr handlers run on reader threads while this thread blocks in
                 // WaitForExit, so every shared write must go through it.

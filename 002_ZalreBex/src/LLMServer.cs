@@ -224,6 +224,7 @@ namespace ZalreBex
                 // best effort
             }
 
+            _process.Dispose();
             _process = null;
         }
 

@@ -102,11 +102,12 @@ namespace ZalreBex
                     return false;
                 }
 
-                // On Windows, a reachable listener not owned by this instance falls through and is
+                // An owned process that does not answer yet is still starting and is kept. On
+                // Windows, a reachable listener not owned by this instance falls through and is
                 // replaced in StartProcess.
-                if (IsOwnedProcessRunning() && IsSidecarReachable(appsettings.MaskDinoPort))
+                if (IsOwnedProcessRunning())
                 {
-                    return true;
+                    return IsSidecarReachable(appsettings.MaskDinoPort);
                 }
 
                 if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
@@ -271,6 +272,7 @@ namespace ZalreBex
                 // best effort
             }
 
+            _process.Dispose();
             _process = null;
         }
 

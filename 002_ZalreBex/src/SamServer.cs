@@ -102,8 +102,9 @@ namespace ZalreBex
                 if (appsettings == null)
                     return false;
 
-                if (IsOwnedProcessRunning() && IsSidecarReachable(appsettings.SamPort))
-                    return true;
+                // An owned process that does not answer yet is still starting and is kept.
+                if (IsOwnedProcessRunning())
+                    return IsSidecarReachable(appsettings.SamPort);
 
                 // Off Windows, any listener that answers is accepted even if this process did not
                 // start it. On Windows it falls through, and StartProcess replaces it.
@@ -248,7 +249,7 @@ namespace ZalreBex
                 {
                     _process.Kill();
                     // Waits at most 2 seconds. Kill or wait errors are swallowed, and the
-                    // reference is dropped either way.
+                    // process object is disposed and dropped either way.
                     _process.WaitForExit(2000);
                 }
             }
@@ -256,6 +257,7 @@ namespace ZalreBex
             {
             }
 
+            _process.Dispose();
             _process = null;
         }
 

@@ -96,7 +96,7 @@ namespace ZalreBex
             {
                 scheduler.Schedule(JobScheduler.Job).EveryTenSeconds().PreventOverlapping(nameof(JobScheduler.Job));
                 scheduler.Schedule(JobScheduler.Cancel).EveryFiveSeconds().PreventOverlapping(nameof(JobScheduler.Cancel));
-                scheduler.Schedule(ImportScheduler.Run).EveryMinute().PreventOverlapping(nameof(ImportScheduler.Run));
+                scheduler.ScheduleAsync(ImportScheduler.Run).EveryMinute().PreventOverlapping(nameof(ImportScheduler.Run));
                 scheduler.Schedule(BackupScheduler.BackupDatabase).Hourly().RunOnceAtStart().PreventOverlapping(nameof(BackupScheduler.BackupDatabase));
             });
 

@@ -105,12 +105,12 @@ namespace ZalreBex
 
             using (var surface = SKSurface.Create(new SKImageInfo(width, height)))
             {
-                var bmp = new SKBitmap(width, height, SKColorType.Rgb888x, SKAlphaType.Premul);
+                using var bmp = new SKBitmap(width, height, SKColorType.Rgb888x, SKAlphaType.Premul);
                 surface.Canvas.Clear(SKColors.White);
                 surface.Canvas.Flush();
 
-                var img = surface.Snapshot();
-                var data = img.Encode();
+                using var img = surface.Snapshot();
+                using var data = img.Encode();
                 File.WriteAllBytes($@"{baseDir}empty_file.png", data.ToArray());
 
                 return imagePath;

@@ -66,7 +66,12 @@ namespace AllaLix.Tests
 
         private static bool HelpersRunning()
         {
-            return Process.GetProcesses().Any(p => p.ProcessName.Contains("python3.7"));
+            // A process that ends between the listing and the name query is no helper.
+            return Process.GetProcesses().Any(p =>
+            {
+                try { return p.ProcessName.Contains("python3.7"); }
+                catch (InvalidOperationException) { return false; }
+            });
         }
 
         public void TheTrayStartsTheServerAndItsMenuItemsWork()

@@ -97,6 +97,9 @@ namespace ZalreBex.Tests
                 db.AIModels.Add(new ZalreBex.Database.Models.AIModel { Id = Guid.Parse(jobId) });
                 return db.SaveChanges();
             });
+            // Only the analysis server on this machine reports a trained model.
+            var forged = new JObject { ["Model"] = "Forged" }.ToString();
+            Assert.IsType<Microsoft.AspNetCore.Mvc.ForbidResult>(_server.CallFromAnotherMachine<ZalreBex.Controllers.AIController>(c => c.Webhook(jobId, null, null, null, forged).Result));
             var (hub, messages) = _server.Listen("AssociateJob", jobId, "Progress", "Result");
             using (var scope = _server.Factory.Services.CreateScope())
             {
@@ -108,6 +111,8 @@ namespace ZalreBex.Tests
             Assert.Equal("0.5", (string)Next(messages, "Progress"));
             Assert.False((bool)Next(messages, "Result")["error"]);
             hub.DisposeAsync().AsTask().Wait();
+            AIModelRow(jobId, out var row);
+            Assert.Equal("Custom - Heard", row.Model);
         }
 
         [Fact]
@@ -218,6 +223,21 @@ namespace ZalreBex.Tests
             Directory.CreateDirectory(Path.Combine(Models, "unverified_models", "Custom - Draft"));
             Assert.True((bool)Read(client.PostAsync("api/AI/delete_custom_models", Json("Custom - Draft")).Result)["successful"]);
             Assert.False(Directory.Exists(Path.Combine(Models, "unverified_models", "Custom - Draft")));
+
+            // A further legacy classification version stands beside the first, with its own metadata.
+            var catalog = Path.Combine(Models, "unverified_models", "data.json");
+            File.WriteAllText(catalog, new JArray(JArray.Parse(File.ReadAllText(catalog)).Append(new JObject { ["name"] = "Custom - Classes", ["versions"] = new JArray(new JObject { ["modeltype"] = "classification" }) })).ToString());
+            var staged = Path.Combine(Models, "unverified_models", "Custom - Classes");
+            foreach (var weights in new[] { "first", "second" })
+            {
+                Directory.CreateDirectory(staged);
+                File.WriteAllText(Path.Combine(staged, "best_model.pt"), weights);
+                File.WriteAllText(Path.Combine(staged, "best_model.hsa.json"), weights);
+                var added = Read(client.GetAsync("api/AI/add_custom_models?verifiedAIModel=" + Uri.EscapeDataString(new JObject { ["Name"] = "Custom - Classes", ["SourcePath"] = Path.Combine(staged, "best_model.pt") }.ToString())).Result);
+                Assert.True((bool)added["successful"], (string)added["information"]);
+            }
+            var classes = Path.Combine(Models, "verified_models", "Custom - Classes", "class");
+            Assert.Equal(new[] { "first", "second", "first", "second" }, new[] { "001.pt", "002.pt", "001.hsa.json", "002.hsa.json" }.Select(name => File.ReadAllText(Path.Combine(classes, name))));
         }
 
         [Fact]

@@ -101,7 +101,8 @@ namespace ZalreBex.Tests
             Directory.CreateDirectory("temp/files/x");
             Assert.True((bool)Read(admin.GetAsync("api/Admin/delete_temp_files").Result)["folderExisted"]);
             Assert.False(Directory.Exists("temp/files"));
-            Assert.Contains(Path.GetFullPath("temp"), Read(client.GetAsync("api/Admin/directories?path=" + Uri.EscapeDataString(_server.Root)).Result).ToObject<string[]>());
+            Assert.Contains(Path.GetFullPath("temp"), Read(admin.GetAsync("api/Admin/directories?path=" + Uri.EscapeDataString(_server.Root)).Result).ToObject<string[]>());
+            Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("api/Admin/directories?path=" + Uri.EscapeDataString(_server.Root)).Result.StatusCode);
         }
     }
 }

@@ -51,6 +51,7 @@ namespace ZalreBex.Tests
             {
                 var list = (JArray)Read(admin.GetAsync(route).Result);
                 Assert.Contains(list, u => (string)u["email"] == StandardUser);
+                Assert.All(list, u => Assert.Null((string)u["password"]));
             }
         }
 

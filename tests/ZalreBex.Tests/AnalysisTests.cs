@@ -56,6 +56,18 @@ namespace ZalreBex.Tests
             JobScheduler.Job();
             Assert.Equal("error", State(id));
             Assert.Contains("Project not found", (string)Read(_server.Client().GetAsync($"api/Project/get_message?id={id}").Result)["message"]);
+
+            // So does a project type file that is gone.
+            var (typeless, _) = _server.SeedProject("Typeless", "pending");
+            _server.Service(s =>
+            {
+                var db = (DatabaseContext)s.GetService(typeof(DatabaseContext));
+                db.Projects.Single(p => p.Id == typeless).Type = "Gone";
+                return db.SaveChanges();
+            });
+            JobScheduler.Job();
+            Assert.True(Eventually(() => State(typeless) == "error"));
+            Assert.Contains("Gone.json", (string)Read(_server.Client().GetAsync($"api/Project/get_message?id={typeless}").Result)["message"]);
         }
 
         [Fact]

@@ -77,6 +77,15 @@ namespace ZalreBex.Tests
             Assert.False(AnalysisServerAnswers());
             Assert.True(Toggle());
             Assert.True(Eventually(AnalysisServerAnswers));
+
+            // A sidecar that is still starting when it is asked for again is kept, not replaced.
+            const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            int Pid() => ((System.Diagnostics.Process)typeof(ZalreBex.MaskDinoServer).GetField("_process", Own).GetValue(ZalreBex.MaskDinoServer.Instance)).Id;
+            typeof(ZalreBex.MaskDinoServer).GetMethod("StopOwnedProcess", Own).Invoke(ZalreBex.MaskDinoServer.Instance, null);
+            ZalreBex.MaskDinoServer.EnsureStarted();
+            var starting = Pid();
+            ZalreBex.MaskDinoServer.EnsureStarted();
+            Assert.Equal(starting, Pid());
         }
     }
 }

@@ -56,14 +56,17 @@ namespace ZalreBex.Tests
             var tiff = Tiff(5, 3);
             var path = Storage("browse/slide.tif", tiff);
             Storage("browse/notes.txt", new byte[] { 1 });
+            Storage("browse/photo.png", File.ReadAllBytes(Path.Combine(_server.Root, "projects", "CellCount.png")));
             var client = _server.Client();
 
             Assert.Contains("tif", Read(client.GetAsync("api/About/supported_image_formats").Result).ToObject<string[]>());
             var listing = (JArray)Read(client.GetAsync("api/Project/walk_dir?path=browse").Result);
-            Assert.Equal(new[] { "browse/slide.tif" }, listing.Select(e => (string)e["path"]));
+            Assert.Equal(new[] { "browse/photo.png", "browse/slide.tif" }, listing.Select(e => (string)e["path"]).OrderBy(p => p));
             Assert.False((bool)listing[0]["imported"]);
 
             Assert.Equal(tiff, client.GetByteArrayAsync("api/Project/image_thumbnail?path=browse/slide.tif").Result);
+            // Only images under the storage folder are browsed.
+            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("api/Project/image_thumbnail?path=../appsettings.json").Result.StatusCode);
             var id = _server.Service(s => ((DatabaseContext)s.GetService(typeof(DatabaseContext))).Files.Single(f => f.SourcePath == path).Id);
             Assert.Equal(tiff, client.GetByteArrayAsync($"api/rendering/render_thumbnail?id={id}").Result);
             Assert.Empty((JArray)Read(client.PostAsync("api/rendering/cached_thumbnails", Json(new[] { id.ToString() })).Result));
@@ -84,6 +87,10 @@ namespace ZalreBex.Tests
             Assert.Equal(tiff, client.GetByteArrayAsync($"api/rendering/render_region?id={id}&page=0&level=0&x=0&y=0").Result);
             Assert.Equal(tiff, client.GetByteArrayAsync($"api/rendering/render_slide_attachment?id={id}&attachmentType=label").Result);
             Assert.Equal(tiff, client.GetByteArrayAsync("api/rendering/render_original_image?sourcePath=" + Uri.EscapeDataString(path)).Result);
+            // Files outside the storage folder and the image's own folder are not served.
+            Assert.NotEqual(HttpStatusCode.OK, client.GetAsync("api/rendering/render_original_image?sourcePath=" + Uri.EscapeDataString(Path.Combine(_server.Root, "appsettings.json"))).Result.StatusCode);
+            File.WriteAllBytes(Path.Combine(AppSettings.Load().TempPath, "outside.jpg"), tiff);
+            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync($"api/rendering/render_slide_attachment?id={id}&attachmentType=../../outside").Result.StatusCode);
             Assert.Equal("true", client.GetStringAsync("api/rendering/is_running").Result);
             Assert.Empty((JArray)JObject.Parse(client.GetStringAsync("api/rendering/scan").Result)["Scanners"]);
         }
@@ -117,7 +124,7 @@ namespace ZalreBex.Tests
             Assert.Equal(new[] { id.ToString() }, Read(_server.Client().PostAsync("api/rendering/cached_thumbnails", Json(new[] { id.ToString(), Guid.NewGuid().ToString() })).Result).ToObject<string[]>());
 
             _server.Client().PostAsync("api/Admin/importsettings", Json(new { ImporterStart = "00:00", ImporterEnd = "23:59:59", ImporterFolders = "watched", ImporterNewerThan = "2000-01-01" })).Wait();
-            ImportScheduler.Run();
+            ImportScheduler.Run().Wait();
             Guid imported = default;
             for (var attempt = 0; attempt < 200 && imported == default; attempt++)
             {
@@ -127,6 +134,24 @@ namespace ZalreBex.Tests
                     imported = default;
             }
             Assert.NotEqual(default, imported);
+
+            // A setting it cannot read fails the run's task, which the scheduler catches.
+            _server.Client().PostAsync("api/Admin/importsettings", Json(new { ImporterStart = "00:00", ImporterEnd = "23:59:59", ImporterFolders = "watched", ImporterNewerThan = "not a date" })).Wait();
+            Assert.ThrowsAsync<FormatException>(ImportScheduler.Run).Wait();
+            _server.Client().PostAsync("api/Admin/importsettings", Json(new { ImporterStart = "00:00", ImporterEnd = "23:59", ImporterFolders = "" })).Wait();
+        }
+
+        [Fact]
+        public void AnImportWhoseScriptWritesMuchToStderrEnds()
+        {
+            // A file name this long makes the import script fail with a message longer than a pipe holds.
+            var name = Path.Combine(AppSettings.Load().StoragePath, new string('x', 100000) + ".tif");
+            var service = new PythonService(AppSettings.Load());
+            var imports = System.Threading.Tasks.Task.WhenAll(
+                System.Threading.Tasks.Task.Run(() => service.ImportImage(Guid.NewGuid(), name)),
+                System.Threading.Tasks.Task.Run(() => service.ImportMultiImage(new[] { Guid.NewGuid() }, new[] { name }, new[] { 0 })),
+                System.Threading.Tasks.Task.Run(() => service.ImportImageMultiThread(Guid.NewGuid(), name)));
+            Assert.True(Eventually(() => imports.IsCompleted));
         }
     
         [Fact]
@@ -135,6 +160,12 @@ namespace ZalreBex.Tests
             var local = Read(_server.Anonymous().PostAsync("api/About/reload_python_settings", null).Result);
             Assert.Equal(AppSettings.Load().TempPath, (string)local["TempPath"]);
             Assert.IsType<Microsoft.AspNetCore.Mvc.ForbidResult>(_server.CallFromAnotherMachine<ZalreBex.Controllers.AboutController>(c => c.ReloadPythonSettings().Result));
+            // The Host header is the caller's to choose, so naming this machine there proves nothing.
+            Assert.IsType<Microsoft.AspNetCore.Mvc.ForbidResult>(_server.CallFromAnotherMachine<ZalreBex.Controllers.AboutController>(c =>
+            {
+                c.Request.Host = new Microsoft.AspNetCore.Http.HostString("localhost");
+                return c.ReloadPythonSettings().Result;
+            }));
             Assert.Equal(HttpStatusCode.OK, _server.Client().PostAsync("api/Project/init_python_modules", null).Result.StatusCode);
             Assert.Contains("POST /api/v1/init_python_modules", File.ReadAllText(Directory.GetFiles(Path.Combine(_server.Root, "logs_python")).Max()));
         }

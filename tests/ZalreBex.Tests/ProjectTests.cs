@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -63,12 +64,19 @@ namespace ZalreBex.Tests
             Assert.DoesNotContain(Read(_server.Client(StandardUser).GetAsync("api/Project/list").Result)["projects"], p => (Guid)p["id"] == id);
 
             var (hub, updates) = _server.Listen("AssociateProjectList", me, "ProjectListUpdated");
+            // Another user cannot join my group: the first message it hears is one sent after mine.
+            var (intruder, overheard) = _server.ListenAs(StandardUser, "AssociateProjectList", me, "ProjectListUpdated", "Progress");
+            intruder.InvokeAsync("AssociateJob", "after-the-list").Wait();
 
             Assert.Equal(HttpStatusCode.OK, client.PostAsync("api/Project/cancel", Json(id)).Result.StatusCode);
             Assert.Equal("cancel", (string)Next(updates, "ProjectListUpdated")["state"]);
             JobScheduler.Cancel();
             Assert.Equal("ready", (string)Next(updates, "ProjectListUpdated")["state"]);
             hub.DisposeAsync().AsTask().Wait();
+            client.GetAsync("api/Analysis/webhook?jobId=after-the-list&progress=1").Wait();
+            Assert.True(overheard.TryTake(out var first, TimeSpan.FromSeconds(30)));
+            Assert.Equal("Progress", first.Kind);
+            intruder.DisposeAsync().AsTask().Wait();
         }
 
         [Fact]
@@ -192,8 +200,11 @@ namespace ZalreBex.Tests
                 Assert.Equal(3, workbook.Worksheet(1).Cell(2, 3).GetValue<int>());
             }
             Assert.StartsWith("0001_Analysed_CellCount_", client.GetStringAsync($"api/Project/report_name?id={id}").Result);
-            Assert.StartsWith("PK", (string)Read(client.GetAsync($"api/Project/report_data?id={id}").Result)["content"]);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(ProjectFolder(id), "report.xlsx")), Convert.FromBase64String((string)Read(client.GetAsync($"api/Project/report_data?id={id}").Result)["content"]));
             Assert.Equal(File.ReadAllBytes(Path.Combine(_server.Root, "projects", "CellCount.png")), client.GetByteArrayAsync($"api/Project/report_chart?path={id}/charts/bars.jpg").Result);
+            // Nothing outside the projects and reports folders is served or listed.
+            Assert.NotEqual(HttpStatusCode.OK, client.GetAsync("api/Project/report_chart?path=../../appsettings.json").Result.StatusCode);
+            Assert.Empty((JArray)Read(client.GetAsync("api/Project/walk_project_dir_files?path=../..").Result));
             var files = (JArray)Read(client.GetAsync($"api/Project/walk_project_dir_files?path={id}").Result);
             Assert.Contains(files, f => (string)f["path"] == $"{id}/report.xlsx");
             var charts = (JArray)Read(client.GetAsync($"api/Project/walk_project_dir_files?path={id}/charts").Result);
@@ -210,10 +221,9 @@ namespace ZalreBex.Tests
             Assert.False(Directory.Exists(ProjectFolder(id)));
         }
 
-        [Fact]
-        public void AnExportedProjectIsImportedUpToTheGuard()
+        /// <summary>Imports a project's folder and row as a .beltador archive and answers the file mapping.</summary>
+        private JToken ImportArchiveOf(Guid id)
         {
-            var (id, fileId) = _server.SeedProject("Travelling");
             var client = _server.Client();
             var project = Read(client.GetAsync($"api/Project/request?id={id}").Result)["projects"][0];
             var archive = new MemoryStream();
@@ -229,7 +239,15 @@ namespace ZalreBex.Tests
                     entry.Write(inner.ToArray());
             }
             var form = new MultipartFormDataContent { { new ByteArrayContent(archive.ToArray()), "file", "travelling.beltador" } };
-            var mapping = Read(client.PostAsync("api/Project/import", form).Result);
+            return Read(client.PostAsync("api/Project/import", form).Result);
+        }
+
+        [Fact]
+        public void AnExportedProjectIsImportedUpToTheGuard()
+        {
+            var (id, fileId) = _server.SeedProject("Travelling");
+            var client = _server.Client();
+            var mapping = ImportArchiveOf(id);
             var newId = (Guid)mapping["projects"][0]["id"];
             Assert.NotEqual(id, newId);
             Assert.True((bool)mapping["allUniquelyMapped"]);
@@ -237,6 +255,26 @@ namespace ZalreBex.Tests
             Assert.True(File.Exists(Path.Combine(ProjectFolder(newId), "Annotations", fileId + ".json")));
             var finish = client.PostAsync("api/Project/checkFileMappings?mode=Import", new StringContent(mapping.ToString(), System.Text.Encoding.UTF8, "application/json")).Result;
             Assert.Equal(HttpStatusCode.BadRequest, finish.StatusCode);
+        }
+
+        [Fact]
+        public void ALegacyAnnotationDatabaseIsMigratedByItsStructureNames()
+        {
+            var (id, fileId) = _server.SeedProject("Legacy");
+            using (var legacy = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(ProjectFolder(id), "Annotations.db")};Pooling=False"))
+            {
+                legacy.Open();
+                var command = legacy.CreateCommand();
+                command.CommandText = "CREATE TABLE Annotations (FileId TEXT, GeoJSON TEXT, structID INTEGER); CREATE TABLE Structures (Id INTEGER, Name TEXT);"
+                    + "INSERT INTO Annotations VALUES ($file, '[[[2,2],[3,2],[3,3],[2,2]]]', 7), ($file, '[[[5,5],[6,5],[6,6],[5,5]]]', 5);"
+                    + "INSERT INTO Structures VALUES (3, 'Base ROI'), (7, 'Nuclei'), (5, 'Vessels');";
+                command.Parameters.AddWithValue("$file", fileId.ToString());
+                command.ExecuteNonQuery();
+            }
+            var newId = (Guid)ImportArchiveOf(id)["projects"][0]["id"];
+            var migrated = JArray.Parse(File.ReadAllText(Path.Combine(ProjectFolder(newId), "Annotations", fileId + ".json")));
+            Assert.Equal(new[] { -1, 2, 5 }, migrated.Select(a => a["GeoJSON"]["coordinates"].Any() ? (int)a["GeoJSON"]["coordinates"][0][0][0][0] : -1));
+            Assert.False(File.Exists(Path.Combine(ProjectFolder(newId), "Annotations.db")));
         }
 
         [Fact]
@@ -319,6 +357,7 @@ namespace ZalreBex.Tests
             Assert.Equal(HttpStatusCode.BadRequest, client.GetAsync($"api/Project/list_dataset?projectId={id}&split=test").Result.StatusCode);
             Assert.Equal(png, client.GetByteArrayAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=image&name=a.png").Result);
             Assert.Equal("1 0.5 0.5 0.2 0.2", client.GetStringAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=label&name=b.txt").Result);
+            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=label&name=../../../../../../appsettings.json").Result.StatusCode);
 
             // The .npy image is drawn by the analysis server, and by the server itself when that is down.
             var drawn = client.GetByteArrayAsync($"api/Project/dataset_file?projectId={id}&split=train&kind=image&name=b.npy").Result;

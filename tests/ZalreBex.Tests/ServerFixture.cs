@@ -134,11 +134,14 @@ namespace ZalreBex.Tests
             return action(controller);
         }
 
-        /// <summary>Messages a SignalR group receives.</summary>
-        public (HubConnection Hub, System.Collections.Concurrent.BlockingCollection<(string Kind, string Body)> Messages) Listen(string method, string group, params string[] kinds)
+        /// <summary>Messages a SignalR group receives, on a connection that carries the admin's token.</summary>
+        public (HubConnection Hub, System.Collections.Concurrent.BlockingCollection<(string Kind, string Body)> Messages) Listen(string method, string group, params string[] kinds) => ListenAs(Admin, method, group, kinds);
+
+        public (HubConnection Hub, System.Collections.Concurrent.BlockingCollection<(string Kind, string Body)> Messages) ListenAs(string email, string method, string group, params string[] kinds)
         {
             var messages = new System.Collections.Concurrent.BlockingCollection<(string, string)>();
-            var hub = new HubConnectionBuilder().WithUrl(BaseAddress + "jobProgressHub").Build();
+            var token = Client(email).DefaultRequestHeaders.Authorization.Parameter;
+            var hub = new HubConnectionBuilder().WithUrl(BaseAddress + "jobProgressHub", options => options.AccessTokenProvider = () => System.Threading.Tasks.Task.FromResult(token)).Build();
             foreach (var kind in kinds)
                 hub.On<System.Text.Json.JsonElement>(kind, e => messages.Add((kind, e.GetRawText())));
             hub.StartAsync().Wait();

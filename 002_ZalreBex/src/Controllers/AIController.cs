@@ -745,6 +745,11 @@ namespace ZalreBex.Controllers
         {
             if (!string.IsNullOrEmpty(data))
             {
+                // Trained models are reported only by the analysis server on this machine.
+                if (!System.Net.IPAddress.IsLoopback(HttpContext.Connection.RemoteIpAddress))
+                {
+                    return Forbid();
+                }
                 using (var dbContext = DatabaseContext.Create())
                 {
                     JObject parsedData = JObject.Parse(data);

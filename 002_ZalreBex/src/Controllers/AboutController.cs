@@ -55,12 +55,6 @@ namespace ZalreBex.Controllers
             if (remote == null) return false;
             if (IPAddress.IsLoopback(remote)) return true;
             if (local != null && remote.Equals(local)) return true;
-            var host = Request?.Host.Host;
-            if (!string.IsNullOrEmpty(host))
-            {
-                if (host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || host.Equals("127.0.0.1"))
-                    return true;
-            }
             return false;
         }
 
@@ -219,7 +213,7 @@ namespace ZalreBex.Controllers
         [HttpGet("logfile")]
         public IActionResult DownloadLogFile(string name)
         {
-            if (name.Contains("/") || name.Contains("\\"))
+            if (string.IsNullOrEmpty(name) || name.Contains("/") || name.Contains("\\"))
             {
                 return Forbid();
             }
@@ -232,7 +226,7 @@ namespace ZalreBex.Controllers
         [HttpGet("logfile_python")]
         public IActionResult DownloadPythonLogFile(string name)
         {
-            if (name.Contains("/") || name.Contains("\\"))
+            if (string.IsNullOrEmpty(name) || name.Contains("/") || name.Contains("\\"))
             {
                 return Forbid();
             }

@@ -162,7 +162,6 @@ namespace ZalreBex.Controllers
             };
         }
 
-        [AllowAnonymous]
         [HttpGet("directories")]
         public IActionResult GetDirectories(string path = null)
         {

@@ -125,7 +125,7 @@ namespace ZalreBex.Controllers
             return retSpectraData;
         }
 
-        private static bool IsInsideDirectory(string baseDir, string path)
+        internal static bool IsInsideDirectory(string baseDir, string path)
         {
             var separators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
             var root = Path.GetFullPath(baseDir).TrimEnd(separators) + Path.DirectorySeparatorChar;
@@ -201,6 +201,7 @@ namespace ZalreBex.Controllers
                     if (!String.IsNullOrEmpty(result))
                     {
                         Logger.Error(result);
+                        System.IO.File.Delete(tempFile);
                         await _hubContext.Clients.Group(jobId).SendAsync("Result", new { error = result, std_out = std_out });
                         return;
                     }
@@ -210,6 +211,7 @@ namespace ZalreBex.Controllers
 
             await Task.Delay(10);
             var resJ = JsonConvert.DeserializeObject<ALModel>(System.IO.File.ReadAllText(tempFile));
+            System.IO.File.Delete(tempFile);
 
             await _hubContext.Clients.Group(jobId).SendAsync("Result", new { error = false, std_out = std_out, output = resJ });
         }

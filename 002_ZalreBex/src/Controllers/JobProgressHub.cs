@@ -13,10 +13,11 @@ namespace ZalreBex.Controllers
             await Groups.AddToGroupAsync(Context.ConnectionId, jobId);
         }
 
-        // Joins the client to the per-user group used by ProjectListNotifier.
+        // Joins the client to the per-user group used by ProjectListNotifier, only for the user
+        // its token names.
         public async Task AssociateProjectList(string userId)
         {
-            if (string.IsNullOrWhiteSpace(userId))
+            if (string.IsNullOrWhiteSpace(userId) || !Guid.TryParse(Context.User?.Identity?.Name, out var caller) || caller != Guid.Parse(userId))
             {
                 return;
             }

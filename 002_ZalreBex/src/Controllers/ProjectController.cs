@@ -587,7 +587,7 @@ namespace ZalreBex.Controllers
                 var reportsPath = System.IO.Path.Combine(REPORTS_PATH, secure.Replace('/', Path.DirectorySeparatorChar));
                 if (System.IO.File.Exists(reportsPath)) projectsPath = reportsPath;
             }
-            if (System.IO.File.Exists(projectsPath))
+            if (System.IO.File.Exists(projectsPath) && (AnalysisController.IsInsideDirectory(PROJECTS_PATH, projectsPath) || AnalysisController.IsInsideDirectory(REPORTS_PATH, projectsPath)))
             {
                 return File(System.IO.File.ReadAllBytes(projectsPath), "image/jpeg");
             }
@@ -600,7 +600,7 @@ namespace ZalreBex.Controllers
         {
             var project = _databaseContext.Projects.Include(c => c.ProjectFiles).First(c => c.Id == id);
             var report_location = $"{PROJECTS_PATH}{id}/report.xlsx";
-            var report = System.IO.File.ReadAllText(report_location, Encoding.UTF8);
+            var report = Convert.ToBase64String(System.IO.File.ReadAllBytes(report_location));
 
             return new { content = report };
         }
@@ -1879,6 +1879,10 @@ namespace ZalreBex.Controllers
         {
             UpdatePaths();
             var normalizedSourcePath = Path.GetFullPath(Path.Combine(BASE_DIR, path));
+            if (!AnalysisController.IsInsideDirectory(BASE_DIR, normalizedSourcePath))
+            {
+                return NotFound();
+            }
             var id = default(Guid);
             var existingFile = _databaseContext.Files.FirstOrDefault(c => c.SourcePath == normalizedSourcePath);
             if (existingFile != null)
@@ -1939,7 +1943,7 @@ namespace ZalreBex.Controllers
 
 
         [HttpGet("walk_dir")]
-        public List<object> WalkDir(string path = "/")
+        public List<object> WalkDir(string path = "")
         {
             UpdatePaths();
             var list = new List<object>();
@@ -2001,7 +2005,7 @@ namespace ZalreBex.Controllers
             }
 
             var list = new List<object>();
-            if (Directory.Exists(projectsPath))
+            if (Directory.Exists(projectsPath) && (AnalysisController.IsInsideDirectory(PROJECTS_PATH, projectsPath) || AnalysisController.IsInsideDirectory(REPORTS_PATH, projectsPath)))
             {
                 var records = Directory.GetFiles(projectsPath);
                 foreach (var record in records)
@@ -2402,7 +2406,7 @@ namespace ZalreBex.Controllers
                 filePath = resolvedPath;
             }
 
-            if (!System.IO.File.Exists(filePath))
+            if (!System.IO.File.Exists(filePath) || !AnalysisController.IsInsideDirectory(datasetRoot, filePath))
             {
                 return NotFound();
             }

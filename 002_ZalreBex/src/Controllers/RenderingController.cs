@@ -120,6 +120,10 @@ namespace ZalreBex.Controllers
         public async Task<IActionResult> RenderRegion(string id = "001", int page = 0, int level = 0, int x = 0, int y = 0, bool raw = false)
         {
             UpdatePaths();
+            if (!Guid.TryParse(id, out var fileId))
+            {
+                return NotFound();
+            }
             var subfolder = raw ? "region_raw" : "region";
             string fn_region = $"{FILES_PATH}{id}/{subfolder}/{page}_{level}_{x}_{y}.jpg";
             if (System.IO.File.Exists(fn_region))
@@ -129,7 +133,11 @@ namespace ZalreBex.Controllers
                 return localRegion;
             }
 
-            var file = _databaseContext.Files.First(c => c.Id.Equals(Guid.Parse(id)));
+            var file = _databaseContext.Files.FirstOrDefault(c => c.Id.Equals(fileId));
+            if (file == null)
+            {
+                return NotFound();
+            }
             var ext = new FileInfo(file.SourcePath).Extension.ToLower();
             if (ImageFormats.BIOFORM_EXTENSIONS.Contains(ext))
             {
@@ -173,13 +181,21 @@ namespace ZalreBex.Controllers
         public async Task<IActionResult> RenderThumbnail(string id = "001")
         {
             UpdatePaths();
+            if (!Guid.TryParse(id, out var fileId))
+            {
+                return NotFound();
+            }
             string thumbnail_fn = FILES_PATH + id + "/thumbnail.jpg";
             if (System.IO.File.Exists(thumbnail_fn))
             {
                 return File(System.IO.File.ReadAllBytes(thumbnail_fn), "image/jpeg");
             }
 
-            var file = _databaseContext.Files.First(c => c.Id.Equals(Guid.Parse(id)));
+            var file = _databaseContext.Files.FirstOrDefault(c => c.Id.Equals(fileId));
+            if (file == null)
+            {
+                return NotFound();
+            }
             var fullPath = HttpUtility.UrlEncode(file.SourcePath);
             int scene = file.Scene;
 
@@ -219,12 +235,20 @@ namespace ZalreBex.Controllers
         {
             UpdatePaths();
             string attachment_fn = FILES_PATH + id + "/" + attachmentType + ".jpg";
+            if (!Guid.TryParse(id, out var fileId) || !AnalysisController.IsInsideDirectory(FILES_PATH + id, attachment_fn))
+            {
+                return NotFound();
+            }
             if (System.IO.File.Exists(attachment_fn))
             {
                 return File(System.IO.File.ReadAllBytes(attachment_fn), "image/jpeg");
             }
 
-            var file = _databaseContext.Files.First(c => c.Id.Equals(Guid.Parse(id)));
+            var file = _databaseContext.Files.FirstOrDefault(c => c.Id.Equals(fileId));
+            if (file == null)
+            {
+                return NotFound();
+            }
             var fullPath = HttpUtility.UrlEncode(file.SourcePath);
             int scene = file.Scene;
 
@@ -244,7 +268,7 @@ namespace ZalreBex.Controllers
         public async Task<IActionResult> RenderOriginalImage(string sourcePath)
         {
             UpdatePaths();
-            if (System.IO.File.Exists(sourcePath))
+            if (System.IO.File.Exists(sourcePath) && AnalysisController.IsInsideDirectory(BASE_DIR, sourcePath))
             {
                 return File(System.IO.File.ReadAllBytes(sourcePath), "image/jpeg");
             }

@@ -46,7 +46,7 @@ namespace ZalreBex.Controllers
         public IActionResult GetAll()
         {
             var users = _userService.GetAll();
-            return Ok(_databaseContext.Users);
+            return Ok(users);
         }
 
         [HttpGet("{id}")]

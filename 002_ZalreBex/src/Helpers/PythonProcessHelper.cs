@@ -289,7 +289,7 @@ namespace ZalreBex.Helpers
                     check.StartInfo = new ProcessStartInfo
                     {
                         FileName = "netstat",
-                        Arguments = "-ano -p tcp",
+                        Arguments = "-ano",
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true

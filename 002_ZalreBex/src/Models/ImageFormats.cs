@@ -41,8 +41,8 @@ namespace ZalreBex.Models
             ".pdf"
         };
         /// <summary>
-        /// SIMPLE_IMAGE_EXTENSIONS is not included, so .png, .jpg, .jpeg and .gif fail
-        /// IsSupportedFormat. A new array is built on every read.
+        /// Every supported extension, the simple image formats included. A new array is built on
+        /// every read.
         /// </summary>
         public static string[] ALL_EXTENSIONS
         {
@@ -51,6 +51,7 @@ namespace ZalreBex.Models
                 var extensions = new System.Collections.Generic.List<string>();
                 extensions.AddRange(BIOFORM_EXTENSIONS);
                 extensions.AddRange(OPENSLIDES_EXTENSIONS);
+                extensions.AddRange(SIMPLE_IMAGE_EXTENSIONS);
                 extensions.AddRange(CUSTOM_IMPORTER_EXTENSIONS);
                 return extensions.ToArray();
             }

@@ -216,7 +216,7 @@ namespace ZalreBex.Services
             MoveFileSafely(sourcePath, destPath);
         }
 
-        private void MoveLegacySidecarMetadata(string sourceDir, string destDir, string sourceStem)
+        private void MoveLegacySidecarMetadata(string sourceDir, string destDir, string sourceStem, string destStem)
         {
             if (string.IsNullOrWhiteSpace(sourceDir) || !System.IO.Directory.Exists(sourceDir))
                 return;
@@ -225,7 +225,7 @@ namespace ZalreBex.Services
 
             MoveFileIfExists(
                 System.IO.Path.Combine(sourceDir, $"{sourceStem}.hsa.json"),
-                System.IO.Path.Combine(destDir, "001.hsa.json"));
+                System.IO.Path.Combine(destDir, $"{destStem}.hsa.json"));
 
             MoveFileIfExists(
                 System.IO.Path.Combine(sourceDir, "best_model.hsa.json"),
@@ -252,7 +252,7 @@ namespace ZalreBex.Services
             if (!VersionedCheckpoint.IsMatch(System.IO.Path.GetFileName(source)))
             {
                 MoveFileSafely(source, System.IO.Path.Combine(destination, legacyFileName));
-                MoveLegacySidecarMetadata(sourceDir, destination, System.IO.Path.GetFileNameWithoutExtension(source));
+                MoveLegacySidecarMetadata(sourceDir, destination, System.IO.Path.GetFileNameWithoutExtension(source), System.IO.Path.GetFileNameWithoutExtension(legacyFileName));
                 return;
             }
 
@@ -303,12 +303,12 @@ namespace ZalreBex.Services
         {
             DatabaseContext db = DatabaseContext.Create();
 
-            foreach (ZalreBex.Database.Models.AIModel model in db.AIModels)
+            foreach (ZalreBex.Database.Models.AIModel model in db.AIModels.ToList())
             {
                 if (model.ValidationLoss == 0 && model.Epochs == 0)
                 {
                     db.AIModels.Remove(model);
-                    db.SaveChangesAsync();
+                    db.SaveChanges();
                 }
             }
 
@@ -331,9 +331,7 @@ namespace ZalreBex.Services
                     System.IO.Directory.CreateDirectory(verifiedPath);
                 }
 
-                int existingFilesCount = System.IO.Directory.EnumerateFiles(verifiedPath)
-                    .Count(path => !path.EndsWith(".metadata.json", StringComparison.OrdinalIgnoreCase));
-                string fileName = (existingFilesCount + 1).ToString("D3") + ".pt";
+                string fileName = NextCheckpointVersion(verifiedPath) + ".pt";
 
                 string jsonFilePath = customModelPath + "/unverified_models/data.json";
                 string jsonContent = System.IO.File.ReadAllText(jsonFilePath);
@@ -370,7 +368,7 @@ namespace ZalreBex.Services
                     MoveCustomModelCheckpoints(
                         verifiedModel.SourcePath,
                         System.IO.Path.Combine(verifiedPath, "class"),
-                        "001.pt");
+                        NextCheckpointVersion(System.IO.Path.Combine(verifiedPath, "class")) + ".pt");
                     if (!string.IsNullOrEmpty(metricsFolder) && System.IO.Directory.Exists(metricsFolder))
                     {
                         var destMetrics = System.IO.Path.Combine(verifiedPath, "class", "metrics");
@@ -386,7 +384,7 @@ namespace ZalreBex.Services
                     MoveCustomModelCheckpoints(
                         verifiedModel.SourcePath,
                         System.IO.Path.Combine(verifiedPath, "instance_seg"),
-                        "001.pt");
+                        NextCheckpointVersion(System.IO.Path.Combine(verifiedPath, "instance_seg")) + ".pt");
                     if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(verifiedModel.SourcePath), "config.py")))
                         MoveFileSafely(
                             System.IO.Path.Combine(System.IO.Path.GetDirectoryName(verifiedModel.SourcePath), "config.py"),
@@ -410,7 +408,7 @@ namespace ZalreBex.Services
                     MoveCustomModelCheckpoints(
                         verifiedModel.SourcePath,
                         System.IO.Path.Combine(verifiedPath, "od"),
-                        "001.pt");
+                        NextCheckpointVersion(System.IO.Path.Combine(verifiedPath, "od")) + ".pt");
                     MoveFileIfExists(
                         System.IO.Path.Combine(System.IO.Path.GetDirectoryName(verifiedModel.SourcePath), "config.py"),
                         System.IO.Path.Combine(verifiedPath, "od/config.py"));

@@ -205,10 +205,10 @@ namespace ZalreBex.Services
                     continue;
                 }
 
-                // Interrupted applies only while the run is unfinished. This status is not in the
-                // skip list above, so a later pass can still turn the entry into completed or
-                // failed.
-                if (projectStatus.Value.Interrupted && !projectStatus.Value.Finished)
+                // Interrupted applies only while the run is unfinished, and is marked once. This
+                // status is not in the skip list above, so a later pass can still turn the entry
+                // into completed or failed.
+                if (projectStatus.Value.Interrupted && !projectStatus.Value.Finished && status != "interrupted")
                 {
                     item["status"] = "interrupted";
                     item["finishedAt"] = DateTime.Now.ToString("o");

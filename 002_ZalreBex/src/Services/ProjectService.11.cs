@@ -668,10 +668,10 @@ namespace ZalreBex.Services
             var tempFolder = GetTemporaryDirectory();
             var tempFilePath = GetTemporaryFileName();
             File.WriteAllBytes(tempFilePath, zipBytes);
-            ZipFile.ExtractToDirectory(tempFilePath, tempFolder);
 
             try
             {
+                ZipFile.ExtractToDirectory(tempFilePath, tempFolder);
                 var archiveType = DetectAIModelArchiveType(tempFolder);
                 if (archiveType == AIModelArchiveType.ModelDirectoryBundle)
                 {

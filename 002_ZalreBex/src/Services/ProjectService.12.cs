@@ -509,6 +509,10 @@ namespace ZalreBex.Services
             {
                 return null;
             }
+            catch (UnauthorizedAccessException)
+            {
+                return null;
+            }
             catch (InvalidDataException)
             {
                 return null;

@@ -136,9 +136,9 @@ namespace ZalreBex.Services
 
 			bool saveSuccess = true;
 
-			if (!Directory.Exists($"{PROJECTS_PATH}{model.Id}"))
+			if (!Directory.Exists($"{PROJECTS_PATH}{model.Id}/Annotations"))
 			{
-				Directory.CreateDirectory($"{PROJECTS_PATH}{model.Id}");
+				Directory.CreateDirectory($"{PROJECTS_PATH}{model.Id}/Annotations");
 			}
 
 			for (int i = 0; i < model.Files.Count(); i++)

@@ -506,9 +506,12 @@ namespace ZalreBex.Services
                                             lcmd.CommandText = "SELECT * FROM Structures";
                                             using (var lr = lcmd.ExecuteReader())
                                             {
+                                                // A column the table lacks reads as null, so the
+                                                // chain falls through to the next name.
+                                                string Column(string name) => Enumerable.Range(0, lr.FieldCount).Any(c => lr.GetName(c) == name) ? lr[name]?.ToString() : null;
                                                 while (lr.Read())
                                                 {
-                                                    string label = lr["Label"]?.ToString() ?? lr["Name"]?.ToString() ?? lr["label"]?.ToString() ?? lr["name"]?.ToString();
+                                                    string label = Column("Label") ?? Column("Name") ?? Column("label") ?? Column("name");
                                                     var sidStr = lr["Id"]?.ToString();
                                                     if (!string.IsNullOrWhiteSpace(label) && !string.IsNullOrWhiteSpace(sidStr) && int.TryParse(sidStr, out var sid))
                                                     {

@@ -332,10 +332,9 @@ namespace ZalreBex.Services
                 }
 
                 var files = project?.Files ?? new List<ProjectModel.File>();
-                // ToDictionary throws on duplicate keys. Two project files with the same name and
-                // scene end the import through the generic catch, with that exception's message.
+                // Two project files with the same name and scene are found by their ids only.
                 var filesById = files.ToDictionary(f => f.Id.ToString(), f => f);
-                var filesByNameAndScene = files.ToDictionary(f => $"{f.FileName}__{f.Scene}", f => f);
+                var filesByNameAndScene = files.GroupBy(f => $"{f.FileName}__{f.Scene}").Where(g => g.Count() == 1).ToDictionary(g => g.Key, g => g.Single());
 
                 int importedCount = 0;
                 var missingTargets = new List<string>();

@@ -48,6 +48,7 @@ namespace ZalreBex.Services
         }
         public PythonService()
         {
+            _appSettings = AppSettings.Load();
             PYTHON_PATH = _appSettings.PythonPath;
         }
 
@@ -463,6 +464,8 @@ namespace ZalreBex.Services
                 // asynchronously lets progress lines reach clients while this thread blocks in
                 // WaitForExit.
                 p.BeginOutputReadLine();
+                // Stderr is read while the process runs, so a full pipe never blocks it.
+                var errorOutput = p.StandardError.ReadToEndAsync();
 
                 // The no-argument WaitForExit also waits for redirected stdout to reach end of
                 // stream once async reading has begun. So every OutputDataReceived event has been
@@ -485,10 +488,9 @@ namespace ZalreBex.Services
                     // Process has failed
                     using (StreamReader reader = p.StandardError)
                     {
-                        // Stderr is read only after the process has exited, and only for exit
-                        // codes other than 0 and -1. The whole text goes to the log and to clients
-                        // as a single "Error" message.
-                        string errorward = reader.ReadToEnd();
+                        // Stderr is used only for exit codes other than 0 and -1. The whole text
+                        // goes to the log and to clients as a single "Error" message.
+                        string errorward = await errorOutput;
                         Logger.Error(errorward);
                         if (clientProxy != null)
                         {
@@ -509,6 +511,7 @@ namespace ZalreBex.Services
             // filePathCollection and scene are indexed in step with fileIdCollection and must be
             // at least as long.
             Process[] p = new Process[fileIdCollection.Length];
+            var errorOutputs = new Task<string>[fileIdCollection.Length];
             foreach (Guid it in fileIdCollection)
             {
                 string std_out = "";
@@ -567,6 +570,7 @@ namespace ZalreBex.Services
                 p[idx].Start();
 
                 p[idx].BeginOutputReadLine();
+                errorOutputs[idx] = p[idx].StandardError.ReadToEndAsync();
                 idx++;
             }
 
@@ -585,6 +589,7 @@ namespace ZalreBex.Services
                 else if (exitCode == -1)
                 {
                     // User abort. Processing is still ongoing. Output will be nonsense.
+                    Array.ForEach(p, process => process.Dispose());
                     return;
                 }
                 else
@@ -592,7 +597,7 @@ namespace ZalreBex.Services
                     // Process has failed
                     using (StreamReader reader = p[idx].StandardError)
                     {
-                        string errorward = reader.ReadToEnd();
+                        string errorward = await errorOutputs[idx];
                         Logger.Error(errorward);
                         if (clientProxy != null)
                         {
@@ -600,6 +605,7 @@ namespace ZalreBex.Services
                         }
                     } // takes care of all references to stdErr
                 }
+                p[idx].Dispose();
                 idx++;
             }
 
@@ -619,6 +625,7 @@ namespace ZalreBex.Services
             }
 
             Process[] p = new Process[numberMultiprocesses];
+            var errorOutputs = new Task<string>[numberMultiprocesses];
 
             for (int i = 0; i < numberMultiprocesses; i++)
             {
@@ -675,6 +682,7 @@ namespace ZalreBex.Services
                 p[i].Start();
 
                 p[i].BeginOutputReadLine();
+                errorOutputs[i] = p[i].StandardError.ReadToEndAsync();
             }
 
             // The same exit-code handling as ImportMultiImage: a -1 from any instance stops
@@ -692,6 +700,7 @@ namespace ZalreBex.Services
                 else if (exitCode == -1)
                 {
                     // User abort. Processing is still ongoing. Output will be nonsense.
+                    Array.ForEach(p, process => process.Dispose());
                     return;
                 }
                 else
@@ -699,7 +708,7 @@ namespace ZalreBex.Services
                     // Process has failed
                     using (StreamReader reader = p[i].StandardError)
                     {
-                        string errorward = reader.ReadToEnd();
+                        string errorward = await errorOutputs[i];
                         Logger.Error(errorward);
                         if (clientProxy != null)
                         {
@@ -707,7 +716,7 @@ namespace ZalreBex.Services
                         }
                     } // takes care of all references to stdErr
                 }
-
+                p[i].Dispose();
             }
         }
 
