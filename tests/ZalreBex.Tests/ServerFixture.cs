@@ -140,7 +140,7 @@ namespace ZalreBex.Tests
         public (HubConnection Hub, System.Collections.Concurrent.BlockingCollection<(string Kind, string Body)> Messages) ListenAs(string email, string method, string group, params string[] kinds)
         {
             var messages = new System.Collections.Concurrent.BlockingCollection<(string, string)>();
-            var token = Client(email).DefaultRequestHeaders.Authorization.Parameter;
+            var token = Token(email);
             var hub = new HubConnectionBuilder().WithUrl(BaseAddress + "jobProgressHub", options => options.AccessTokenProvider = () => System.Threading.Tasks.Task.FromResult(token)).Build();
             foreach (var kind in kinds)
                 hub.On<System.Text.Json.JsonElement>(kind, e => messages.Add((kind, e.GetRawText())));
@@ -158,13 +158,18 @@ namespace ZalreBex.Tests
             throw new TimeoutException("No " + kind + " message");
         }
 
-        /// <summary>A client carrying the token that UserService issues, as a licensed login would hand out.</summary>
+        /// <summary>The token that UserService issues, as a licensed login would hand out.</summary>
+        public string Token(string email = Admin, string password = null)
+        {
+            using var scope = Factory.Services.CreateScope();
+            return scope.ServiceProvider.GetRequiredService<IUserService>().Authenticate(email, password ?? email.Split('@')[0]).Token;
+        }
+
+        /// <summary>A client carrying that token.</summary>
         public HttpClient Client(string email = Admin, string password = null)
         {
             var client = Factory.CreateClient();
-            using var scope = Factory.Services.CreateScope();
-            var user = scope.ServiceProvider.GetRequiredService<IUserService>().Authenticate(email, password ?? email.Split('@')[0]);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", user.Token);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(email, password));
             return client;
         }
 

@@ -746,7 +746,7 @@ namespace ZalreBex.Controllers
             if (!string.IsNullOrEmpty(data))
             {
                 // Trained models are reported only by the analysis server on this machine.
-                if (!System.Net.IPAddress.IsLoopback(HttpContext.Connection.RemoteIpAddress))
+                if (!AboutController.IsLocalRequest(HttpContext))
                 {
                     return Forbid();
                 }

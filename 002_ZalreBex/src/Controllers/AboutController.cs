@@ -48,10 +48,11 @@ namespace ZalreBex.Controllers
             }
         }
 
-        private bool IsLocalRequest()
+        /// <summary>A request from this machine: over loopback, or from its own address.</summary>
+        internal static bool IsLocalRequest(Microsoft.AspNetCore.Http.HttpContext context)
         {
-            var remote = HttpContext?.Connection?.RemoteIpAddress;
-            var local = HttpContext?.Connection?.LocalIpAddress;
+            var remote = context?.Connection?.RemoteIpAddress;
+            var local = context?.Connection?.LocalIpAddress;
             if (remote == null) return false;
             if (IPAddress.IsLoopback(remote)) return true;
             if (local != null && remote.Equals(local)) return true;
@@ -110,7 +111,7 @@ namespace ZalreBex.Controllers
         [HttpPost("reload_python_settings")]
         public async Task<IActionResult> ReloadPythonSettings()
         {
-            if (!IsLocalRequest()) return Forbid();
+            if (!IsLocalRequest(HttpContext)) return Forbid();
             try
             {
                 using var httpClient = new HttpClient();
@@ -133,7 +134,7 @@ namespace ZalreBex.Controllers
         [HttpPost("toggle_python_tasks")]
         public IActionResult TogglePythonTasks()
         {
-            if (!IsLocalRequest()) return Forbid();
+            if (!IsLocalRequest(HttpContext)) return Forbid();
             bool result = PythonTasks.Toggle();
             return Ok(new { PythonTasksLocked = result });
         }

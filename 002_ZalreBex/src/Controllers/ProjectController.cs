@@ -461,6 +461,11 @@ namespace ZalreBex.Controllers
             return true;
         }
 
+        private bool IsInProjectsOrReports(string path)
+        {
+            return AnalysisController.IsInsideDirectory(PROJECTS_PATH, path) || AnalysisController.IsInsideDirectory(REPORTS_PATH, path);
+        }
+
         private readonly IHubContext<JobProgressHub> _hubContext;
 
         public ProjectController(IUserService userService, IPythonService pythonService, IModulesService modulesService, IProjectService projectService, DatabaseContext databaseContext, IHubContext<JobProgressHub> hubContext, IOptions<AppSettings> configuration)
@@ -587,7 +592,7 @@ namespace ZalreBex.Controllers
                 var reportsPath = System.IO.Path.Combine(REPORTS_PATH, secure.Replace('/', Path.DirectorySeparatorChar));
                 if (System.IO.File.Exists(reportsPath)) projectsPath = reportsPath;
             }
-            if (System.IO.File.Exists(projectsPath) && (AnalysisController.IsInsideDirectory(PROJECTS_PATH, projectsPath) || AnalysisController.IsInsideDirectory(REPORTS_PATH, projectsPath)))
+            if (System.IO.File.Exists(projectsPath) && IsInProjectsOrReports(projectsPath))
             {
                 return File(System.IO.File.ReadAllBytes(projectsPath), "image/jpeg");
             }
@@ -2005,7 +2010,7 @@ namespace ZalreBex.Controllers
             }
 
             var list = new List<object>();
-            if (Directory.Exists(projectsPath) && (AnalysisController.IsInsideDirectory(PROJECTS_PATH, projectsPath) || AnalysisController.IsInsideDirectory(REPORTS_PATH, projectsPath)))
+            if (Directory.Exists(projectsPath) && IsInProjectsOrReports(projectsPath))
             {
                 var records = Directory.GetFiles(projectsPath);
                 foreach (var record in records)
