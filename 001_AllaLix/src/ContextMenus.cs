@@ -1,13 +1,11 @@
 using System;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Windows.Forms;
 using AllaLix.Properties;
 using Newtonsoft.Json;
-using Process = System.Diagnostics.Process;
 
 namespace AllaLix
 {
