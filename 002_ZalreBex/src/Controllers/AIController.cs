@@ -41,7 +41,7 @@ namespace ZalreBex.Controllers
             "hasOwnProperty", "isPrototypeOf", "propertyIsEnumerable",
             "__defineGetter__", "__defineSetter__", "__lookupGetter__", "__lookupSetter__"
         };
-        private readonly IAIService _aIService;
+        private readonly IAIService _aiService;
         private readonly IPythonService _pythonService;
         private readonly IHubContext<JobProgressHub> _hubContext;
         private AppSettings _appSettings;
@@ -145,9 +145,9 @@ namespace ZalreBex.Controllers
         }
         #endregion
 
-        public AIController(IAIService aIService, IPythonService pythonService, IHubContext<JobProgressHub> hubContext, DatabaseContext databaseContext, IUserService userService, IAITrainingSchedulerService trainingScheduler, IOptions<AppSettings> configuration)
+        public AIController(IAIService aiService, IPythonService pythonService, IHubContext<JobProgressHub> hubContext, DatabaseContext databaseContext, IUserService userService, IAITrainingSchedulerService trainingScheduler, IOptions<AppSettings> configuration)
         {
-            _aIService = aIService;
+            _aiService = aiService;
             _pythonService = pythonService;
             _hubContext = hubContext;
             _databaseContext = databaseContext;
@@ -868,10 +868,10 @@ namespace ZalreBex.Controllers
                 Directory.CreateDirectory(CUSTOM_MODELS_PATH);
             }
 
-            string unverifieModelsPath = $"{CUSTOM_MODELS_PATH}/unverified_models/Custom - {cfg_params_json["metaData"]["modelName"]}";
-            if (!Directory.Exists(unverifieModelsPath))
+            string unverifiedModelsPath = $"{CUSTOM_MODELS_PATH}/unverified_models/Custom - {cfg_params_json["metaData"]["modelName"]}";
+            if (!Directory.Exists(unverifiedModelsPath))
             {
-                Directory.CreateDirectory(unverifieModelsPath);
+                Directory.CreateDirectory(unverifiedModelsPath);
             }
 
             await _pythonService.TrainAIModel(jobId, cfg, webhookUrl);
@@ -1162,21 +1162,21 @@ namespace ZalreBex.Controllers
         [HttpGet("gpu_usage")]
         public Task<object> GpuUsageAsync()
         {
-            return _aIService.GetGpuUsage();
+            return _aiService.GetGpuUsage();
         }
 
         [HttpPost("train")]
-        public object IAM([FromBody] AITrainPayload cfg)
+        public object Train([FromBody] AITrainPayload cfg)
         {
             var jobId = Guid.NewGuid().ToString("N");
             string webhookUrl = $"{Request.Scheme}://{Request.Host}{Url.Action("webhook")}";
 
-            ZalreBex.Database.Models.AIModel aIResult = new ZalreBex.Database.Models.AIModel()
+            ZalreBex.Database.Models.AIModel trainingModel = new ZalreBex.Database.Models.AIModel()
             {
                 Id = Guid.Parse(jobId)
             };
 
-            _databaseContext.AIModels.Add(aIResult);
+            _databaseContext.AIModels.Add(trainingModel);
             _databaseContext.SaveChanges();
 
             try
@@ -1214,7 +1214,7 @@ namespace ZalreBex.Controllers
         }
 
         [HttpGet("stop_train")]
-        public object IAMSTOP()
+        public object StopTrain()
         {
             _ = Task.Run(StopBackgroundAITraining);
             return new { success = true };
@@ -1267,33 +1267,33 @@ namespace ZalreBex.Controllers
         [HttpGet("custom_models")]
         public object GetAIModelDialogData()
         {
-            return _aIService.GetCustomAIModel();
+            return _aiService.GetCustomAIModel();
         }
         
         [HttpGet("add_custom_models")]
         public AIValidationResponse AddCustomAIModels(string verifiedAIModel)
         {
-            return _aIService.AddCustomAIModel(verifiedAIModel, CUSTOM_MODELS_PATH);
+            return _aiService.AddCustomAIModel(verifiedAIModel, CUSTOM_MODELS_PATH);
         }
         
         [HttpPost("delete_custom_models")]
         public AIValidationResponse DeleteCustomAIModels([FromBody] string selectedAIModel)
         {
             var unverifiedModelsPath = Path.Combine(CUSTOM_MODELS_PATH, "unverified_models");
-            return _aIService.DeleteCustomAIModel(selectedAIModel, unverifiedModelsPath);
+            return _aiService.DeleteCustomAIModel(selectedAIModel, unverifiedModelsPath);
         }
         
         [HttpPost("delete_models")]
         public AIValidationResponse DeleteAIModels([FromBody] string selectedAIModel)
         {
             var verifiedModelsPath = Path.Combine(CUSTOM_MODELS_PATH, "verified_models");
-            return _aIService.DeleteCustomAIModel(selectedAIModel, verifiedModelsPath);
+            return _aiService.DeleteCustomAIModel(selectedAIModel, verifiedModelsPath);
         }
 
         [HttpPost("get_model_sourcepath")]
         public AIValidationResponse GetSelectedModelSourcepath([FromBody] string[] selectedAIModel)
         {
-            return _aIService.GetSelectedModelSourcepath(selectedAIModel, CUSTOM_MODELS_PATH);
+            return _aiService.GetSelectedModelSourcepath(selectedAIModel, CUSTOM_MODELS_PATH);
         }
 
         [HttpGet("model_metrics")]
@@ -1304,7 +1304,7 @@ namespace ZalreBex.Controllers
                 return BadRequest(new { error = "modelName is required" });
             }
 
-            return Ok(await _aIService.GetModelMetrics(modelName, version, CUSTOM_MODELS_PATH));
+            return Ok(await _aiService.GetModelMetrics(modelName, version, CUSTOM_MODELS_PATH));
         }
     }
 }

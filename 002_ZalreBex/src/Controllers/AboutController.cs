@@ -62,11 +62,11 @@ namespace ZalreBex.Controllers
         /// <summary>
         /// Some avenue for testing to read the unreadable
         /// </summary>
-        private static byte[] ReadAllBytes2(string filePath, FileAccess fileAccess = FileAccess.Read, FileShare shareMode = FileShare.ReadWrite )
+        private static byte[] ReadAllBytesShared(string filePath, FileAccess fileAccess = FileAccess.Read, FileShare shareMode = FileShare.ReadWrite )
         {
-            using var FileStream = new FileStream(filePath, FileMode.Open, fileAccess, shareMode);
+            using var fileStream = new FileStream(filePath, FileMode.Open, fileAccess, shareMode);
             using var memoryStream = new MemoryStream();
-            FileStream.CopyTo(memoryStream);
+            fileStream.CopyTo(memoryStream);
             return memoryStream.ToArray();
         }
         [AllowAnonymous]
@@ -218,7 +218,7 @@ namespace ZalreBex.Controllers
             {
                 return Forbid();
             }
-            var fileBytes = ReadAllBytes2($"{_logPath}{Path.GetFileName(name)}");
+            var fileBytes = ReadAllBytesShared($"{_logPath}{Path.GetFileName(name)}");
             var safeName = Path.GetFileName(name);
             return File(fileBytes, "text/plain", safeName);
         }
@@ -231,7 +231,7 @@ namespace ZalreBex.Controllers
             {
                 return Forbid();
             }
-            var fileBytes = ReadAllBytes2($"{_logPathPython}{Path.GetFileName(name)}");
+            var fileBytes = ReadAllBytesShared($"{_logPathPython}{Path.GetFileName(name)}");
             var safeName = Path.GetFileName(name);
             return File(fileBytes, "text/plain", safeName);
         }

@@ -94,7 +94,7 @@ namespace ZalreBex.Controllers
         // Creates Flask IAM project
         private async Task PerformBackgroundIAMFlask(string jobId, InstantAnalysisConfig cfg, string webhookUrl)
         {
-            var iamResult = await _pythonService.InstantAnalyis(jobId, cfg, webhookUrl);
+            var iamResult = await _pythonService.InstantAnalysis(jobId, cfg, webhookUrl);
             if (iamResult.Project == null)
             {
                 await _hubContext.Clients.Group(jobId).SendAsync("Result", new { error = iamResult.Error });

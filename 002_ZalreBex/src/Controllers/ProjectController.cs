@@ -1471,7 +1471,7 @@ namespace ZalreBex.Controllers
         }
 
         [HttpPost("export_project_module_types")]
-        public object ExportProject([FromBody] string[] names)
+        public object ExportProjectModuleTypes([FromBody] string[] names)
         {
             return File(_projectService.ExportProjectModuleTypes(names), "application/zip", "project_modules.zip");
         }

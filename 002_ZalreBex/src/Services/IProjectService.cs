@@ -33,7 +33,7 @@ namespace ZalreBex.Services
         Tuple<Project, IQueryable<ImageFile>, ProjectModel> GetProject(Guid id, User user);
         object GetAnnotationsObject(Guid id, Guid fileId);
         bool SaveProject(ProjectModel model, User user);
-        int NewReadablId(User user);
+        int NewReadableId(User user);
         List<int> GetProjectReadableIds(Guid[] projectIds, User user);
         byte[] ExportProjects(Guid[] projectIds, User user);
         byte[] ExportProjectConfig(Guid projectId, User user);

@@ -72,7 +72,7 @@ namespace ZalreBex.Services
 
         Task ImportImageMultiThread(Guid fileId, string filename, int scene, IClientProxy clientProxy);
 
-        Task<IAMResult> InstantAnalyis(string jobId, InstantAnalysisConfig cfg, string webhookUrl);
+        Task<IAMResult> InstantAnalysis(string jobId, InstantAnalysisConfig cfg, string webhookUrl);
 
         Task<dynamic> SpectralAnalysis(dynamic spectralSettings, string webhookUrl);
 

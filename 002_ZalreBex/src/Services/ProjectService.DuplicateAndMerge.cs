@@ -46,7 +46,7 @@ namespace ZalreBex.Services
                     Progress = project.Progress,
                     MetaData = project.MetaData,
                     ProjectFiles = new List<ProjectFile>(),
-                    ReadableId = NewReadablId(user),
+                    ReadableId = NewReadableId(user),
                     State = "ready",
                     Type = project.Type
                 };
@@ -397,7 +397,7 @@ namespace ZalreBex.Services
                 Progress = firstProject.Progress,
                 MetaData = firstProject.MetaData,
                 ProjectFiles = new List<ProjectFile>(),
-                ReadableId = NewReadablId(user),
+                ReadableId = NewReadableId(user),
                 State = "ready",
                 Type = firstProject.Type
             };

@@ -84,21 +84,21 @@ namespace ZalreBex.Services
                             var expectedFilePathFolders = Path.GetDirectoryName(projectFile.File.SourcePath).Split(Path.DirectorySeparatorChar);
 
                             IEnumerable<string> filteredMatchingFiles = matchingFiles;
-                            IEnumerable<string> filteredMatchingFiles2 = new List<string>();
+                            IEnumerable<string> narrowedMatchingFiles = new List<string>();
                             string pathToMatch = fileMapping.File.FileName;
                             for (int i = 0; i < expectedFilePathFolders.Length; i++)
                             {
                                 var folderName = expectedFilePathFolders[expectedFilePathFolders.Length - i - 1];
                                 pathToMatch = folderName + Path.DirectorySeparatorChar + pathToMatch;
-                                filteredMatchingFiles2 = filteredMatchingFiles.Where(path => path.Contains(pathToMatch)).ToList();
-                                if (filteredMatchingFiles2.Count() == 1)
+                                narrowedMatchingFiles = filteredMatchingFiles.Where(path => path.Contains(pathToMatch)).ToList();
+                                if (narrowedMatchingFiles.Count() == 1)
                                 {
-                                    fileMapping.NewPath = filteredMatchingFiles2.First();
+                                    fileMapping.NewPath = narrowedMatchingFiles.First();
                                     fileMapping.DuplicatePath = false;
                                     fileMapping.Found = true;
                                     break;
                                 }
-                                else if (filteredMatchingFiles2.Count() == 0)
+                                else if (narrowedMatchingFiles.Count() == 0)
                                 {
                                     fileMapping.NewPath = projectFile.File.SourcePath;
                                     break; //further narrowing down wont give any results
@@ -129,7 +129,7 @@ namespace ZalreBex.Services
                 .ForEach(mapping =>
                 {
                     // one file can have multiple projectFiles, it's therewfore fine to map it to multiple projectFiles
-                    if (proposedMappings.Where(potDupeFile => potDupeFile.NewPath == mapping.NewPath && potDupeFile.File != mapping.File).Any(potMutliScene => potMutliScene.File.Scene == mapping.File.Scene))
+                    if (proposedMappings.Where(potDupeFile => potDupeFile.NewPath == mapping.NewPath && potDupeFile.File != mapping.File).Any(potMultiScene => potMultiScene.File.Scene == mapping.File.Scene))
                     {
                         mapping.DuplicatePath = true;
                         mapping.Found = false;
@@ -201,7 +201,7 @@ namespace ZalreBex.Services
                     Progress = project.Progress,
                     MetaData = project.MetaData,
                     ProjectFiles = new List<ProjectFile>(),
-                    ReadableId = NewReadablId(user),
+                    ReadableId = NewReadableId(user),
                     State = "ready",
                     Type = project.Type
                 };

@@ -346,7 +346,7 @@ namespace ZalreBex.Services
 				ChangeDateTime = DateTime.Now,
 				MetaData = JsonConvert.SerializeObject(model.MetaData, Formatting.Indented),
 				Owner = user,
-				ReadableId = NewReadablId(user),
+				ReadableId = NewReadableId(user),
 				ProjectFiles = new List<ProjectFile>(),
 			};
 			UpdatePaths();

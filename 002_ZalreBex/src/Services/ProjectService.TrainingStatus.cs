@@ -557,7 +557,7 @@ namespace ZalreBex.Services
         /// Nothing is reserved, so two calls made before either project is saved return the same
         /// number.
         /// </summary>
-        public int NewReadablId(User user)
+        public int NewReadableId(User user)
         {
             var readableId = _databaseContext.Projects
                 .Where(c => c.Owner.Id == user.Id)

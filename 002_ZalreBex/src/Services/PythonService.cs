@@ -30,7 +30,7 @@ namespace ZalreBex.Services
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Loopback over plain HTTP on port 8051. InstantAnalyis writes the same address out in
+        /// Loopback over plain HTTP on port 8051. InstantAnalysis writes the same address out in
         /// full.
         /// </summary>
         const string BASE_URL = "http://127.0.0.1:8051";
@@ -204,7 +204,7 @@ namespace ZalreBex.Services
             }
         }
 
-        public async Task<IAMResult> InstantAnalyis(string jobId, InstantAnalysisConfig cfg, string webhookUrl)
+        public async Task<IAMResult> InstantAnalysis(string jobId, InstantAnalysisConfig cfg, string webhookUrl)
         {
             using (HttpClient httpClient = new HttpClient())
             {
