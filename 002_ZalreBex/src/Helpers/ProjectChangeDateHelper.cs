@@ -128,7 +128,7 @@ namespace ZalreBex.Helpers
                 .Where(p => p.Id == projectId)
                 .Select(p => new { p.State, p.ChangeDateTime })
                 .FirstOrDefault() is var t && t != null
-                    ? ((string State, DateTime ChangeDateTime)?)(t.State, t.ChangeDateTime)
+                    ? (t.State, t.ChangeDateTime)
                     : null;
 
             List<(string State, DateTime ChangeDateTime)> edits = rows

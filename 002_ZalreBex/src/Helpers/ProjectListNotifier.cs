@@ -66,7 +66,7 @@ namespace ZalreBex.Helpers
                 }
 
                 object data = outputFiles == null
-                    ? (object)new
+                    ? new
                     {
                         id = project.Id,
                         readableID = project.ReadableId,

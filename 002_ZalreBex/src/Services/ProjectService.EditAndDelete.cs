@@ -384,7 +384,7 @@ namespace ZalreBex.Services
                     continue;
                 }
 
-                idMap[old.Id] = byId.ContainsKey(old.Id) ? old.Id : (int?)null;
+                idMap[old.Id] = byId.ContainsKey(old.Id) ? old.Id : null;
             }
 
             NormalizeRootParentIds(merged);

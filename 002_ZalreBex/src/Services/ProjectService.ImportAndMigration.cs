@@ -56,7 +56,7 @@ namespace ZalreBex.Services
                             if (projectModel?.Structures != null) structIndex = projectModel.Structures.FindIndex(s => s.Id == structureId);
                         } catch { }
 
-                        var filtered = annotations.Where(a => !AnnotationMatchesStructure(a, structureId, structIndex < 0 ? (int?)null : structIndex)).ToList();
+                        var filtered = annotations.Where(a => !AnnotationMatchesStructure(a, structureId, structIndex < 0 ? null : structIndex)).ToList();
 
                         // Each file is rewritten even when nothing was removed.
                         System.IO.File.WriteAllText(annotationPath, JsonConvert.SerializeObject(filtered));

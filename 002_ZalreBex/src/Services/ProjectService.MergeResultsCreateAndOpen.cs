@@ -626,7 +626,7 @@ namespace ZalreBex.Services
 						// Only this structure's annotations are replaced and all others are kept.
 						// A key with an empty array therefore removes the structure's annotations
 						// from that file.
-						var filtered = existing.Where(a => !AnnotationMatchesStructure(a, expectedStructId, expectedStructIndexLocal >= 0 ? (int?)expectedStructIndexLocal : null)).ToList();
+						var filtered = existing.Where(a => !AnnotationMatchesStructure(a, expectedStructId, expectedStructIndexLocal >= 0 ? expectedStructIndexLocal : null)).ToList();
 
 						var arr = incoming[key] ?? new JArray();
 						var newOnes = new List<ProjectModel.File.Annotation>();

@@ -320,7 +320,7 @@ namespace ZalreBex.Services
             return new ModuleStructureSummary
             {
                 Id = structure?.Id ?? 0,
-                ParentId = structure != null && structure.ParentId != 0 ? structure.ParentId : (int?)null,
+                ParentId = structure != null && structure.ParentId != 0 ? structure.ParentId : null,
                 Label = structure?.Label,
                 Color = structure?.Color,
                 ClassificationSubtype = structure?.ClassificationSubtype ?? false

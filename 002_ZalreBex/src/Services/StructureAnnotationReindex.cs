@@ -199,7 +199,7 @@ namespace ZalreBex.Services
                 // still exists.
                 if (!idMap.TryGetValue(sourceId, out int? targetId))
                 {
-                    targetId = newStructures.Any(structure => structure.Id == sourceId) ? (int?)sourceId : null;
+                    targetId = newStructures.Any(structure => structure.Id == sourceId) ? sourceId : null;
                 }
 
                 if (targetId.HasValue && grouped.ContainsKey(targetId.Value))
