@@ -255,7 +255,7 @@ namespace ZalreBex.Controllers
             using (var httpClient = new HttpClient())
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                using (var request = new HttpRequestMessage(new HttpMethod("GET"), "http://127.0.0.1:8051/api/v1/render_slide_attachment?id=" + id + "&fn=" + fullPath + "&attachmentType=" + attachmentType))
+                using (var request = new HttpRequestMessage(new HttpMethod("GET"), BASE_URL + "/api/v1/render_slide_attachment?id=" + id + "&fn=" + fullPath + "&attachmentType=" + attachmentType))
                 {
                     var response = await httpClient.SendAsync(request);
                     var bytes = await response.Content.ReadAsByteArrayAsync();

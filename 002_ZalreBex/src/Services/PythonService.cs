@@ -30,8 +30,7 @@ namespace ZalreBex.Services
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Loopback over plain HTTP on port 8051. InstantAnalysis writes the same address out in
-        /// full.
+        /// Loopback over plain HTTP on port 8051.
         /// </summary>
         const string BASE_URL = "http://127.0.0.1:8051";
         readonly string PYTHON_PATH;
@@ -221,7 +220,7 @@ namespace ZalreBex.Services
                     form.Add(new StringContent(JsonConvert.SerializeObject(cfg)), "config");
                     try
                     {
-                        var response = await httpClient.PostAsync("http://127.0.0.1:8051/api/v1/iam", form);
+                        var response = await httpClient.PostAsync(BASE_URL + "/api/v1/iam", form);
 
                         var resultContent = await response.Content.ReadAsStringAsync();
 
