@@ -127,7 +127,7 @@ namespace ZalreBex
         {
             AppSettings appSettings = GetAppSettings();
             var appPath = appSettings.AppPath;
-            var cap = appSettings.PythonPath;
+            var pythonPath = appSettings.PythonPath;
 			// Without both window bounds the method returns before querying, so pending projects
 			// are not run either.
 			if (string.IsNullOrEmpty(appSettings.SchedulerStart)|| string.IsNullOrEmpty(appSettings.SchedulerEnd))
@@ -378,7 +378,7 @@ namespace ZalreBex
 
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     {
-                        start.FileName = cap;
+                        start.FileName = pythonPath;
                         start.WorkingDirectory = System.IO.Path.Combine(appPath, "modules", jobType);
                     }
                     else

@@ -33,11 +33,11 @@ namespace ZalreBex
             var offset = BitConverter.ToInt32(buffer, 60);
             var secondsSince1970 = BitConverter.ToInt32(buffer, offset + 8);
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var localTime = epoch.AddSeconds(secondsSince1970);
+            var linkTimeUtc = epoch.AddSeconds(secondsSince1970);
             var tz = target ?? TimeZoneInfo.Local;
 
             // The epoch is UTC and AddSeconds keeps that Kind, which ConvertTimeFromUtc requires.
-            var linkTimeLocal = TimeZoneInfo.ConvertTimeFromUtc(localTime, tz);
+            var linkTimeLocal = TimeZoneInfo.ConvertTimeFromUtc(linkTimeUtc, tz);
 
             return linkTimeLocal;
         }
@@ -111,7 +111,7 @@ namespace ZalreBex
 
                 using var img = surface.Snapshot();
                 using var data = img.Encode();
-                File.WriteAllBytes($@"{baseDir}empty_file.png", data.ToArray());
+                File.WriteAllBytes(imagePath, data.ToArray());
 
                 return imagePath;
             }

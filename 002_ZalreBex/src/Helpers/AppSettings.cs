@@ -79,11 +79,11 @@ namespace ZalreBex.Helpers
             if (string.IsNullOrWhiteSpace(appDir))
                 return "";
 
-            var whitelistRoot = IO.Path.GetDirectoryName(appDir);
-            if (string.IsNullOrWhiteSpace(whitelistRoot))
+            var installRoot = IO.Path.GetDirectoryName(appDir);
+            if (string.IsNullOrWhiteSpace(installRoot))
                 return "";
 
-            return IO.Path.Combine(whitelistRoot, "python_maskdino", "python.exe");
+            return IO.Path.Combine(installRoot, "python_maskdino", "python.exe");
         }
 
         /// <summary>
@@ -255,8 +255,8 @@ namespace ZalreBex.Helpers
             }
 
 
-            IConfigurationRoot configurationBuilder = builder.Build();
-            IConfigurationSection section = configurationBuilder.GetSection("AppSettings");
+            IConfigurationRoot configurationRoot = builder.Build();
+            IConfigurationSection section = configurationRoot.GetSection("AppSettings");
             AppSettings appSettings = section.Get<AppSettings>();
 
             // Environment values override the file for this load only and are never written back.

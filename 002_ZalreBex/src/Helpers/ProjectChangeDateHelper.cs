@@ -131,12 +131,11 @@ namespace ZalreBex.Helpers
                     ? (t.State, t.ChangeDateTime)
                     : null;
 
-            List<(string State, DateTime ChangeDateTime)> edits = rows
+            List<(string State, DateTime ChangeDateTime)> plausibleRows = rows
                 .Where(p => IsPlausibleChangeDate(p.ChangeDateTime))
-                .Select(p => (p.State, p.ChangeDateTime))
                 .ToList();
 
-            List<(string State, DateTime ChangeDateTime)> sortList = new List<(string State, DateTime ChangeDateTime)>(edits);
+            List<(string State, DateTime ChangeDateTime)> sortList = new List<(string State, DateTime ChangeDateTime)>(plausibleRows);
             // The project's own stored date takes part only in finding the newest ready row. The
             // active-job scans below use other projects only.
             if (target.HasValue && IsPlausibleChangeDate(target.Value.ChangeDateTime))
@@ -159,7 +158,7 @@ namespace ZalreBex.Helpers
             if (ready == null)
             {
                 DateTime? stuckAnchor = null;
-                foreach ((string State, DateTime ChangeDateTime) item in edits)
+                foreach ((string State, DateTime ChangeDateTime) item in plausibleRows)
                 {
                     // Only pending and running count here, not pending_baseroi or timed, unlike
                     // IsActiveQueueState.
@@ -178,7 +177,7 @@ namespace ZalreBex.Helpers
             }
 
             DateTime? newerActive = null;
-            foreach ((string State, DateTime ChangeDateTime) item in edits)
+            foreach ((string State, DateTime ChangeDateTime) item in plausibleRows)
             {
                 // Picks the oldest active job that is still newer than the ready row, so the
                 // result sits between the two.

@@ -489,11 +489,11 @@ namespace ZalreBex.Services
                     {
                         // Stderr is used only for exit codes other than 0 and -1. The whole text
                         // goes to the log and to clients as a single "Error" message.
-                        string errorward = await errorOutput;
-                        Logger.Error(errorward);
+                        string errorText = await errorOutput;
+                        Logger.Error(errorText);
                         if (clientProxy != null)
                         {
-                            await clientProxy.SendAsync("Error", errorward);
+                            await clientProxy.SendAsync("Error", errorText);
                         }
                     } // takes care of all references to stdErr
 
@@ -596,11 +596,11 @@ namespace ZalreBex.Services
                     // Process has failed
                     using (StreamReader reader = p[idx].StandardError)
                     {
-                        string errorward = await errorOutputs[idx];
-                        Logger.Error(errorward);
+                        string errorText = await errorOutputs[idx];
+                        Logger.Error(errorText);
                         if (clientProxy != null)
                         {
-                            await clientProxy.SendAsync("Error", errorward);
+                            await clientProxy.SendAsync("Error", errorText);
                         }
                     } // takes care of all references to stdErr
                 }
@@ -707,11 +707,11 @@ namespace ZalreBex.Services
                     // Process has failed
                     using (StreamReader reader = p[i].StandardError)
                     {
-                        string errorward = await errorOutputs[i];
-                        Logger.Error(errorward);
+                        string errorText = await errorOutputs[i];
+                        Logger.Error(errorText);
                         if (clientProxy != null)
                         {
-                            await clientProxy.SendAsync("Error", errorward);
+                            await clientProxy.SendAsync("Error", errorText);
                         }
                     } // takes care of all references to stdErr
                 }
