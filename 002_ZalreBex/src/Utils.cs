@@ -37,9 +37,7 @@ namespace ZalreBex
             var tz = target ?? TimeZoneInfo.Local;
 
             // The epoch is UTC and AddSeconds keeps that Kind, which ConvertTimeFromUtc requires.
-            var linkTimeLocal = TimeZoneInfo.ConvertTimeFromUtc(linkTimeUtc, tz);
-
-            return linkTimeLocal;
+            return TimeZoneInfo.ConvertTimeFromUtc(linkTimeUtc, tz);
         }
         /// <summary>
         /// Recursive copy that never overwrites: CopyTo(..., false) throws IOException when a

@@ -1155,8 +1155,7 @@ namespace ZalreBex.Controllers
         [HttpGet("cuda_status")]
         public async Task<object> CudaStatusAsync()
         {
-            object result = await _pythonService.GetCudaStatus();
-            return result;
+            return await _pythonService.GetCudaStatus();
         }
 
         [HttpGet("gpu_usage")]

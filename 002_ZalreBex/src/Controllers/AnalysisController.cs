@@ -114,15 +114,13 @@ namespace ZalreBex.Controllers
         //request the start of SpectraAnalysis
         private async Task<object> PerformBackgroundSpectralAnalysis(object spectralSettings, string webhookUrl)
         {
-            var result = await _pythonService.SpectralAnalysis(spectralSettings, webhookUrl);
-            return result;
+            return await _pythonService.SpectralAnalysis(spectralSettings, webhookUrl);
         }
         [HttpPost("pcaupdate")]
         public async Task<object> requestSpectraData(object spectralSettings)
         {
             var webhookUrl = $"{Request.Scheme}://{Request.Host}{Url.Action("webhook")}";
-            var retSpectraData = await Task.Run<object>(() => PerformBackgroundSpectralAnalysis(spectralSettings, webhookUrl));
-            return retSpectraData;
+            return await Task.Run<object>(() => PerformBackgroundSpectralAnalysis(spectralSettings, webhookUrl));
         }
 
         internal static bool IsInsideDirectory(string baseDir, string path)
@@ -260,8 +258,7 @@ namespace ZalreBex.Controllers
         private User GetCurrentUser()
         {
             var currentUserId = Guid.Parse(User.Identity.Name);
-            var user = _databaseContext.Users.First(c => c.Id == currentUserId);
-            return user;
+            return _databaseContext.Users.First(c => c.Id == currentUserId);
         }
     }
 }

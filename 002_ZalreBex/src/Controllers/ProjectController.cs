@@ -910,16 +910,14 @@ namespace ZalreBex.Controllers
         [HttpGet("object_polygon_bounds")]
         public async Task<object> GetObjectPolygonBounds(Guid id, Guid fileId, int structureId, int polygonIndex)
         {
-            var res = await _pythonService.GetObjectPolygonBounds(id, fileId, structureId, polygonIndex);
-            return res;
+            return await _pythonService.GetObjectPolygonBounds(id, fileId, structureId, polygonIndex);
         }
 
         [HttpPost("get_annotations")]
         [DisableRequestSizeLimit]
         public async Task<object> GetProjectAnnotations(Guid id, Guid fileId, [FromBody] QueryOptions queryOptions)
         {
-            var res = await _pythonService.GetAnnotations(id, fileId, queryOptions);
-            return res;
+            return await _pythonService.GetAnnotations(id, fileId, queryOptions);
         }
 
         [HttpGet("annotation_counts")]
@@ -1941,9 +1939,7 @@ namespace ZalreBex.Controllers
             }
 
             // Format the size to show at most two decimal places
-            string result = String.Format("{0:0.##} {1}", length, sizes[order]);
-
-            return result;
+            return String.Format("{0:0.##} {1}", length, sizes[order]);
         }
 
 
@@ -2042,8 +2038,7 @@ namespace ZalreBex.Controllers
         [HttpGet("currentUser")]
         public User GetCurrentUser()
         {
-            var user = _userService.GetCurrentUser(User.Identity) ?? new User();
-            return user;
+            return _userService.GetCurrentUser(User.Identity) ?? new User();
         }
 
         [AllowAnonymous]

@@ -129,8 +129,7 @@ namespace ZalreBex.Controllers
             if (System.IO.File.Exists(fn_region))
             {
                 var rawContentTypeLocal = raw ? "image/png" : "image/jpeg";
-                var localRegion = File(System.IO.File.ReadAllBytes(fn_region), rawContentTypeLocal);
-                return localRegion;
+                return File(System.IO.File.ReadAllBytes(fn_region), rawContentTypeLocal);
             }
 
             var file = _databaseContext.Files.FirstOrDefault(c => c.Id.Equals(fileId));
@@ -305,8 +304,7 @@ namespace ZalreBex.Controllers
                 {
                     var response = await httpClient.SendAsync(request);
                     response.EnsureSuccessStatusCode();
-                    var result = await response.Content.ReadAsStringAsync();
-                    return result;
+                    return await response.Content.ReadAsStringAsync();
                 }
             }
         }
@@ -324,8 +322,7 @@ namespace ZalreBex.Controllers
                     {
                         var response = await httpClient.SendAsync(request);
                         response.EnsureSuccessStatusCode();
-                        var result = await response.Content.ReadAsStringAsync();
-                        return result;
+                        return await response.Content.ReadAsStringAsync();
                     }
                     catch (HttpRequestException)
                     {
@@ -346,8 +343,7 @@ namespace ZalreBex.Controllers
                 {
                     var response = await httpClient.SendAsync(request);
                     response.EnsureSuccessStatusCode();
-                    var result = await response.Content.ReadAsStringAsync();
-                    return result;
+                    return await response.Content.ReadAsStringAsync();
                 }
             }
         }

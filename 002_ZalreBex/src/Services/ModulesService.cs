@@ -107,9 +107,7 @@ namespace ZalreBex.Services
                 }
             }
 
-            var result = new ViewerConfiguration { ProjectType = projectType, Tools = instantAnalysisModules };
-
-            return result;
+            return new ViewerConfiguration { ProjectType = projectType, Tools = instantAnalysisModules };
         }
 
         public ProjectTypesLoadResult GetProjectTypes()

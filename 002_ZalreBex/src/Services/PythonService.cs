@@ -70,9 +70,7 @@ namespace ZalreBex.Services
 
                     string resultContent = await response.Content.ReadAsStringAsync();
 
-                    var list = JsonConvert.DeserializeObject<List<string>>(resultContent);
-
-                    return list;
+                    return JsonConvert.DeserializeObject<List<string>>(resultContent);
                 }
             }
             catch (Exception ex)
@@ -196,9 +194,7 @@ namespace ZalreBex.Services
                     // returned.
                     var response = await httpClient.SendAsync(request);
 
-                    var result = await response.Content.ReadAsByteArrayAsync();
-
-                    return result;
+                    return await response.Content.ReadAsByteArrayAsync();
                 }
             }
         }
@@ -224,9 +220,7 @@ namespace ZalreBex.Services
 
                         var resultContent = await response.Content.ReadAsStringAsync();
 
-                        IAMResult result = JsonConvert.DeserializeObject<IAMResult>(resultContent);
-
-                        return result;
+                        return JsonConvert.DeserializeObject<IAMResult>(resultContent);
                     }
                     catch (Exception ex)
                     {
@@ -754,9 +748,7 @@ namespace ZalreBex.Services
 
                     var resultContent = await response.Content.ReadAsStringAsync();
 
-                    var result = JsonConvert.DeserializeObject<object>(resultContent);
-
-                    return result;
+                    return JsonConvert.DeserializeObject<object>(resultContent);
                 }
             }
         }
@@ -817,8 +809,7 @@ namespace ZalreBex.Services
                 }
             }
 
-            var result = await PostJsonRequest<object>("/api/v1/annotation_counts", parameters);
-            return result;
+            return await PostJsonRequest<object>("/api/v1/annotation_counts", parameters);
         }
 
         private async Task<T> PostJsonRequest<T>(string endpoint, Dictionary<string, string> parameters)
@@ -858,9 +849,7 @@ namespace ZalreBex.Services
                     // details.
                     if (response.IsSuccessStatusCode)
                     {
-                        string resultContent = await response.Content.ReadAsStringAsync();
-
-                        return resultContent;
+                        return await response.Content.ReadAsStringAsync();
                     }
                     else
                     {
@@ -891,9 +880,7 @@ namespace ZalreBex.Services
 
                     // The untyped overload returns a JObject, a JArray or a primitive, depending
                     // on the JSON. The default HttpClient timeout applies because none is set.
-                    var result = JsonConvert.DeserializeObject(resultContent);
-
-                    return result;
+                    return JsonConvert.DeserializeObject(resultContent);
                 }
             }
         }
