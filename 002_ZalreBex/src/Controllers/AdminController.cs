@@ -38,15 +38,14 @@ namespace ZalreBex.Controllers
         [HttpGet("userlist")]
         public object UserList()
         {
-            var all = _userService.GetAll();
             return _databaseContext.Users.Select(c => new { c.Id, c.FullName, c.Email, c.Role }).ToList();
         }
 
         [HttpPost("deleteuser")]
         public object DeleteUser([FromBody] Guid id)
         {
-            var User = _databaseContext.Users.First(c => c.Id == id);
-            _databaseContext.Users.Remove(User);
+            var user = _databaseContext.Users.First(c => c.Id == id);
+            _databaseContext.Users.Remove(user);
             _databaseContext.SaveChanges();
             return new { Success = true };
         }

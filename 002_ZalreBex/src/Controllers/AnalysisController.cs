@@ -208,10 +208,10 @@ namespace ZalreBex.Controllers
 
 
             await Task.Delay(10);
-            var resJ = JsonConvert.DeserializeObject<ALModel>(System.IO.File.ReadAllText(tempFile));
+            var almResult = JsonConvert.DeserializeObject<ALModel>(System.IO.File.ReadAllText(tempFile));
             System.IO.File.Delete(tempFile);
 
-            await _hubContext.Clients.Group(jobId).SendAsync("Result", new { error = false, std_out = std_out, output = resJ });
+            await _hubContext.Clients.Group(jobId).SendAsync("Result", new { error = false, std_out = std_out, output = almResult });
         }
 
         [HttpPost("alm")]

@@ -38,8 +38,6 @@ namespace ZalreBex.Controllers
         [HttpGet("userlist")]
         public object UserList()
         {
-            var users = _userService.GetAll();
-
             return _databaseContext.Users.Select(c => new
             {
                 c.Id, c.FullName, c.Email, c.Role

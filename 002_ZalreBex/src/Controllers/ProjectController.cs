@@ -394,42 +394,6 @@ namespace ZalreBex.Controllers
             }
         }
 
-        private static bool TryResolveSplitRelativePath(string splitRoot, string requestedRelativePath, out string resolvedPath)
-        {
-            resolvedPath = null;
-            if (string.IsNullOrWhiteSpace(splitRoot) || string.IsNullOrWhiteSpace(requestedRelativePath))
-            {
-                return false;
-            }
-
-            if (!Directory.Exists(splitRoot))
-            {
-                return false;
-            }
-
-            var cleaned = requestedRelativePath.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar);
-            if (Path.IsPathRooted(cleaned))
-            {
-                return false;
-            }
-
-            var rootFull = Path.GetFullPath(splitRoot);
-            var combinedFull = Path.GetFullPath(Path.Combine(rootFull, cleaned));
-            if (!combinedFull.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-                && !combinedFull.Equals(rootFull, StringComparison.OrdinalIgnoreCase))
-            {
-                return false;
-            }
-
-            if (!System.IO.File.Exists(combinedFull))
-            {
-                return false;
-            }
-
-            resolvedPath = combinedFull;
-            return true;
-        }
-
         private static bool TryResolveWithinSplitPath(string splitRoot, string requestedRelativePath, out string resolvedPath)
         {
             resolvedPath = null;
@@ -1958,14 +1922,14 @@ namespace ZalreBex.Controllers
             var files = Directory.GetFiles(searchPath).Where(c => ImageFormats.IsSupportedFormat(c));
             foreach (var file in files)
             {
-                var file_id = _databaseContext.Files.FirstOrDefault(c => c.SourcePath == Path.GetFullPath(file));
+                var imageFile = _databaseContext.Files.FirstOrDefault(c => c.SourcePath == Path.GetFullPath(file));
                 var importedFile = false;
-                if (file_id != null)
+                if (imageFile != null)
                 {
 
-                    if (Directory.Exists(Path.GetFullPath(Path.Combine(FILES_PATH, file_id.Id.ToString()))))
+                    if (Directory.Exists(Path.GetFullPath(Path.Combine(FILES_PATH, imageFile.Id.ToString()))))
                     {
-                        var importedPath = Directory.GetFiles(Path.GetFullPath(Path.Combine(FILES_PATH, file_id.Id.ToString())), "IMPORTED");
+                        var importedPath = Directory.GetFiles(Path.GetFullPath(Path.Combine(FILES_PATH, imageFile.Id.ToString())), "IMPORTED");
                         if (importedPath.Length > 0)
                         {
                             importedFile = true;
@@ -2426,11 +2390,11 @@ namespace ZalreBex.Controllers
             }
 
             var provider = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider();
-            if (!provider.TryGetContentType(filePath, out var _contentType))
+            if (!provider.TryGetContentType(filePath, out var contentType))
             {
-                _contentType = "application/octet-stream";
+                contentType = "application/octet-stream";
             }
-            return PhysicalFile(filePath, _contentType);
+            return PhysicalFile(filePath, contentType);
         }
 
         [HttpGet("dataset_mode")]
