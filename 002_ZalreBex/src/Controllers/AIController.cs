@@ -918,8 +918,8 @@ namespace ZalreBex.Controllers
         private static async Task<bool> PublishMonitoredCheckpointsAsync(string modelRoot, string destination, string jobId)
         {
             var monitored = Path.Combine(modelRoot, "monitor_checkpoints");
-            var attempts = Guid.TryParse(jobId, out var jobGuid) ? jobGuid.ToString("N") : "legacy";
-            var sourceDir = Path.Combine(monitored, attempts);
+            var attemptFolder = Guid.TryParse(jobId, out var jobGuid) ? jobGuid.ToString("N") : "legacy";
+            var sourceDir = Path.Combine(monitored, attemptFolder);
             var historicalSource = Path.Combine(sourceDir, "best_model.pt");
             var reservation = Path.Combine(sourceDir, "reserved-version.txt");
             var published = Path.Combine(sourceDir, "published-version.txt");

@@ -559,13 +559,11 @@ namespace ZalreBex.Services
         /// </summary>
         public int NewReadableId(User user)
         {
-            var readableId = _databaseContext.Projects
+            return _databaseContext.Projects
                 .Where(c => c.Owner.Id == user.Id)
                 .OrderByDescending(c => c.ReadableId)
                 .Select(c => c.ReadableId)
                 .FirstOrDefault() + 1;
-
-            return readableId;
         }
     }
 }

@@ -123,18 +123,17 @@ namespace ZalreBex.Services
         }
         public async Task<JsonResponse> GetAIModelMetadata(string model_path, bool online)
         {
-            var result = await PostJsonRequest<JsonResponse>("/api/v1/get_model_metadata", new Dictionary<string, string>()
+            return await PostJsonRequest<JsonResponse>("/api/v1/get_model_metadata", new Dictionary<string, string>()
             {
                 { "model_path", model_path },
                 {"online", online.ToString()}
             });
-            return result;
         }
 
         public async Task<JsonResponse> UpdateAIModelStructureIndices(
             string model_path, string model_name, string version_label, int[] structure_indices)
         {
-            var result = await PostJsonRequest<JsonResponse>("/api/v1/update_model_structure_indices",
+            return await PostJsonRequest<JsonResponse>("/api/v1/update_model_structure_indices",
                 new Dictionary<string, string>()
                 {
                     { "model_path", model_path },
@@ -142,14 +141,13 @@ namespace ZalreBex.Services
                     { "version_label", version_label },
                     { "structure_indices", JsonConvert.SerializeObject(structure_indices ?? Array.Empty<int>()) }
                 });
-            return result;
         }
 
         public async Task<JsonResponse> UpdateAIModelInferenceOption(
             string model_path, string model_name, string version_label, string option, bool value)
         {
             const string endpoint = "/api/v1/update_model_inference_option";
-            var result = await PostJsonRequest<JsonResponse>(endpoint,
+            return await PostJsonRequest<JsonResponse>(endpoint,
                 new Dictionary<string, string>()
                 {
                     { "model_path", model_path },
@@ -158,7 +156,6 @@ namespace ZalreBex.Services
                     { "option", option },
                     { "value", value.ToString().ToLowerInvariant() }
                 });
-            return result;
         }
 
         public void InitPythonModules()
@@ -717,15 +714,13 @@ namespace ZalreBex.Services
         {
             try
             {
-                var response = await PostJsonRequest<ImageMeta>("/api/v1/meta_data",
+                return await PostJsonRequest<ImageMeta>("/api/v1/meta_data",
                     new Dictionary<string, string> {
                         {"fn", filename },
                         {"id", fileId.ToString() }, 
                         {"scene",scene.ToString() },
                     }
                 );
-
-                return response;
             }
             catch (Exception ex)
             {
@@ -755,7 +750,7 @@ namespace ZalreBex.Services
 
         public async Task<object> GetObjectPolygonBounds(Guid jobId, Guid fileId, int structureId, int polygonIndex)
         {
-            var result = await PostJsonRequest<object>("/api/v1/object_polygon_bounds",
+            return await PostJsonRequest<object>("/api/v1/object_polygon_bounds",
                 new Dictionary<string, string>
                 {
                     {"jobId", jobId.ToString()},
@@ -763,15 +758,13 @@ namespace ZalreBex.Services
                     {"structureId", structureId.ToString()},
                     {"polygonIndex", polygonIndex.ToString()},
                 });
-
-            return result;
         }
 
         public async Task<object> GetAnnotations(Guid jobId, Guid fileId, QueryOptions queryOptions)
         {
             try
             {
-                var result = await PostJsonRequest<object>("/api/v1/get_annotations",
+                return await PostJsonRequest<object>("/api/v1/get_annotations",
                                     new Dictionary<string, string> {
                     { "jobId", jobId.ToString() },
                     { "fileId", fileId.ToString() },
@@ -782,8 +775,6 @@ namespace ZalreBex.Services
                     { "maxResults", queryOptions.MaxResults.ToString()}
                     }
                 );
-
-                return result;
             }
             catch (Exception ex)
             {
