@@ -436,12 +436,12 @@ namespace ZalreBex.Services
                         // A progress line carries JSON after the "[MESSAGE]" tag. Replace removes
                         // every occurrence of the tag, not only the first. In this method, lines
                         // without the tag are dropped without logging.
-                        ProgressVo ret = JsonConvert.DeserializeObject<ProgressVo>(e.Data.Replace("[MESSAGE]", ""));
+                        ProgressVo progress = JsonConvert.DeserializeObject<ProgressVo>(e.Data.Replace("[MESSAGE]", ""));
                         if (clientProxy != null)
                         {
                             // A null clientProxy means the import runs without notifying any
                             // SignalR client.
-                            await clientProxy.SendAsync("Progress", ret);
+                            await clientProxy.SendAsync("Progress", progress);
                         }
                     }
                 };
@@ -502,7 +502,7 @@ namespace ZalreBex.Services
             // at least as long.
             Process[] p = new Process[fileIdCollection.Length];
             var errorOutputs = new Task<string>[fileIdCollection.Length];
-            foreach (Guid it in fileIdCollection)
+            foreach (Guid fileId in fileIdCollection)
             {
                 string std_out = "";
 
@@ -523,7 +523,7 @@ namespace ZalreBex.Services
                     info.FileName = "python3.7";
                     info.WorkingDirectory = "/app/BELTADOR-KIT/modules/beltador/";
                 }
-                SetImportArguments(info, it, filename, scene[idx]);
+                SetImportArguments(info, fileId, filename, scene[idx]);
 
                 info.RedirectStandardError = true;
                 info.RedirectStandardOutput = true;
@@ -536,10 +536,10 @@ namespace ZalreBex.Services
                         if (e.Data.Contains("[MESSAGE]"))
                         {
                            
-                            ProgressVo ret = JsonConvert.DeserializeObject<ProgressVo>(e.Data.Replace("[MESSAGE]", ""));
+                            ProgressVo progress = JsonConvert.DeserializeObject<ProgressVo>(e.Data.Replace("[MESSAGE]", ""));
                             if (clientProxy != null)
                             {
-                                await clientProxy.SendAsync("Progress", ret);
+                                await clientProxy.SendAsync("Progress", progress);
                             }
                         }
                         else
@@ -567,7 +567,7 @@ namespace ZalreBex.Services
             idx = 0;
             // Processes are awaited in array order. An exit code of -1 returns at once, so later
             // processes are neither awaited nor checked.
-            foreach (Guid it in fileIdCollection)
+            foreach (Guid fileId in fileIdCollection)
             {
 
                 p[idx].WaitForExit();
@@ -650,10 +650,10 @@ namespace ZalreBex.Services
                     {
                         if (e.Data.Contains("[MESSAGE]"))
                         {
-                            ProgressVo ret = JsonConvert.DeserializeObject<ProgressVo>(e.Data.Replace("[MESSAGE]", ""));
+                            ProgressVo progress = JsonConvert.DeserializeObject<ProgressVo>(e.Data.Replace("[MESSAGE]", ""));
                             if (clientProxy != null)
                             {
-                                await clientProxy.SendAsync("Progress", ret);
+                                await clientProxy.SendAsync("Progress", progress);
                             }
                         }
                         else
