@@ -34,38 +34,38 @@ namespace ZalreBex.Services
 
             // The deserialized object is new on every call, so the tool names added below never
             // persist between requests.
-            foreach (var aProjectTypeStructureType in projectType.Structures)
+            foreach (var structure in projectType.Structures)
             {
-                if (isAiCockpit && !aProjectTypeStructureType.ToolNames.Contains("iam_ai_inference"))
+                if (isAiCockpit && !structure.ToolNames.Contains("iam_ai_inference"))
                 {
-                    aProjectTypeStructureType.ToolNames.Add("iam_ai_inference");
+                    structure.ToolNames.Add("iam_ai_inference");
                 }
-                if (isAiCockpit && !aProjectTypeStructureType.ToolNames.Contains("iam_structure_filters"))
+                if (isAiCockpit && !structure.ToolNames.Contains("iam_structure_filters"))
                 {
-                    aProjectTypeStructureType.ToolNames.Add("iam_structure_filters");
+                    structure.ToolNames.Add("iam_structure_filters");
                 }
 
                 // Each structure gets its own module instance in Tools. A missing config.json or
                 // icon.svg throws out of this method, and nothing catches it here.
-                foreach (var sToolName in aProjectTypeStructureType.ToolNames)
+                foreach (var toolName in structure.ToolNames)
                 {
-                    var sModuleConfig = File.ReadAllText(APP_DIR + "modules/" + sToolName + "/config.json");
-                    var instantAnalysisModule = JsonConvert.DeserializeObject<InstantAnalysisModule>(sModuleConfig);
-                    instantAnalysisModule.Icon = File.ReadAllText(APP_DIR + "modules/" + sToolName + "/icon.svg");
-                    aProjectTypeStructureType.Tools.Add(instantAnalysisModule);
+                    var moduleConfig = File.ReadAllText(APP_DIR + "modules/" + toolName + "/config.json");
+                    var instantAnalysisModule = JsonConvert.DeserializeObject<InstantAnalysisModule>(moduleConfig);
+                    instantAnalysisModule.Icon = File.ReadAllText(APP_DIR + "modules/" + toolName + "/icon.svg");
+                    structure.Tools.Add(instantAnalysisModule);
 
                     // The combined list is deduplicated by the module's Name from config.json, not
                     // by folder name. The first occurrence wins. For example, structures listing
                     // [a,b] and [b,c] give Tools a,b,c.
-                    var bAdd = true;
-                    foreach (var instantAnalysisModuleFor in instantAnalysisModules)
+                    var isNew = true;
+                    foreach (var existingModule in instantAnalysisModules)
                     {
-                        if (instantAnalysisModuleFor.Name != instantAnalysisModule.Name) continue;
-                        bAdd = false;
+                        if (existingModule.Name != instantAnalysisModule.Name) continue;
+                        isNew = false;
                         break;
                     }
 
-                    if (bAdd)
+                    if (isNew)
                     {
                         instantAnalysisModules.Add(instantAnalysisModule);
                     }
@@ -87,20 +87,20 @@ namespace ZalreBex.Services
 
                 foreach (var toolName in projectType.DynamicStructure.ToolNames)
                 {
-                    var sModuleConfig = File.ReadAllText(APP_DIR + "modules/" + toolName + "/config.json");
-                    var instantAnalysisModule = JsonConvert.DeserializeObject<InstantAnalysisModule>(sModuleConfig);
+                    var moduleConfig = File.ReadAllText(APP_DIR + "modules/" + toolName + "/config.json");
+                    var instantAnalysisModule = JsonConvert.DeserializeObject<InstantAnalysisModule>(moduleConfig);
                     instantAnalysisModule.Icon = File.ReadAllText(APP_DIR + "modules/" + toolName + "/icon.svg");
                     projectType.DynamicStructure.Tools.Add(instantAnalysisModule);
 
-                    var bAdd = true;
-                    foreach (var instantAnalysisModuleFor in instantAnalysisModules)
+                    var isNew = true;
+                    foreach (var existingModule in instantAnalysisModules)
                     {
-                        if (instantAnalysisModuleFor.Name != instantAnalysisModule.Name) continue;
-                        bAdd = false;
+                        if (existingModule.Name != instantAnalysisModule.Name) continue;
+                        isNew = false;
                         break;
                     }
 
-                    if (bAdd)
+                    if (isNew)
                     {
                         instantAnalysisModules.Add(instantAnalysisModule);
                     }

@@ -60,11 +60,11 @@ namespace ZalreBex.Services
 				foreach (Project project in projects)
 				{
 					string xlsxPath = Path.Combine(PROJECTS_PATH, project.Id.ToString(), "report.xlsx");
-					using (var iWorkbook = new XLWorkbook(xlsxPath))
+					using (var projectWorkbook = new XLWorkbook(xlsxPath))
 					{
-						foreach (var iWorksheet in iWorkbook.Worksheets)
+						foreach (var projectWorksheet in projectWorkbook.Worksheets)
 						{
-							string worksheetName = iWorksheet.Name;
+							string worksheetName = projectWorksheet.Name;
 
 							if (resultWorkbook.Worksheets.TryGetWorksheet(worksheetName, out IXLWorksheet targetWorksheet))
 							{
@@ -81,7 +81,7 @@ namespace ZalreBex.Services
 								reportIdRow.Cell(1).Value = $"Job ID: {project.ReadableId.ToString()}";
 								lastRowUsed += 2;
 
-								foreach (var row in iWorksheet.RowsUsed())
+								foreach (var row in projectWorksheet.RowsUsed())
 								{
 									row.CopyTo(targetWorksheet.Row(lastRowUsed++));
 								}
@@ -93,7 +93,7 @@ namespace ZalreBex.Services
 								// whole sheet, shifted down one row for its Job ID header. A sheet
 								// that appears only in later projects starts with that project's
 								// data.
-								targetWorksheet = iWorksheet.CopyTo(resultWorkbook, worksheetName);
+								targetWorksheet = projectWorksheet.CopyTo(resultWorkbook, worksheetName);
 								targetWorksheet.Row(1).InsertRowsAbove(1);
 								targetWorksheet.Row(1).Cell(1).Value = $"Job ID: {project.ReadableId.ToString()}";
 
