@@ -17,7 +17,7 @@ using System.Data;
 
 namespace ZalreBex.Controllers
 {
-    [Authorize(Roles = "Admin")]
+    [Authorize(Roles = Role.Admin)]
     [ApiController]
     [Route("api/[controller]")]
     public class AdminController : ControllerBase

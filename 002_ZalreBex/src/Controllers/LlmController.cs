@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using BELTADOR.Licensing;
+using ZalreBex.Database.Models;
 using ZalreBex.Helpers;
 using ZalreBex.Services;
 using Microsoft.AspNetCore.Authorization;
@@ -36,7 +37,7 @@ namespace ZalreBex.Controllers
             return Ok(result);
         }
 
-        [Authorize(Roles = "Admin")]
+        [Authorize(Roles = Role.Admin)]
         [HttpGet("catalog")]
         public async Task<IActionResult> Catalog()
         {
@@ -48,7 +49,7 @@ namespace ZalreBex.Controllers
             return Ok(result);
         }
 
-        [Authorize(Roles = "Admin")]
+        [Authorize(Roles = Role.Admin)]
         [HttpPost("download")]
         public async Task<IActionResult> Download([FromBody] JObject body)
         {
@@ -61,7 +62,7 @@ namespace ZalreBex.Controllers
             return Ok(result);
         }
 
-        [Authorize(Roles = "Admin")]
+        [Authorize(Roles = Role.Admin)]
         [HttpPost("download_cancel")]
         public async Task<IActionResult> DownloadCancel()
         {
@@ -73,7 +74,7 @@ namespace ZalreBex.Controllers
             return Ok(result);
         }
 
-        [Authorize(Roles = "Admin")]
+        [Authorize(Roles = Role.Admin)]
         [HttpPost("select")]
         public async Task<IActionResult> Select([FromBody] JObject body)
         {

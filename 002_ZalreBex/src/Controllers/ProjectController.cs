@@ -803,7 +803,7 @@ namespace ZalreBex.Controllers
             return new { payload = result.Payload, error = result.Error };
         }
 
-        [Authorize(Roles = "Admin")]
+        [Authorize(Roles = Role.Admin)]
         [HttpPost("update_model_structure_indices")]
         public async Task<IActionResult> UpdateModelStructureIndices([FromBody] UpdateModelStructureIndicesRequest request)
         {

@@ -189,8 +189,8 @@ namespace ZalreBex.Database
                 var passwordHasher = new PasswordHasher<string>();
                 var users = new List<User>()
                 {
-                    new User { Id = Guid.NewGuid(), FullName = "Admin Istrator", Email = "admin@imaging-lab.example", Password = passwordHasher.HashPassword("admin@imaging-lab.example", "admin"), Role = "Admin" },
-                    new User { Id = Guid.NewGuid(), FullName = "Standard User", Email = "user@imaging-lab.example", Password = passwordHasher.HashPassword("user@imaging-lab.example", "user"), Role = "User" },
+                    new User { Id = Guid.NewGuid(), FullName = "Admin Istrator", Email = "admin@imaging-lab.example", Password = passwordHasher.HashPassword("admin@imaging-lab.example", "admin"), Role = Role.Admin },
+                    new User { Id = Guid.NewGuid(), FullName = "Standard User", Email = "user@imaging-lab.example", Password = passwordHasher.HashPassword("user@imaging-lab.example", "user"), Role = Role.User },
                 };
                 foreach (var user in users)
                     context.Users.Add(user);
