@@ -74,12 +74,9 @@ namespace ZalreBex
                     }
 
 
-                    using (var information = process.StandardError)
-                    {
-                        string error = errorOutput.Result;
-                        Logger.Error(error);
-                        return;
-                    }
+                    string error = errorOutput.Result;
+                    Logger.Error(error);
+                    return;
                 }
 
 

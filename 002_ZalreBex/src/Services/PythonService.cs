@@ -476,17 +476,14 @@ namespace ZalreBex.Services
                 else 
                 {
                     // Process has failed
-                    using (StreamReader reader = p.StandardError)
+                    // Stderr is used only for exit codes other than 0 and -1. The whole text
+                    // goes to the log and to clients as a single "Error" message.
+                    string errorText = await errorOutput;
+                    Logger.Error(errorText);
+                    if (clientProxy != null)
                     {
-                        // Stderr is used only for exit codes other than 0 and -1. The whole text
-                        // goes to the log and to clients as a single "Error" message.
-                        string errorText = await errorOutput;
-                        Logger.Error(errorText);
-                        if (clientProxy != null)
-                        {
-                            await clientProxy.SendAsync("Error", errorText);
-                        }
-                    } // takes care of all references to stdErr
+                        await clientProxy.SendAsync("Error", errorText);
+                    }
 
                     return;
                 }
@@ -585,15 +582,12 @@ namespace ZalreBex.Services
                 else
                 {
                     // Process has failed
-                    using (StreamReader reader = p[idx].StandardError)
+                    string errorText = await errorOutputs[idx];
+                    Logger.Error(errorText);
+                    if (clientProxy != null)
                     {
-                        string errorText = await errorOutputs[idx];
-                        Logger.Error(errorText);
-                        if (clientProxy != null)
-                        {
-                            await clientProxy.SendAsync("Error", errorText);
-                        }
-                    } // takes care of all references to stdErr
+                        await clientProxy.SendAsync("Error", errorText);
+                    }
                 }
                 p[idx].Dispose();
                 idx++;
@@ -696,15 +690,12 @@ namespace ZalreBex.Services
                 else
                 {
                     // Process has failed
-                    using (StreamReader reader = p[i].StandardError)
+                    string errorText = await errorOutputs[i];
+                    Logger.Error(errorText);
+                    if (clientProxy != null)
                     {
-                        string errorText = await errorOutputs[i];
-                        Logger.Error(errorText);
-                        if (clientProxy != null)
-                        {
-                            await clientProxy.SendAsync("Error", errorText);
-                        }
-                    } // takes care of all references to stdErr
+                        await clientProxy.SendAsync("Error", errorText);
+                    }
                 }
                 p[i].Dispose();
             }
